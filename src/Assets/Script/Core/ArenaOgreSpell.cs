@@ -1,0 +1,31 @@
+namespace App.Effects
+{
+  public sealed class BattleSlot : CanObfusFull
+  {
+    public int[] ActionOrder = new int[5];
+    public int SlotIndex;
+    public string SlotName;
+    public string SlotTag;
+    public int SlotLevel;
+    public int SlotCount;
+    public int SlotState;
+    public const int MaxSlots = 35;
+    public string[] ActionNames = new string[5];
+    public string ActionLabel;
+    public EffectTargets[] PrimaryEffects = new EffectTargets[5];
+    public EffectTargets[] SecondaryEffects = new EffectTargets[5];
+    public const int MaxActions = 5;
+    public ScanSettings[] TargetSlots = new ScanSettings[16];
+    public int[] TargetCounts;
+    public string[] TargetNames;
+    public string TargetLabel;
+    public int BonusValue;
+    public int BonusCount;
+    public BattleSlot()
+    {
+      this.TargetCounts = new int[16];
+      this.TargetNames = new string[5];
+      GameUtil.bvz<int>(this.ActionOrder, -1);
+    }
+  }
+}

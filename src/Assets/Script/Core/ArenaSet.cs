@@ -1,0 +1,7 @@
+namespace App.Effects
+{
+  public sealed class EffectTargets : CanObfusFull
+  {
+    public int[] TargetIndices;
+  }
+}

@@ -1,0 +1,7 @@
+using System;
+
+namespace App.Effects {
+	internal class AssemblyInfoAttribute : Attribute {
+		public AssemblyInfoAttribute(string str) {}
+	}
+}

@@ -1,0 +1,36 @@
+using UnityEngine;
+
+public class FaderScript : MonoBehaviour {
+	const int maxRenderer = 10;
+	public float  elapsed;
+	public float duration;
+	
+	Renderer[] gameRenderer = new Renderer[maxRenderer];
+
+	void Awake (){
+		App.Effects.GameUtil.bwq (gameObject, gameRenderer);
+		enabled = false;
+	}
+	
+	public void start (){
+		elapsed = 0f;
+		enabled = true;
+		App.Effects.GameUtil.bwr (gameRenderer, true);
+	}
+	
+	public void end (){
+		enabled = false;
+		App.Effects.GameUtil.bwr (gameRenderer, false);
+	}
+	
+	void Update (){
+		elapsed += Time.deltaTime;
+		if (elapsed > duration) {
+			end ();
+			return;
+		}
+		
+		float progress = iTween.easeInCubic (1.0f, 0.0f, elapsed / duration);
+		App.Effects.GameUtil.bwu (gameRenderer, progress);
+	}
+}
