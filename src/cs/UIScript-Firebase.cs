@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using App.Effects;
 
-public class UIScript : MonoBehaviour, CanObfusMethod
+public partial class UIScript : MonoBehaviour, CanObfusMethod
 {
 	public TextAsset simpleEffectCSV;
 	public TextAsset itemCSV;
@@ -1243,6 +1243,7 @@ public class UIScript : MonoBehaviour, CanObfusMethod
 		tnExit = townMenuRedirect.FindChild("TownMenu/Tn_mesh/Exit").renderer as SkinnedMeshRenderer;
 		tnMasterVolume = townMenuRedirect.FindChild("TownMenu/Tn_mesh/Music").renderer as SkinnedMeshRenderer;
 		tnFX = townMenuRedirect.FindChild("TownMenu/Tn_mesh/Sound").renderer as SkinnedMeshRenderer;
+		tnWebsite = townMenuRedirect.FindChild("TownMenu/Tn_mesh/Website");
 		
 		SetCollider(tnBar, true, 10);
 		SetCollider(tnShop, true, 10);
@@ -1253,6 +1254,7 @@ public class UIScript : MonoBehaviour, CanObfusMethod
 		SetCollider(tnExit, true, 10);
 		SetCollider(tnMasterVolume, true, 10);
 		SetCollider(tnFX, true, 10);
+		SetCollider(tnWebsite.renderer as SkinnedMeshRenderer, true, 10);
 		
 		tnBar.enabled = false;
 		tnShop.enabled = false;

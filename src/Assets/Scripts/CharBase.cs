@@ -2616,7 +2616,7 @@ public class CharBase : MonoBehaviour {
 
     bool flicker = true;
     float presetDelay = 0f;
-    if (!isHero) {
+    if (!isHero && !isPet) {
       CharacterPreset preset = characterInformation as CharacterPreset;
       if (preset.PresetFlag) {
         flicker = false;
@@ -2933,6 +2933,134 @@ public class CharBase : MonoBehaviour {
     }
     GameUtil.StopSound(sounds, index);
   }
+
+  // The names Ability, the effects and the battle scripts use for the members above.
+  public bool isAlive { get { return ACTIVE; } set { ACTIVE = value; } }
+  public bool meAlive { get { return ACTIVE; } }
+  public bool meInvincible { get { return isInvincible; } }
+  public bool isGuarding { get { return isInvincible; } }
+  public bool isActing { get { return isCasting; } set { isCasting = value; } }
+  public bool isPlayer { get { return isHero; } }
+  public bool isLeader { get { return isHero; } }
+  public bool isBoss { get { return characterInformation.IsBoss; } }
+  public bool isSupport { get { return characterInformation.IsBoss; } }
+  public bool isLinked { get { return isMarked; } }
+  public bool isVanished { get { return syncFlip; } set { syncFlip = value; } }
+  public bool canGuard { get { return isAttacking; } }
+  public bool canTurn { get { return enteredField; } set { enteredField = value; } }
+  public bool hitsAtRoot { get { return isMelee; } }
+  public Animation anim { get { return ANIMATION; } }
+  public string attackAnimation { get { return atkAniName; } }
+  public Transform bodyTransform { get { return aligned; } }
+  public Transform cachedTransform { get { return aligned; } }
+  public Transform cachedNode { get { return actual; } }
+  public Transform handControlNode { get { return actual; } }
+  public Transform[] nodes { get { return effectSrcLocations; } }
+  public Collider hitCollider { get { return thisCollider; } }
+  public CharacterConfig charData { get { return characterInformation; } }
+  public CharacterConfig profile { get { return characterInformation; } }
+  public float effectAutoScale { get { return enemyScaling; } }
+  public float bodySize { get { return bodyRadius; } }
+  public float attackPower { get { return attack; } }
+  public float maxHealth { get { return maxHp; } }
+  public float hitInterval { get { return attackInterval; } set { attackInterval = value; } }
+  public float recoverTime { get { return attackDelay; } set { attackDelay = value; } }
+  public float coolDownBonus { get { return extraPower; } }
+  public float hasteBonus { get { return skillPower; } }
+  public int repeatChance { get { return spellPower; } }
+  public CharBase enemyTarget { get { return target; } }
+  public CharBase allyTarget { get { return pendingTarget; } set { pendingTarget = value; } }
+  public CharBase moveTarget { get { return faceTarget; } set { faceTarget = value; } }
+  public CharBase partner { get { return pet; } set { pet = value as Pet; } }
+  public Ability[] all { get { return iAbs; } set { iAbs = value; } }
+  public StyleSettings[] styleSlots { get { return buffs; } }
+  public int styleSlotCount { get { return buffCount; } set { buffCount = value; } }
+
+  public static void AimEffect(SimpleEffect effect, CharBase attacker, CharBase victim) { SetEffectFacing(effect, attacker, victim); }
+  public static void CollectInRange(CharBase other, CharBase[] found, ref int count, Vector3 center, float radius) { CollectInRadius(other, found, ref count, center, radius); }
+  public static void CollectInLine(CharBase other, CharBase[] found, ref int count, CharBase viewer) { CollectInFront(other, found, ref count, viewer); }
+  public bool containHitCube(Vector3 point, bool flat) { return Contains(point, flat); }
+  public bool isFacingLeft() { return IsFacingLeft(); }
+  public void PlayAnimation(string animName, PlayMode playMode = PlayMode.StopSameLayer) { PlayAnim(animName, playMode); }
+  public void CrossFade(string animName) { CrossFadeAnim(animName); }
+  public void RewindAnimation(string animName) { StopAnim(animName); }
+  public void RefreshAnimation() { RefreshStats(); }
+  public void RemoveStatus(int layer) { EndBuff(layer); }
+  public void SetGuard(bool stopAnim) { CancelAttack(stopAnim); }
+  public void ResetPose() { PlayIdle(); }
+  public bool IsPosing() { return animSetting != Settings.Idle; }
+  public void LockTarget(CharBase other) { FaceCharacter(other); }
+  public void SetNavMode(int mode) { noAutoTarget = mode != 0; }
+  public Vector3 GetApproachPoint(CharBase other) { return GetApproachPosition(other); }
+  public void Knockback(CharBase attacker, float force) { KnockBack(attacker, force); }
+  public IEnumerator CaptureRoutine(CharBase attacker, float duration, float force) { return KnockDown(attacker, duration, force); }
+  public IEnumerator SpecialAttackRoutine(string nodeName, float duration) { return SwapBodyMesh(nodeName, duration); }
+  public void BeginChannel(CharBaseGotHitNotifier notifier, CharBase[] targets, int count, float speed, string animName) { StartCharge(notifier, targets, count, speed, animName); }
+  public void EndChannel() { EndCharge(); }
+  public void PrepareDespawn() { LoadTeleportEffect(); }
+  public void Reappear() { ResetScale(); }
+  public void ReleasePartner() { ReleasePet(); }
+  public void SetTargetRate(string abilityName) { CoolDownAbility(abilityName); }
+  public void SwapForm() { retargetRequested = true; }
+  public void DetachShadow() { Unregister(); }
+  public void DetachAura() { ClearBuffs(); }
+  public void PlayVictory() { Select(); }
+  public void PlayRetreat() { Retreat(); }
+  public void StopAction() { CancelAttack(true); }
+  public bool IsIdle() { return state == 0; }
+  public bool IsActing() { return isCasting || isAttacking; }
+
+  public IEnumerator HitRoutine() {
+    if (atkRangeType == ATK_RANGE_TRAVEL) {
+      return RangeAttack();
+    }
+    return MeleeAttack();
+  }
+
+  public void BeginDespawn() {
+    isUntargetable = true;
+    PlaySound(3, false);
+    if (ANIMATION[TELEPORT_OUT_ANIM]) {
+      PlayAnim(TELEPORT_OUT_ANIM);
+    }
+    teleportEffect.Launch();
+  }
+
+  // The short names EnemyAI and CharacterView use for the members above.
+  protected GameData aem { get { return gameData; } }
+  protected BattleDirector aen { get { return director; } }
+  public Transform aep { get { return aligned; } }
+  public Animation aes { get { return ANIMATION; } }
+  public bool afi { get { return approaching; } set { approaching = value; } }
+  public bool afw { get { return randomRetarget; } }
+  public int afz { get { return state; } }
+  public CharBase agk { get { return target; } }
+  public SimpleEffect ahj { get { return teleportEffect; } }
+  public float ahz { get { return bodyRadius; } }
+  public float aid { get { return factorRadius; } }
+  public bool aiq { get { return isMelee; } }
+  public float ais { get { return attack; } set { attack = value; } }
+  public float aiu { get { return maxHp; } set { maxHp = value; } }
+  public float aiv { get { return hp; } }
+  public bool ajs { get { return isUntargetable; } set { isUntargetable = value; } }
+  public bool ajz { get { return frozen; } set { frozen = value; } }
+  public bool aka { get { return holding; } set { holding = value; } }
+  public bool akc { get { return ACTIVE; } set { ACTIVE = value; } }
+  protected SimpleEffect alw { get { return deathEffect; } set { deathEffect = value; } }
+  protected void alx() { ResetRetargetThreshold(); }
+  public void amy(string animName, PlayMode playMode) { PlayAnim(animName, playMode); }
+  public void ann() { SearchTarget(); }
+  public void aoa(float r, float g, float b, float a) { Flash(r, g, b, a); }
+  protected void aob(float duration) { SetFlashDuration(duration); }
+  protected void aop(Vector3 position) { FacePosition(position); }
+  public void aot() { FaceLeft(); }
+  public void aou() { FaceRight(); }
+  public void apg(ref Vector3 destination, bool special) { MoveToPosition(ref destination, special); }
+  public void apz() { Remove(); }
+  public bool aqc() { return HasRunningAbility(); }
+  public void aqm() { LoadTeleportEffect(); }
+  public IEnumerator aqq(float delay) { return IdleAfter(delay); }
+  public void aqs(int index, bool restart) { PlaySound(index, restart); }
 
   private enum Settings {
     None = 0,

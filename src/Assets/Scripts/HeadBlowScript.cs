@@ -12,7 +12,7 @@ public class HeadBlowScript : SimpleEffect {
 		Asserter.btp (playThreeAnimation, null);
 	}
 	
-	protected override void __n60c2c15bacace4ea1abe2bcf (){
+	protected override void OnBeforeEndAnimation (){
 		GameUtil.bwp (gameObject, 11);
 		this.SetRenderQueue (3002);
 	}

@@ -27,5 +27,20 @@ namespace App.Effects
       this.TargetNames = new string[5];
       GameUtil.bvz<int>(this.ActionOrder, -1);
     }
+
+    public int coinReward
+    {
+      get { return this.BonusValue; }
+    }
+
+    public int expReward
+    {
+      get { return this.BonusCount; }
+    }
+
+    public string speaker
+    {
+      get { return this.ActionLabel; }
+    }
   }
 }

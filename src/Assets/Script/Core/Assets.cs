@@ -114,5 +114,20 @@ namespace App.Effects
     public int TargetGroupIndex;
     public string Description;
     public int SortOrder;
+    public int IconIndex;
+    public int TextureIndex;
+    public int WeaponSkinIndex;
+    public int UpgradeId;
+    public int UpgradeCost;
+
+    public int ItemType
+    {
+      get { return this.CategoryIndex; }
+    }
+
+    public int ClassIndex
+    {
+      get { return this.CategoryIndex == ItemData.CategoryWeapon ? this.KindIndex : this.SizeIndex; }
+    }
   }
 }

@@ -288,5 +288,118 @@ namespace App.Effects
     public int ExtraCount;
     public float ExtraValue1;
     public float ExtraValue2;
+    public float CastTime;
+    public float Power;
+    public float CoolDown;
+    public float FixedCoolDown;
+    public string PrepareAnimation;
+    public string ChargeLoopAnimation;
+    public float ActionTime = -1f;
+    public int ActionTimeMode;
+    public float RecoverDelay;
+    public bool FlashOnAction;
+    public bool FlashOnFly;
+    public bool FlashOnFinish;
+    public string StartEffect;
+    public int StartEffectNode;
+    public string ReleaseEffect;
+    public int FlyEffectNode;
+    public int FlyTargetNode;
+    public float FlyHoldTime;
+    public float FlyWait;
+    public int FinishEffectNode;
+    public float FinishDuration;
+    public int SecondEffectNode;
+    public bool SecondEffectStatic;
+    public string AffectEffect;
+    public int AffectEffectNode;
+    public bool RecollectTargets;
+    public bool OnScreenOnly;
+    public string StartSound;
+    public string CastSound;
+    public string ReleaseSound;
+    public string FinishSound;
+    public string HitSound;
+    public string SecondSound;
+    public string AffectSound;
+
+    public int Kind
+    {
+      get { return this.TriggerType; }
+    }
+
+    public float Range
+    {
+      get { return this.TargetRadius; }
+    }
+
+    public string AnimationName
+    {
+      get { return this.AnimationClip; }
+    }
+
+    public string FlyEffect
+    {
+      get { return this.ProjectileName; }
+    }
+
+    public int FlyMode
+    {
+      get { return this.MoveType; }
+    }
+
+    public float FlyDuration
+    {
+      get { return this.MoveDuration; }
+    }
+
+    public string HitEffect
+    {
+      get { return this.HitEffectName; }
+    }
+
+    public string SecondEffect
+    {
+      get { return this.SecondEffectName; }
+    }
+
+    public float SecondEffectDuration
+    {
+      get { return this.SecondDuration; }
+    }
+
+    public string FinishEffect
+    {
+      get { return this.EndEffectName; }
+    }
+
+    public float AffectInterval
+    {
+      get { return this.RepeatInterval; }
+    }
+
+    public bool HasOverlay
+    {
+      get { return this.UseTint; }
+    }
+
+    public UnityEngine.Color OverlayTint
+    {
+      get { return this.TintColor; }
+    }
+
+    public static bool NeedsTarget(int targetType, int flyMode)
+    {
+      if (targetType == AbilityDef.TargetAFriend || targetType == AbilityDef.TargetTarget)
+      {
+        return true;
+      }
+      return flyMode == AbilityDef.MoveToTarget || flyMode == AbilityDef.MoveToTargetThru || flyMode == AbilityDef.MoveToTargetMaAm || flyMode == AbilityDef.MoveAtTarget || flyMode == AbilityDef.MoveFollowTarget;
+    }
+
+    public static bool AllowsEnemyTarget(int kind)
+    {
+      return kind <= AbilityDef.TriggerBeingMeleeAtk;
+    }
   }
 }

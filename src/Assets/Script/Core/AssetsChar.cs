@@ -75,6 +75,142 @@ namespace App.Effects
 		};
     public bool IsActive;
     public int HitSlot;
+    public int atkRangeType;
+    public int searchType = -1;
+    public int counterMode;
+    public bool randomRetarget;
+    public bool canMoveWhileAttacking;
+    public float hitTiming;
+    public float walkAnimSpeed = 0.6f;
+    public float bonusDamage;
+    public bool useRootNodes;
+    public string bodyNode = BodyPath;
+    public string headNode = HeadPath;
+    public string legNode = LegPath;
+    public string extraNode;
+    public string extra2Node;
+    public string attackNode;
+    public string projectileEffect;
+    public string impactEffect;
+    public float projectileDelay;
+    public float deathEffectDelay;
+    public bool canAutoTarget = true;
+
+    public int unitId
+    {
+      get { return this.CharacterId; }
+    }
+
+    public float effectCoefficient
+    {
+      get { return this.EffectScale; }
+    }
+
+    public int meleeType
+    {
+      get { return this.IsRanged ? 0 : 1; }
+    }
+
+    public int[] hp
+    {
+      get { return this.HealthSteps; }
+    }
+
+    public int[] attack
+    {
+      get { return this.AttackSteps; }
+    }
+
+    public int[] defense
+    {
+      get { return this.DefenseSteps; }
+    }
+
+    public int[] critChance
+    {
+      get { return this.CriticalSteps; }
+    }
+
+    public float[] moveSpeed
+    {
+      get { return this.SpeedScales; }
+    }
+
+    public float[] attackInterval
+    {
+      get { return this.AttackIntervals; }
+    }
+
+    public int[] skillPower
+    {
+      get { return this.RangeSteps; }
+    }
+
+    public int[] spellPower
+    {
+      get { return this.AvoidSteps; }
+    }
+
+    public int[] spellDefense
+    {
+      get { return this.RegenSteps; }
+    }
+
+    public int[] healBonus
+    {
+      get { return this.GoldSteps; }
+    }
+
+    public float[] regenRate
+    {
+      get { return this.ExtraScales; }
+    }
+
+    public string atkStartEffect
+    {
+      get { return this.AttackEffect; }
+    }
+
+    public string atkHitEffect
+    {
+      get { return this.HitEffect; }
+    }
+
+    public string attackSound
+    {
+      get { return this.AttackSound; }
+    }
+
+    public string hitSound
+    {
+      get { return this.HitSound; }
+    }
+
+    public string dieSound
+    {
+      get { return this.DeathSound; }
+    }
+
+    public virtual void Prepare()
+    {
+      StatBlock[] levels = GameData.GetInstance().ChestRecords;
+      this.ApplyLevel(levels[Mathf.Clamp(this.Level, 0, levels.Length - 1)]);
+    }
+
+    protected void ApplyLevel(StatBlock level)
+    {
+      this.HealthSteps[1] = this.HealthSteps[0] * level.StatHealth;
+      this.AttackSteps[1] = this.AttackSteps[0] * level.StatAttack;
+      this.DefenseSteps[1] = this.DefenseSteps[0] * level.StatDefense;
+      this.CriticalSteps[1] = this.CriticalSteps[0] + level.StatCritical;
+      this.RangeSteps[1] = this.RangeSteps[0];
+      this.AvoidSteps[1] = this.AvoidSteps[0];
+      this.RegenSteps[1] = this.RegenSteps[0];
+      this.GoldSteps[1] = this.GoldSteps[0];
+      this.AttackIntervals[1] = this.AttackIntervals[0];
+      this.SpeedScales[1] = this.SpeedScales[0];
+      this.ExtraScales[1] = this.ExtraScales[0];
+    }
     public CharacterConfig()
     {
       this.ModelIndex = -1;

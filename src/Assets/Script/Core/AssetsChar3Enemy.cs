@@ -49,5 +49,129 @@ namespace App.Effects
       this.TriggerFlags[0] = true;
       this.ActiveTriggerFlags[0] = true;
     }
+
+    public bool IsTemporary;
+
+    public int HireFee
+    {
+      get { return this.Cost; }
+    }
+
+    public string Biography
+    {
+      get { return this.Description; }
+    }
+
+    public int PortraitIndex
+    {
+      get { return this.ModelIndex; }
+    }
+
+    public int[] HpStats
+    {
+      get { return this.HealthSteps; }
+    }
+
+    public int[] AttackStats
+    {
+      get { return this.AttackSteps; }
+    }
+
+    public int[] DefenseStats
+    {
+      get { return this.DefenseSteps; }
+    }
+
+    public int[] Equipment
+    {
+      get { return this.StatBonuses; }
+    }
+
+    public bool[] CanUseWeapon
+    {
+      get { return this.JobFlags; }
+    }
+
+    public bool[] CanUseArmor
+    {
+      get { return this.BonusFlags; }
+    }
+
+    public bool[] Learned
+    {
+      get { return this.TriggerFlags; }
+    }
+
+    public bool[] Equipped
+    {
+      get { return this.ActiveTriggerFlags; }
+    }
+
+    public int CountEquipped()
+    {
+      int count = 0;
+      for (int i = 0; i < this.ActiveTriggerFlags.Length; i++)
+      {
+        if (this.ActiveTriggerFlags[i])
+        {
+          count++;
+        }
+      }
+      return count;
+    }
+
+    public int GetAbilityPoints()
+    {
+      int learned = 0;
+      for (int i = 0; i < this.TriggerFlags.Length; i++)
+      {
+        if (this.TriggerFlags[i])
+        {
+          learned++;
+        }
+      }
+      return this.Level - learned;
+    }
+
+    public override void Prepare()
+    {
+      this.Recalculate();
+    }
+
+    public void Recalculate()
+    {
+      GameData data = GameData.GetInstance();
+      StatBlock[] levels = data.SkillRecords;
+      this.ApplyLevel(levels[UnityEngine.Mathf.Clamp(this.Level, 0, levels.Length - 1)]);
+      for (int i = 0; i < this.StatBonuses.Length; i++)
+      {
+        ItemData item = this.StatBonuses[i] > 0 ? data.EnemyRecords[this.StatBonuses[i]] : null;
+        if (item == null)
+        {
+          continue;
+        }
+        switch (item.StatIndex)
+        {
+        case ItemData.StatAttack:
+          this.AttackSteps[1] += (int)item.StatValue;
+          break;
+        case ItemData.StatDefense:
+          this.DefenseSteps[1] += (int)item.StatValue;
+          break;
+        case ItemData.StatAtkSpeed:
+          this.AttackIntervals[1] -= this.AttackIntervals[1] * item.StatValue / ItemData.PercentBase;
+          break;
+        case ItemData.StatCritical:
+          this.CriticalSteps[1] += (int)item.StatValue;
+          break;
+        case ItemData.StatHealingRc:
+          this.GoldSteps[1] += (int)item.StatValue;
+          break;
+        case ItemData.StatHPRegen:
+          this.ExtraScales[1] += item.StatValue / ItemData.PercentBase;
+          break;
+        }
+      }
+    }
   }
 }

@@ -3,6 +3,10 @@ using App.Effects;
 
 public class CharBaseWithAbility : CharBase {
   public CharBaseWithAbility() { }
+  public int alm { get { return abilityNum; } set { abilityNum = value; } }
+  protected AbilityDef[] aln { get { return abilityDefs; } set { abilityDefs = value; } }
+  public int alo { get { return abilityDefCount; } set { abilityDefCount = value; } }
+  protected void amj(AbilityDef[] abilities) { addAbility(abilities); }
   protected void ApplyAbilityList(int[] abilityIds, AbilityDef[] abilities, bool[] passiveFlags, bool[] activeFlags, string iconName) {
     int index, abilityIndex;
     int count = abilityIds.Length;

@@ -28,8 +28,8 @@ public class Enemy : CharBaseWithAbility {
 		aln = new AbilityDef[30];
     ApplyAbilityList(preset.AbilityIds, aem.ItemStacks, preset.AbilityEnabled, preset.AbilityEnabled, null);
   }
-  protected override void __n97203c850a13dee500082b8a() {
-    base.__n97203c850a13dee500082b8a();
+  protected override void ResetStats() {
+    base.ResetStats();
     this.ais *= this.SpeedScale;
       this.aiu *= this.SpeedScale;
   }
@@ -155,7 +155,7 @@ public class Enemy : CharBaseWithAbility {
       }
       local = new UnityEngine.Vector3(x, 0f, this.aep.localPosition.z);
     }
-    UnityEngine.Vector3 target = this.aen.vl(local, this.ahz);
+    UnityEngine.Vector3 target = this.aen.ClampToField(local, this.ahz);
     this.apg(ref target, false);
   }
   private IEnumerator DropInRoutine() {
@@ -178,7 +178,7 @@ public class Enemy : CharBaseWithAbility {
     UnityEngine.Object.Destroy(drop.gameObject);
     this.aka = false;
     this.ajs = false;
-    this.aen.wb();
+    this.aen.SortRenderOrder();
   }
   public IEnumerator DropAnimRoutine() {
     UnityEngine.Vector3 position = new UnityEngine.Vector3(this.RandomX(), 0f, this.RandomZ());
@@ -202,6 +202,6 @@ public class Enemy : CharBaseWithAbility {
     if (this.aiv > 0f && !this.akc) {
       this.akc = true;
     }
-    this.aen.wb();
+    this.aen.SortRenderOrder();
   }
 }

@@ -125,4 +125,9 @@ public class StopMotionEffect : SimpleEffect
 		//
 		return true;
 	}
+	//
+	public bool IsRunning()
+	{
+		return AdvanceMotion();
+	}
 }

@@ -1,3 +1,4 @@
+using System.Collections;
 using App.Effects;
 using UnityEngine;
 
@@ -34,6 +35,8 @@ public class Boss : Enemy
 	protected int abilityCount;
 
 	protected int primaryIndex = -1;
+
+	protected bool engaged;
 
 	public override void Initialize(CharacterConfig config)
 	{
@@ -85,6 +88,7 @@ public class Boss : Enemy
 		base.UpdateCooldown();
 		if (!(health <= 0f))
 		{
+			UseReadyAbility();
 			return;
 		}
 		if (stunState == 4)
@@ -210,5 +214,105 @@ public class Boss : Enemy
 	public void Activate()
 	{
 		isActivated = true;
+	}
+
+	// An ability the boss doesn't keep for its own turns (isSelectable: its rotation, or held back for now) goes as soon as it is ready.
+	protected void UseReadyAbility()
+	{
+		for (int i = 0; i < abilityNum; i++)
+		{
+			Ability ability = all[i];
+			if (!ability.isSelectable && ability.isInstantCast && ability.CanStart() && TryStartAbility(ability))
+			{
+				break;
+			}
+		}
+	}
+
+	// The names the bosses use for members of CharBase. Once its health is spent (UpdateCooldown) a boss plays its last
+	// scene: Die stops after OnDeath (neverActive), it walks to its spot, plays its death, and when the scene is over it
+	// runs off (StartIntroAnimation, UpdateMovement) and leaves the battle once out of the field (ReachTarget).
+	protected BattleDirector host { get { return director; } }
+	protected GameData catalog { get { return gameData; } }
+	protected float health { get { return hp; } }
+	protected void SetHealth(float value) { SetHp(value); }
+	protected Animation animations { get { return ANIMATION; } }
+	protected string idleAnimation { get { return IDLE_ANIM; } }
+	protected float distanceToWall { get { return factorRadius; } }
+	protected bool neverActive { get { return skipDeathAnim; } set { skipDeathAnim = value; } }
+	protected bool final { get { return keepAbilitiesOnDeath; } set { keepAbilitiesOnDeath = value; } }
+	protected bool hasAuthority { get { return GameUtil.IsServer(); } }
+	protected bool attackMode { get { return isCasting; } }
+	protected bool holdPosition { get { return holding; } set { holding = value; } }
+	protected float actionTimer { get { return attackDelay; } set { attackDelay = value; } }
+	protected int stunState { get { return state; } set { state = value; } }
+	protected void FastBossMove(ref Vector3 destination, bool special) { MoveToPosition(ref destination, special); }
+	protected void CrossFadeAnimation(string animName) { CrossFadeAnim(animName); }
+	protected IEnumerator IntroCo() { return PlayDeathEffects(); }
+	protected void Disable() { CancelAbilities(); }
+	protected void StartIntroAnimation() { RunAway(); }
+	protected void UpdateMovement() { UpdatePush(); }
+	protected void ReachTarget() { Remove(); }
+	protected void EndCutscene() { FinishDeath(); }
+	protected void StopAbility(Ability ability) { ability.Cancel(); }
+
+	// true while the boss still walks to the spot it was sent to (MoveToPosition: 1, or 4 when forced)
+	protected bool IsForcedInWalkingState(bool animate)
+	{
+		return (state == 1 || state == 4) && MoveToTarget(animate);
+	}
+}
+
+// The names the bosses use for members of the battle director.
+public static class BossHost
+{
+	extension(BattleDirector director)
+	{
+		// the people playing: the game runs alone on the device (GameUtil.IsServer), so one
+		public int playerCount { get { return 1; } }
+		public bool combat { get { return director.IsTurnActive; } }
+		public float arenaHalfWidth { get { return director.PlayerSpacing; } }
+		public float arenaNearZ { get { return director.CameraHeight; } }
+		public float arenaFarZ { get { return director.EnemySpacing; } }
+		public MonoBehaviour runner { get { return director.Owner; } }
+
+		// the director lets an enemy use an ability outside its turns and dialogs (as ReportAction)
+		public bool CanAct(CharBase unit)
+		{
+			return !director.IsTurnActive && unit.CanUseAbility();
+		}
+
+		// true once the position is out of the field by more than the radius
+		public bool IsActivePlayerNearby(Vector3 position, float radius)
+		{
+			return director.IsOutOfField(position, radius);
+		}
+
+		// runs the unit's ability at that index (as the director's AbilityLoopRoutine does for an enemy)
+		public IEnumerator IdolEventSequence(int index, CharBase unit)
+		{
+			return unit.all[index].RunAbility();
+		}
+
+		// the boss's last scene is over: it goes on (Boss.Activate)
+		public void FinishBossCutscene(Boss boss, string bossId)
+		{
+			boss.Activate();
+		}
+
+		public Enemy SpawnUnit(int unitId, int spawnKind, Vector3 position)
+		{
+			return director.SpawnEnemy(unitId, spawnKind, position);
+		}
+
+		// an enemy that left the field (Ability despawn: RemoveCharacter, collider off) comes back into the director's list
+		public void ReturnUnit(Enemy unit)
+		{
+			director.Enemies[director.DialogProgress++] = unit;
+			if (unit.hitCollider != null)
+			{
+				unit.hitCollider.enabled = true;
+			}
+		}
 	}
 }

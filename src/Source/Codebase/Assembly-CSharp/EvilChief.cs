@@ -109,9 +109,9 @@ public class EvilChief : Boss
 		speedAbility.ResetCoolDown(true);
 	}
 
-	public override void AdjustHealth(float delta, bool isDamage = true, bool rangedDamage = true)
+	public override void ChangeHp(float delta, bool isDamage = true, bool rangedDamage = true)
 	{
-		base.AdjustHealth(delta, isDamage, rangedDamage);
+		base.ChangeHp(delta, isDamage, rangedDamage);
 		if (heroChief)
 		{
 			if (!(health <= 0f) || endChief)
@@ -154,6 +154,7 @@ public class EvilChief : Boss
 		}
 		else
 		{
+			host.ReturnUnit(this);
 			StartCoroutine(SmokeMode());
 		}
 	}
@@ -180,7 +181,7 @@ public class EvilChief : Boss
 				EvilChief evilChief = backups[i];
 				if (evilChief != null)
 				{
-					evilChief.AdjustHealth(0f - backups[i].health * 2f, true, true);
+					evilChief.ChangeHp(0f - backups[i].health * 2f, true, true);
 				}
 			}
 			backups = null;

@@ -1,0 +1,20 @@
+using UnityEngine;
+
+namespace App.Effects
+{
+	// The game's checks: a failed one is logged as an error, and the game goes on.
+	public static class Asserter
+	{
+		public static void Assert(bool condition, string message)
+		{
+			if (!condition)
+			{
+				Debug.LogError(message == null ? "Assertion failed" : "Assertion failed: " + message);
+			}
+		}
+		public static void Check(bool condition, string message) { Assert(condition, message); }
+		public static void Verify(bool condition, string message) { Assert(condition, message); }
+		public static void Report(bool condition, string message) { Assert(condition, message); }
+		public static void btp(bool condition, string message) { Assert(condition, message); }
+	}
+}

@@ -1,0 +1,4 @@
+// Marks a class whose methods the obfuscator may rename.
+public interface CanObfusMethod
+{
+}

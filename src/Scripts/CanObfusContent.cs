@@ -1,0 +1,4 @@
+// Marks a class whose members the obfuscator may rename.
+public interface CanObfusContent
+{
+}
