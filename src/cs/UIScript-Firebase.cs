@@ -2086,7 +2086,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 				PlaySound(6);
 				UpdateCoinText();
 				UpdateRecruitList();
-				sess.GoldAmount = sess.CountRecruitable();
+				sess.RecruitsSeen = sess.CountRecruitable();
 				
 				changed = true;
 				handled = true;
@@ -2735,7 +2735,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 			SelectCharacter(null, recruitCharBase, true, -7f);
 			RecruitListArrowUpdate();
 			UpdateEquipmentTextures(recruitEquipmentRenderers);
-			sess.GoldAmount = sess.CountRecruitable();
+			sess.RecruitsSeen = sess.CountRecruitable();
 		}
 		else if (desItem == uiShop)
 		{
@@ -2807,7 +2807,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 	void UpdateNewCharacterMarker ()
 	{
 		int recruitable = sess.CountRecruitable();
-		tnNewCharacter.enabled = recruitable > sess.GoldAmount;
+		tnNewCharacter.enabled = recruitable > sess.RecruitsSeen;
 	}
 	
 	void UpdateCoinText ()

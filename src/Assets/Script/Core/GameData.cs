@@ -11,16 +11,22 @@ namespace App.Effects
     private const int ModeLoad = 1;
     private const int ModeDelete = 2;
 
-    public int Money;
+    public int RecruitsSeen;
     private Table playerTable;
     private float playStamp;
     private int syncMode;
     private string syncPrefix;
 
+    public int Money
+    {
+      get { return this.GoldAmount; }
+      set { this.GoldAmount = value; }
+    }
+
     public int coins
     {
-      get { return this.Money; }
-      set { this.Money = value; }
+      get { return this.GoldAmount; }
+      set { this.GoldAmount = value; }
     }
 
     public Occupation[] Players
@@ -647,8 +653,8 @@ namespace App.Effects
       }
       Array.Clear(this.SlotUnlocked, 0, this.SlotUnlocked.Length);
       Array.Clear(this.StateLevels, 0, this.StateLevels.Length);
-      this.Money = 0;
       this.GoldAmount = 0;
+      this.RecruitsSeen = 0;
       this.PlayTime = 0f;
       this.LastLevel = 0;
       this.CurrentChapter = 0;
@@ -674,7 +680,7 @@ namespace App.Effects
       this.ClearSession();
       this.ReadPlayers();
       this.IsSaving = true;
-      this.Money = GameData.StartMoney;
+      this.GoldAmount = GameData.StartMoney;
       int count = 0;
       foreach (Occupation o in this.Occupations)
       {
@@ -769,8 +775,8 @@ namespace App.Effects
     {
       this.syncMode = mode;
       this.syncPrefix = GameData.SlotKey(slot);
-      this.Money = this.SyncInt("Money", this.Money);
-      this.GoldAmount = this.SyncInt("Seen", this.GoldAmount);
+      this.GoldAmount = this.SyncInt("Money", this.GoldAmount);
+      this.RecruitsSeen = this.SyncInt("Seen", this.RecruitsSeen);
       this.PlayTime = this.SyncFloat("PlayTime", this.PlayTime);
       this.LastLevel = this.SyncInt("LastLevel", this.LastLevel);
       this.CurrentChapter = this.SyncInt("Chapter", this.CurrentChapter);
