@@ -49,14 +49,17 @@ public static class Levels
 		{
 		case 0:
 			OpeningScript opening = root.AddComponent<OpeningScript>();
-			opening.mainSound = root.AddComponent<AudioSource>();
+			opening.mainSound = Music(root, "opening");
 			opening.skipButtonTrans = GameObject.Find("SkipButton").transform;
 			opening.myCamera = camera;
-			AnimEventHandler handler = root.AddComponent<AnimEventHandler>();
+			GameObject events = new GameObject("AnimEventHandler");
+			events.SetActive(false);
+			AnimEventHandler handler = events.AddComponent<AnimEventHandler>();
 			handler.audioClips = new AudioClip[] { new AudioClip(), new AudioClip() };
-			handler.effectPrefabs = new Transform[0];
+			handler.effectPrefabs = new Transform[] { ((GameObject)Resources.Load("Effects/Arrow_PF")).transform };
 			handler.fader = GameObject.Find("Fader").transform;
 			root.AddComponent<AnimEvent>();
+			events.SetActive(true);
 			break;
 		case 1:
 		case 3:
@@ -75,10 +78,20 @@ public static class Levels
 			}
 			break;
 		case 5:
-			root.AddComponent<CongratScript>().mainSound = root.AddComponent<AudioSource>();
+			root.AddComponent<CongratScript>().mainSound = Music(root, "congrat");
 			break;
 		}
 		root.SetActive(true);
+	}
+
+	// The level's music, as a scene sets it up: the script decides whether it plays.
+	static AudioSource Music(GameObject owner, string name)
+	{
+		AudioSource source = owner.AddComponent<AudioSource>();
+		source.clip = (AudioClip)Resources.Load("Music/" + name);
+		source.loop = true;
+		source.playOnAwake = false;
+		return source;
 	}
 
 	// Each TextAsset field xxxCSV or xxxTxt gets the data file Data/xxx.csv or Data/xxx.txt.

@@ -36,9 +36,8 @@ public static class Program
 		StandIn.RunSeconds(1f);
 		for (int i = first; i < args.Length; i++)
 		{
-			string command = args[i];
-			Console.WriteLine("> " + command + (command == "escape" ? "" : " " + string.Join(" ", args, i + 1, Math.Min(Arity(command), args.Length - i - 1))));
-			switch (command)
+			int start = i;
+			switch (args[i])
 			{
 			case "tap": StandIn.Tap(Target(args[++i])); break;
 			case "drag":
@@ -47,17 +46,17 @@ public static class Program
 				StandIn.TouchMove(Target(args[++i]));
 				StandIn.RunFrames(3);
 				StandIn.TouchUp();
-				StandIn.Frame();
 				break;
 			case "escape": StandIn.PressKey(KeyCode.Escape); break;
 			case "wait": StandIn.RunSeconds(float.Parse(args[++i], CultureInfo.InvariantCulture)); break;
 			case "send":
-				string name = args[++i], method = args[++i];
-				string arg = i + 1 < args.Length && Arity(args[i + 1]) < 0 ? args[++i] : null;
-				Send(Target(name), method, arg);
+				GameObject target = Target(args[++i]);
+				string method = args[++i];
+				Send(target, method, i + 1 < args.Length && !IsCommand(args[i + 1]) ? args[++i] : null);
 				break;
 			default: Console.Error.WriteLine(Usage); return 2;
 			}
+			Console.WriteLine("> " + string.Join(" ", args, start, i - start + 1));
 			StandIn.RunSeconds(0.5f);
 			if (StandIn.QuitRequested)
 			{
@@ -69,15 +68,9 @@ public static class Program
 		return 0;
 	}
 
-	static int Arity(string command)
+	static bool IsCommand(string word)
 	{
-		switch (command)
-		{
-		case "tap": case "wait": return 1;
-		case "drag": case "send": return 2;
-		case "escape": return 0;
-		}
-		return -1;
+		return word == "tap" || word == "drag" || word == "escape" || word == "wait" || word == "send";
 	}
 
 	static GameObject Target(string name)

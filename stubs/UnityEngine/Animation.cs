@@ -120,16 +120,19 @@ namespace UnityEngine
 		AnimationClip defaultClip;
 		public WrapMode wrapMode = WrapMode.Default;
 
-		// Every name has a state (with a blank clip), made the first time it is asked for.
+		bool hasClips;
+
+		// A blank animation has a state (with a blank clip) for every name, made the first time it is asked for;
+		// one whose clips were added (AddClip) has only those, and answers null for any other name, as in Unity.
 		public AnimationState this[string name]
 		{
 			get
 			{
 				AnimationState state;
-				if (!states.TryGetValue(name, out state))
+				if (!states.TryGetValue(name ?? "", out state) && !hasClips)
 				{
-					state = new AnimationState(new AnimationClip(name), wrapMode);
-					states[name] = state;
+					state = new AnimationState(new AnimationClip(name ?? ""), wrapMode);
+					states[name ?? ""] = state;
 				}
 				return state;
 			}
@@ -147,6 +150,16 @@ namespace UnityEngine
 				return defaultClip;
 			}
 			set { defaultClip = value; }
+		}
+
+		public void AddClip(AnimationClip clip, string newName)
+		{
+			hasClips = true;
+			states[newName] = new AnimationState(new AnimationClip(newName), wrapMode);
+			if (defaultClip == null)
+			{
+				defaultClip = states[newName].clip;
+			}
 		}
 
 		public bool isPlaying { get { return states.Values.Any(s => s.enabled); } }

@@ -275,6 +275,16 @@ namespace UnityEngine
 			{
 				GameObject template = new GameObject(name, false);
 				template.isBlank = true;
+				// A line "child/path: clip clip ..." names the clips of the animation the art has on that child.
+				foreach (string line in File.ReadAllLines(file).Where(l => l.Contains(":")))
+				{
+					string[] halves = line.Split(':');
+					Animation animation = template.transform.Find(halves[0].Trim()).gameObject.AddComponent<Animation>();
+					foreach (string clip in halves[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+					{
+						animation.AddClip(null, clip);
+					}
+				}
 				asset = template;
 			}
 			else if (extension == ".mat")

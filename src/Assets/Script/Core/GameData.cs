@@ -583,7 +583,7 @@ namespace App.Effects
       public int Int(string column, int value)
       {
         string text = this.Text(column);
-        return text == null ? value : int.Parse(text, CultureInfo.InvariantCulture);
+        return text == null ? value : GameUtil.ParseInt(text);
       }
 
       public float Float(string column, float value)
@@ -622,7 +622,7 @@ namespace App.Effects
         int[] values = new int[items.Length];
         for (int i = 0; i < items.Length; i++)
         {
-          values[i] = int.Parse(items[i].Trim(), CultureInfo.InvariantCulture);
+          values[i] = GameUtil.ParseInt(items[i]);
         }
         return values;
       }
@@ -644,12 +644,12 @@ namespace App.Effects
     #region session
     private void ClearSession()
     {
-      GameData.Fill(this.HouseLevels, -1);
-      GameData.Fill(this.OccupationLevels, -1);
+      GameUtil.Fill<int>(this.HouseLevels, -1);
+      GameUtil.Fill<int>(this.OccupationLevels, -1);
       for (int i = 0; i < 4; i++)
       {
-        GameData.Fill(this.GetInventory(i), -1);
-        GameData.Fill(this.TeamMembers[i], -1);
+        GameUtil.Fill<int>(this.GetInventory(i), -1);
+        GameUtil.Fill<int>(this.TeamMembers[i], -1);
       }
       Array.Clear(this.SlotUnlocked, 0, this.SlotUnlocked.Length);
       Array.Clear(this.StateLevels, 0, this.StateLevels.Length);
@@ -665,14 +665,6 @@ namespace App.Effects
       this.IsTutorialDone = false;
       this.SaveVersion = 0;
       this.playStamp = Time.realtimeSinceStartup;
-    }
-
-    private static void Fill(int[] values, int value)
-    {
-      for (int i = 0; i < values.Length; i++)
-      {
-        values[i] = value;
-      }
     }
 
     public void NewGame()
@@ -859,7 +851,7 @@ namespace App.Effects
           string[] items = text.Split(',');
           for (int i = 0; i < items.Length && i < values.Length; i++)
           {
-            values[i] = int.Parse(items[i], CultureInfo.InvariantCulture);
+            values[i] = GameUtil.ParseInt(items[i]);
           }
         }
         break;
@@ -980,7 +972,7 @@ namespace App.Effects
       for (int category = 0; category < this.TeamMembers.Length; category++)
       {
         int[] stock = this.TeamMembers[category];
-        GameData.Fill(stock, -1);
+        GameUtil.Fill<int>(stock, -1);
         int count = 0;
         for (int id = 1; id < this.EnemyRecords.Length && count < stock.Length; id++)
         {

@@ -715,7 +715,7 @@ public sealed partial class BattleDirector {
 			for (int slot = 0; slot < enemy.abilityNum; slot++)
 			{
 				Ability ability = enemy.iAbs[slot];
-				if (ability.isInstantCast && ability.isAutoCast && ability.CanStart())
+				if (ability.isInstantCast && ability.CanStart())
 				{
 					Owner.StartCoroutine(AbilityLoopRoutine(enemy, slot));
 					break;
