@@ -31,7 +31,7 @@ public class DataTests
 		UIScript town = StandIn.Find("Town").GetComponent<UIScript>();
 		Assert.EndsWith("and the map to go to battle.", Read<string[][]>(town, "hints")[0][1]);  // hints.csv
 		Assert.Equal("Play time {0}", Read<Dictionary<string, string>>(town, "otherTexts")["PlayTime"]); // otherTexts.csv
-		Assert.StartsWith("Well done, partner! You beat", StandIn.Find("HintsText").GetComponent<TextMesh>().text); // TownHelp.txt
+		Assert.StartsWith("Well done, partner! You beat", StandIn.Find("TownHintsBottom/HintsText").GetComponent<TextMesh>().text); // TownHelp.txt
 	}
 
 	static T Read<T>(object owner, string field)

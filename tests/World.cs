@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using UnityEngine;
 using Xunit;
 
@@ -53,7 +54,8 @@ public static class World
 			}
 			if (type.TypeInitializer != null)
 			{
-				type.TypeInitializer.Invoke(null, null);
+				// The static initializer again (ConstructorInfo.Invoke doesn't re-run it).
+				Marshal.GetDelegateForFunctionPointer<Action>(type.TypeInitializer.MethodHandle.GetFunctionPointer())();
 			}
 		}
 	}

@@ -2941,7 +2941,7 @@ public class CharBase : MonoBehaviour {
   public bool isGuarding { get { return isInvincible; } }
   public bool isActing { get { return isCasting; } set { isCasting = value; } }
   public bool isPlayer { get { return isHero; } }
-  public bool isLeader { get { return isHero; } }
+  public bool isLeader { get { return characterInformation.IsBoss; } }
   public bool isBoss { get { return characterInformation.IsBoss; } }
   public bool isSupport { get { return characterInformation.IsBoss; } }
   public bool isLinked { get { return isMarked; } }

@@ -230,30 +230,10 @@ namespace App.Effects
 		{
 			t.position += delta;
 		}
-		public static void SetPositionX(Transform t, float x)
-		{
-			Vector3 p = t.position;
-			p.x = x;
-			t.position = p;
-		}
-		public static void bww(Transform t, float y)
-		{
-			Vector3 p = t.position;
-			p.y = y;
-			t.position = p;
-		}
-		public static void SetPositionZ(Transform t, float z)
-		{
-			Vector3 p = t.position;
-			p.z = z;
-			t.position = p;
-		}
-		public static void SetLocalPositionX(Transform t, float x)
-		{
-			Vector3 p = t.localPosition;
-			p.x = x;
-			t.localPosition = p;
-		}
+		public static void SetPositionX(Transform t, float x) { Vector3 p = t.position; t.position = new Vector3(x, p.y, p.z); }
+		public static void bww(Transform t, float y) { Vector3 p = t.position; t.position = new Vector3(p.x, y, p.z); }
+		public static void SetPositionZ(Transform t, float z) { Vector3 p = t.position; t.position = new Vector3(p.x, p.y, z); }
+		public static void SetLocalPositionX(Transform t, float x) { Vector3 p = t.localPosition; t.localPosition = new Vector3(x, p.y, p.z); }
 		//
 		// Renderers (arrays are kept at a fixed size: the places after the last renderer stay null)
 		//

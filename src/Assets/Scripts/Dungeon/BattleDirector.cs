@@ -886,6 +886,7 @@ public sealed partial class BattleDirector {
 		stepCount++;
 		scanSettings = battleSlot.TargetSlots[stepCount];
 		GameObject stage = UnityEngine.Object.Instantiate(stageTemplate) as GameObject;
+		stage.name = CurrentStage.name;
 		stage.SetActive(true);
 		return stage;
 	}

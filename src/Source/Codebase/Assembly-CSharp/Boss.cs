@@ -85,10 +85,13 @@ public class Boss : Enemy
 
 	public override void UpdateCooldown()
 	{
+		if (health > 0f)
+		{
+			UseReadyAbility();
+		}
 		base.UpdateCooldown();
 		if (!(health <= 0f))
 		{
-			UseReadyAbility();
 			return;
 		}
 		if (stunState == 4)
