@@ -6,14 +6,20 @@ using Xunit;
 
 public class DialogTests
 {
+	const string MoveLine = "Tap me, then tap the marker on the ground to walk there.";
+	const string AttackLine = "Good! Now tap me, then tap the outlaw to attack him.";
+	const string AbilityLine = "Tap me, then tap one of my abilities below to use it.";
+
 	static string DialogText()
 	{
 		return StandIn.Find("DialogFrame").transform.Find("text").GetComponent<TextMesh>().text;
 	}
 
-	const string MoveLine = "Tap me, then tap the marker on the ground to walk there.";
-	const string AttackLine = "Good! Now tap me, then tap the outlaw to attack him.";
-	const string AbilityLine = "Tap me, then tap one of my abilities below to use it.";
+	// the hit points of everyone in the fight
+	static float Health(BattleDirector director)
+	{
+		return director.Players.Take(director.PlayerCount).Sum(unit => unit.hp) + director.Enemies.Take(director.DialogProgress).Sum(unit => unit.hp);
+	}
 
 	// 1: a new game's first battle runs the tutorial's lines, points the hand at each move it waits for,
 	// and ends in the town with the first level cleared and saved
@@ -87,6 +93,7 @@ public class DialogTests
 		Assert.Equal(new string[0], World.Errors());
 		World.Start(4, prefs);
 		Assert.True(GameData.GetInstance().clearedLevels[0]);
+		Assert.True(GameData.GetInstance().IsTutorialDone);
 	}
 
 	// 2: an ordinary battle's stage with a speaker (Dusty Road: the Sheriff) opens its dialog once the
@@ -112,12 +119,17 @@ public class DialogTests
 		Assert.Equal("Sheriff", StandIn.Find("DialogFrame").transform.Find("portrait").renderer.material.mainTexture.name);
 		Assert.Equal("Glad you folks came. These outlaws have the whole road scared stiff.", DialogText());
 		Assert.True(director.IsTurnActive);
+		float health = Health(director);
+		StandIn.RunSeconds(3f);
+		Assert.Equal(health, Health(director));
 		World.Tap("DialogFrame");
 		Assert.Equal("Leave 'em to us, Sheriff!", DialogText());
 		World.Tap("DialogFrame");
 		StandIn.RunSeconds(1f);
 		Assert.False(director.IsDialogActive);
 		Assert.False(director.IsTurnActive);
+		StandIn.RunSeconds(5f);
+		Assert.True(Health(director) < health);
 		Assert.Equal(new string[0], World.Errors());
 	}
 }
