@@ -3,52 +3,132 @@ using System.Linq;
 using App.Effects;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
+// Boss stages as the town leaves them on "go to battle": a saved session past the tutorial with the boss's stage
+// chosen and the four first heroes recruited, in the team and at the top of the level table; then a fresh start of
+// the battle level. The player's part: close each dialog and send every idle hero onto the first enemy standing.
 public class BossTests
 {
-	readonly ITestOutputHelper output;
-	public BossTests(ITestOutputHelper output) { this.output = output; }
-
 	static BattleDirector Director { get { return BattleDirector.GetInstance(); } }
 
-	[Theory]
-	[InlineData(34)]
-	public void Probe(int stage)
+	static Enemy[] Enemies { get { return Director.Enemies.Take(Director.DialogProgress).ToArray(); } }
+
+	static T Fight<T>(int stage) where T : Boss
 	{
 		string prefs = World.Start(4);
 		GameData data = GameData.GetInstance();
 		data.NewGame();
 		data.IsSaving = false;
 		data.LastLevel = stage;
-		for (int index = 0; index < 4; index++)
+		for (int index = 0; index < GameData.TeamCount; index++)
 		{
 			data.Recruited[index] = data.Team[index] = index;
-			data.Players[index].Level = 30;
+			data.Players[index].Level = data.SkillRecords.Length - 1;
 			data.Players[index].Recalculate();
 		}
 		data.Save();
 		World.Start(1, prefs);
-		var clock = System.Diagnostics.Stopwatch.StartNew();
-		Boss boss = null;
-		for (float t = 0; t < 150f && Application.loadedLevel == 1; t += 0.5f)
+		Play(() => Enemies.OfType<T>().Any(), 30f);
+		return Enemies.OfType<T>().Single();
+	}
+
+	// frame by frame until done; every half second the player taps
+	static void Play(Func<bool> done, float seconds)
+	{
+		for (int frame = 0; !done() && frame * StandIn.FrameTime < seconds; frame++)
 		{
-			if (Director.IsDialogActive && Director.IsDialogClosing) World.Tap("DialogFrame");
-			else if (!Director.IsTurnActive && Director.DialogProgress > 0)
-				foreach (Player hero in Director.Players.Take(Director.PlayerCount).Where(h => h.target == null || !h.target.isAlive).ToArray())
-				{
-					Enemy foe = Director.Enemies.Take(Director.DialogProgress).FirstOrDefault(e => e.isAlive);
-					if (foe == null) break;
-					StandIn.Tap(hero.gameObject);
-					StandIn.Tap(foe.gameObject);
-				}
-			StandIn.RunSeconds(0.5f);
-			boss = boss ?? Director.Enemies.Take(Director.DialogProgress).OfType<Boss>().FirstOrDefault();
-			string heroes = string.Join(",", Director.Players.Take(Director.PlayerCount).Select(p => p.hp.ToString("0") + "/" + p.maxHp.ToString("0")));
-			string enemies = string.Join(",", Director.Enemies.Take(Director.DialogProgress).Select(e => e.name + ":" + e.hp.ToString("0")));
-			string abil = boss == null ? "" : string.Join(",", Enumerable.Range(0, boss.abilityNum).Select(k => boss.all[k].GetDisplayName() + ":" + boss.all[k].tickCount));
-			output.WriteLine(t + " turn=" + Director.IsTurnActive + " dlg=" + Director.IsDialogActive + " heroes=" + heroes + " enemies=" + enemies + " [" + abil + "]");
+			if (frame % 15 == 0)
+			{
+				Command();
+			}
+			StandIn.Frame();
 		}
-		output.WriteLine("level=" + Application.loadedLevel + " wall=" + clock.Elapsed.TotalSeconds);
+		Assert.True(done(), "still waiting after " + seconds + "s");
+	}
+
+	static void Command()
+	{
+		if (Director.IsDialogActive && Director.IsDialogClosing)
+		{
+			StandIn.Tap(StandIn.Find("DialogFrame"));
+			return;
+		}
+		Enemy foe = Enemies.FirstOrDefault(enemy => enemy.isAlive);
+		if (Director.IsTurnActive || foe == null)
+		{
+			return;
+		}
+		foreach (Player hero in Director.Players.Take(Director.PlayerCount).Where(hero => hero.target == null || !hero.target.isAlive).ToArray())
+		{
+			StandIn.Tap(hero.gameObject);
+			StandIn.Tap(foe.gameObject);
+		}
+	}
+
+	// the stage is won: the loading level (2) sends on to the next one, and the save has the stage cleared
+	static void Won(int stage, int next, float seconds)
+	{
+		Play(() => Application.loadedLevel != 1, seconds);
+		Assert.Equal(2, Application.loadedLevel);
+		Assert.Equal(next, LoadingScript.pendingLoadLevel);
+		StandIn.RunFrames(2);
+		Assert.Equal(next, Application.loadedLevel);
+		GameData data = GameData.GetInstance();
+		data.Load();
+		Assert.True(data.clearedLevels[stage]);
+		Assert.Empty(World.Errors());
+	}
+
+	// 1: the boss comes in after the first wave and fights; once its health is spent it plays its last scene and
+	// leaves, the stage is won and the town loads
+	[Theory]
+	[InlineData(12)]
+	[InlineData(26)]
+	public void ABossFightRunsToTheBosssDeathAndTheStagesVictory(int stage)
+	{
+		Boss boss = Fight<Boss>(stage);
+		Play(() => !boss.isAlive, 90f);
+		Play(() => !Enemies.Contains(boss), 20f);
+		Won(stage, 4, 30f);
+	}
+
+	// 2: Lilia's portal brings outlaws in, and she shells the heroes with her mortar and freezes them with her idol
+	[Fact]
+	public void LiliaSummonsThroughHerPortalAndUsesHerMortarAndIdol()
+	{
+		Lilia lilia = Fight<Lilia>(12);
+		Ability idol = lilia.all[0], portal = lilia.all[1], mortar = lilia.all[2];
+		int enemies = Enemies.Length;
+		Assert.Equal(-1, portal.tickCount);
+		Play(() => portal.tickCount >= 0, 20f);
+		Assert.True(Enemies.Length > enemies);
+		Play(() => idol.tickCount > 0 && mortar.tickCount > 0, 20f);
+	}
+
+	// 3: Dr Knox shoots his energy ball and his freeze ray
+	[Fact]
+	public void DrKnoxUsesHisEnergyBallAndFreezeRay()
+	{
+		DrKnox knox = Fight<DrKnox>(26);
+		Ability ball = knox.all[0], ray = knox.all[1];
+		Play(() => ball.tickCount > 0 && ray.tickCount > 0, 20f);
+	}
+
+	// 4: the Evil Chief orders chaos and raises his wall; below 70% health he hides among three copies at the
+	// smoke posts with his health ratio; when he falls they fall too, and his defeat ends the game (level 5)
+	[Fact]
+	public void TheEvilChiefUsesChaosAndWallHidesAmongCopiesThatFallWithHim()
+	{
+		EvilChief chief = Fight<EvilChief>(BattleDirector.FinalStageId);
+		Play(() => chief.all[0].tickCount > 0 && chief.all[1].tickCount > 0, 20f);
+		Play(() => Enemies.OfType<EvilChief>().Count() == 4, 30f);
+		EvilChief[] copies = Enemies.OfType<EvilChief>().Where(copy => copy != chief).ToArray();
+		Assert.All(copies.Append(chief), one => Assert.Equal(Director.PlayerSpacing - one.factorRadius, Mathf.Abs(one.cachedTransform.position.x), 3));
+		Assert.Equal(4, copies.Append(chief).Select(one => one.cachedTransform.position).Distinct().Count());
+		Assert.True(chief.hp / chief.maxHp < 0.7f);
+		Assert.All(copies, copy => Assert.Equal(chief.hp / chief.maxHp, copy.hp / copy.maxHp, 3));
+		chief.TakeDamage(chief.hp * 10f, null, false, true);
+		Assert.All(copies, copy => Assert.False(copy.isAlive));
+		Won(BattleDirector.FinalStageId, 5, 30f);
 	}
 }
