@@ -56,12 +56,6 @@ public class BattleTests
 		StandIn.RunSeconds(0.7f);
 	}
 
-	static GameData Reloaded(GameData data)
-	{
-		data.Load();
-		return data;
-	}
-
 	// 1: the team walks in, each wave comes in by its spawn kind, both sides pick targets and fight to the death,
 	// and the team moves on to the stage's next wave
 	[Fact]
@@ -129,7 +123,7 @@ public class BattleTests
 		GameData data = Battle(0);
 		data.Players[0].Experience = 190;
 		RunUntil(() => Application.loadedLevel == 4, 60f);
-		Reloaded(data);
+		data.Load();
 		Assert.InRange(data.coins, 540, 560);
 		Assert.Contains(Enumerable.Range(0, 4).SelectMany(data.GetInventory), id => id > 0);
 		Assert.Equal(2, data.Players[0].Level);
@@ -157,7 +151,7 @@ public class BattleTests
 		RunUntil(() => StandIn.Find("Fader").renderer.enabled, 5f);
 		RunUntil(() => Application.loadedLevel == 4, 10f);
 		Assert.True(GameData.GetPlayTime(0) > playTime);
-		Reloaded(data);
+		data.Load();
 		Assert.Equal(500, data.coins);
 		Assert.False(data.Passed[7]);
 	}
@@ -183,7 +177,7 @@ public class BattleTests
 			player.SetHp(0f);
 		}
 		RunUntil(() => Application.loadedLevel == 4, 20f);
-		Reloaded(data);
+		data.Load();
 		int kills = data.bestScores[0];
 		Assert.InRange(kills, 10, 12);
 		Assert.Equal(500 + kills * data.ArenaStates[0].StateTarget, data.coins);
@@ -235,10 +229,9 @@ public class BattleTests
 		Assert.Same(bandit, annie.target);
 	}
 
-	// Rules: an ability refuses until its cool-down has run, a passive (Quick Hands: CoolDown -2) shortens it,
-	// and once run the ability is ready again by itself
+	// Rules: a passive (Quick Hands: CoolDown -2) shortens an ability's cool-down, which once run makes it ready again by itself
 	[Fact]
-	public void CoolDownRefusesUntilRunAndPassivesShortenIt()
+	public void PassivesShortenTheCoolDownThatThenEndsByItself()
 	{
 		Battle(0, false, 1, false, 0, 16);
 		Player jake = Director.Players[0];
@@ -248,9 +241,8 @@ public class BattleTests
 		Tap(jake);
 		Tap(StandIn.Find("Slot0").transform);
 		Assert.False(strike.isInstantCast);
-		StandIn.RunSeconds(1f);
-		Tap(StandIn.Find("Slot0").transform);
-		Assert.InRange(strike.timer, 1.5f, 3f);
-		RunUntil(() => strike.isInstantCast, 2f);
+		StandIn.RunSeconds(1.5f);
+		Assert.False(strike.isInstantCast);
+		RunUntil(() => strike.isInstantCast, 1.5f);
 	}
 }

@@ -2616,7 +2616,7 @@ public class CharBase : MonoBehaviour {
 
     bool flicker = true;
     float presetDelay = 0f;
-    if (!isHero && !isPet) {
+    if (!isHero) {
       CharacterPreset preset = characterInformation as CharacterPreset;
       if (preset.PresetFlag) {
         flicker = false;
