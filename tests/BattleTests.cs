@@ -53,7 +53,7 @@ public class BattleTests
 	static void Tap(Component target)
 	{
 		StandIn.Tap(target.gameObject);
-		StandIn.RunSeconds(0.7f);
+		StandIn.RunSeconds(1.2f);
 	}
 
 	// 1: the team walks in, each wave comes in by its spawn kind, both sides pick targets and fight to the death,

@@ -33,13 +33,14 @@ namespace UnityEngine
 
 	public sealed class AnimationClip : Object
 	{
-		internal AnimationClip(string name)
+		internal AnimationClip(string name, float length = 0f)
 		{
 			this.name = name;
+			this.length = length;
 		}
 
-		// A blank clip: no keys, no length.
-		public float length { get { return 0f; } }
+		// A blank clip has no keys and no length; a prefab placeholder may give one its length.
+		public float length { get; private set; }
 	}
 
 	public sealed class AnimationState
@@ -155,7 +156,7 @@ namespace UnityEngine
 		public void AddClip(AnimationClip clip, string newName)
 		{
 			hasClips = true;
-			states[newName] = new AnimationState(new AnimationClip(newName), wrapMode);
+			states[newName] = new AnimationState(clip ?? new AnimationClip(newName), wrapMode);
 			if (defaultClip == null)
 			{
 				defaultClip = states[newName].clip;

@@ -275,14 +275,16 @@ namespace UnityEngine
 			{
 				GameObject template = new GameObject(name, false);
 				template.isBlank = true;
-				// A line "child/path: clip clip ..." names the clips of the animation the art has on that child.
+				// A line "child/path: clip=seconds ..." names the clips of the animation the art has on that child.
 				foreach (string line in File.ReadAllLines(file).Where(l => l.Contains(":")))
 				{
 					string[] halves = line.Split(':');
 					Animation animation = template.transform.Find(halves[0].Trim()).gameObject.AddComponent<Animation>();
 					foreach (string clip in halves[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
 					{
-						animation.AddClip(null, clip);
+						string[] nameAndLength = clip.Split('=');
+						float length = nameAndLength.Length > 1 ? float.Parse(nameAndLength[1], CultureInfo.InvariantCulture) : 0f;
+						animation.AddClip(new AnimationClip(nameAndLength[0], length), nameAndLength[0]);
 					}
 				}
 				asset = template;
