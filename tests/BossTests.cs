@@ -105,13 +105,14 @@ public class BossTests
 		Play(() => idol.tickCount > 0 && mortar.tickCount > 0, 20f);
 	}
 
-	// 3: Dr Knox shoots his energy ball and his freeze ray
+	// 3: Dr Knox shoots his energy ball and his freeze ray, and after two balls runs his templates to the corner
 	[Fact]
-	public void DrKnoxUsesHisEnergyBallAndFreezeRay()
+	public void DrKnoxUsesHisEnergyBallAndFreezeRayAndRunsToTheCorner()
 	{
 		DrKnox knox = Fight<DrKnox>(26);
 		Ability ball = knox.all[0], ray = knox.all[1];
 		Play(() => ball.tickCount > 0 && ray.tickCount > 0, 20f);
+		Play(() => knox.cachedTransform.position.x <= -Director.PlayerSpacing + knox.factorRadius + 0.1f, 20f);
 	}
 
 	// 4: the Evil Chief orders chaos and raises his wall; below 70% health he hides among three copies at the

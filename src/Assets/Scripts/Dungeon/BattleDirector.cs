@@ -564,6 +564,75 @@ public sealed partial class BattleDirector {
 		}
 	}
 
+
+	// The names the bosses (Boss.cs and its subclasses) use for the director's members. Their code was written
+	// for a session of several players (GameUtil.IsServer, hasAuthority); here one person plays.
+	public int playerCount
+	{
+		get { return 1; }
+	}
+
+	public bool combat
+	{
+		get { return IsTurnActive; }
+	}
+
+	public float arenaHalfWidth
+	{
+		get { return PlayerSpacing; }
+	}
+
+	public float arenaNearZ
+	{
+		get { return CameraHeight; }
+	}
+
+	public float arenaFarZ
+	{
+		get { return EnemySpacing; }
+	}
+
+	public MonoBehaviour runner
+	{
+		get { return Owner; }
+	}
+
+	public bool CanAct(CharBase unit)
+	{
+		return !IsTurnActive && unit.CanUseAbility();
+	}
+
+	public bool IsActivePlayerNearby(Vector3 position, float radius)
+	{
+		return IsOutOfField(position, radius);
+	}
+
+	public IEnumerator IdolEventSequence(int index, CharBase unit)
+	{
+		return AbilityLoopRoutine(unit, index);
+	}
+
+	// the boss's last scene is over: it goes on (runs off the field)
+	public void FinishBossCutscene(Boss boss, string bossId)
+	{
+		boss.Activate();
+	}
+
+	public Enemy SpawnUnit(int unitId, int spawnKind, Vector3 position)
+	{
+		return SpawnEnemy(unitId, spawnKind, position);
+	}
+
+	// an enemy that left the field (despawned by an ability) comes back into the director's list
+	public void ReturnUnit(Enemy unit)
+	{
+		Enemies[DialogProgress++] = unit;
+		if (unit.hitCollider != null)
+		{
+			unit.hitCollider.enabled = true;
+		}
+		RebuildGroups();
+	}
 	#endregion
 
 	#region PRIVATE METHODS
