@@ -36,7 +36,12 @@ public static class Program
 		StandIn.RunSeconds(1f);
 		for (int i = first; i < args.Length; i++)
 		{
-			int start = i;
+			int end = i + 1;
+			while (end < args.Length && !IsCommand(args[end]))
+			{
+				end++;
+			}
+			Console.WriteLine("> " + string.Join(" ", args, i, end - i));
 			switch (args[i])
 			{
 			case "tap": StandIn.Tap(Target(args[++i])); break;
@@ -56,7 +61,6 @@ public static class Program
 				break;
 			default: Console.Error.WriteLine(Usage); return 2;
 			}
-			Console.WriteLine("> " + string.Join(" ", args, start, i - start + 1));
 			StandIn.RunSeconds(0.5f);
 			if (StandIn.QuitRequested)
 			{
