@@ -192,8 +192,7 @@ namespace App.Effects{
 			}else{
 				config = gameData.Occupations[charID];
 			}
-			GameObject unit = UnityEngine.Object.Instantiate(Resources.Load(config.PrefabPath)) as GameObject;
-			unit.name = config.CharacterName;
+			GameObject unit = director.CreateUnit(config);
 			CharBase core;
 			if (str == Codes[1]){
 				core = unit.AddComponent<Enemy>();
@@ -214,12 +213,12 @@ namespace App.Effects{
 
 		// a tap once the frame is up reads on
 		private IEnumerator waitTap (){
-			TouchInput touchInput = TouchInput.GetInstance();
+			TouchInput touchInput = TouchInput.GetSingletonInstance();
 			bool tapped = false;
 			while (!tapped){
 				yield return null;
-				touchInput.Poll(true);
-				tapped = director.IsDialogClosing && touchInput.TouchCount > 0 && touchInput.TouchPhases[0] == 1;
+				touchInput.InspectTouch(true);
+				tapped = director.IsDialogClosing && touchInput.touchFingerCnt > 0 && touchInput.touchFingers[0] == 1;
 			}
 			Next();
 		}
@@ -264,8 +263,7 @@ namespace App.Effects{
 		}
 
 		private static int Number (string[] row, int column){
-			string cell = Cell(row, column);
-			return cell.Length == 0 ? 0 : int.Parse(cell);
+			return GameUtil.ParseInt(Cell(row, column));
 		}
 
 		private static float Seconds (string[] row){

@@ -339,7 +339,7 @@ namespace App.Effects
           name = name.Substring(0, open);
         }
         int key = Array.IndexOf<string>(AbilityDef.EffectTypeNames, name.Trim());
-        Asserter.Check(key != -1, "Unknown effect: " + name);
+        Asserter.Assert(key != -1, "Unknown effect: " + name);
         def.EffectKeys[def.EffectCount] = key;
         def.EffectNames[def.EffectCount] = arg;
         def.EffectValues[def.EffectCount] = value;
@@ -547,7 +547,7 @@ namespace App.Effects
     private int UnitIndex(string id)
     {
       int index = Array.IndexOf<string>(this.SaveKeys, id);
-      Asserter.Check(index != -1, "Unknown unit id: " + id);
+      Asserter.Assert(index != -1, "Unknown unit id: " + id);
       return index;
     }
 
@@ -606,7 +606,7 @@ namespace App.Effects
           return value;
         }
         int index = Array.IndexOf<string>(names, text);
-        Asserter.Check(index != -1, "Unknown " + column + ": " + text);
+        Asserter.Assert(index != -1, "Unknown " + column + ": " + text);
         return index;
       }
 
@@ -634,7 +634,7 @@ namespace App.Effects
         for (int i = 0; i < items.Length; i++)
         {
           values[i] = Array.IndexOf<string>(names, items[i].Trim());
-          Asserter.Check(values[i] != -1, "Unknown " + column + ": " + items[i]);
+          Asserter.Assert(values[i] != -1, "Unknown " + column + ": " + items[i]);
         }
         return values;
       }

@@ -637,7 +637,7 @@ public sealed partial class BattleDirector {
 
 	#region PRIVATE METHODS
 
-	private GameObject CreateUnit(CharacterConfig config)
+	public GameObject CreateUnit(CharacterConfig config)
 	{
 		GameObject unit = UnityEngine.Object.Instantiate(Resources.Load(config.PrefabPath)) as GameObject;
 		unit.name = config.CharacterName;
@@ -646,7 +646,7 @@ public sealed partial class BattleDirector {
 
 	private static bool IsTargetable(CharBase character, bool isMelee, bool frontOnly)
 	{
-		if (!character.ACTIVE || character.isUntargetable)
+		if (character.IsUntargetable())
 		{
 			return false;
 		}
@@ -777,14 +777,15 @@ public sealed partial class BattleDirector {
 		for (int index = 0; index < DialogProgress; index++)
 		{
 			Enemy enemy = Enemies[index];
-			if (enemy is Boss || !enemy.CanBeCommanded())
+			if (!enemy.CanBeCommanded())
 			{
 				continue;
 			}
 			for (int slot = 0; slot < enemy.abilityNum; slot++)
 			{
 				Ability ability = enemy.iAbs[slot];
-				if (ability.isInstantCast && ability.CanStart())
+				// a boss keeps the abilities of its rotation (isSelectable) for its own turns
+				if (ability.isInstantCast && ability.CanStart() && !(enemy is Boss && ability.isSelectable))
 				{
 					Owner.StartCoroutine(AbilityLoopRoutine(enemy, slot));
 					break;

@@ -85,10 +85,6 @@ public class Boss : Enemy
 
 	public override void UpdateCooldown()
 	{
-		if (health > 0f)
-		{
-			UseReadyAbility();
-		}
 		base.UpdateCooldown();
 		if (!(health <= 0f))
 		{
@@ -217,19 +213,6 @@ public class Boss : Enemy
 	public void Activate()
 	{
 		isActivated = true;
-	}
-
-	// An ability the boss doesn't keep for its own turns (isSelectable: its rotation, or held back for now) goes as soon as it is ready.
-	protected void UseReadyAbility()
-	{
-		for (int i = 0; i < abilityNum; i++)
-		{
-			Ability ability = all[i];
-			if (!ability.isSelectable && ability.isInstantCast && ability.CanStart() && TryStartAbility(ability))
-			{
-				break;
-			}
-		}
 	}
 
 	// The names the bosses use for members of CharBase. Once its health is spent (UpdateCooldown) a boss plays its last
