@@ -565,11 +565,12 @@ public sealed partial class BattleDirector {
 	}
 
 
-	// The names the bosses (Boss.cs and its subclasses) use for the director's members. Their code was written
-	// for a session of several players (GameUtil.IsServer, hasAuthority); here one person plays.
+	// The names the bosses (Boss.cs and its subclasses) use for the director's members. playerCount is the
+	// number of fighters on the boss's side (Enemies, counted by DialogProgress): a boss's last scene ends and
+	// the Evil Chief's smoke mode starts when he stands alone; Lilia holds and Dr Knox runs while others stand.
 	public int playerCount
 	{
-		get { return 1; }
+		get { return DialogProgress; }
 	}
 
 	public bool combat
