@@ -721,36 +721,24 @@ public sealed partial class BattleDirector {
 		return character.aligned.position.z > other.aligned.position.z;
 	}
 
+	// From the last to the first, reading the count again each step: an update may remove characters.
+	private void UpdateGroup(CharBase[] group, ref int count)
+	{
+		for (int index = count - 1; index >= 0; index--)
+		{
+			if (index < count)
+			{
+				UpdateCharacter(group[index]);
+			}
+		}
+	}
+
 	private void UpdateCharacters()
 	{
-		for (int index = PlayerCount - 1; index >= 0; index--)
-		{
-			if (index < PlayerCount)
-			{
-				UpdateCharacter(Players[index]);
-			}
-		}
-		for (int index = PetCount - 1; index >= 0; index--)
-		{
-			if (index < PetCount)
-			{
-				UpdateCharacter(Pets[index]);
-			}
-		}
-		for (int index = DialogProgress - 1; index >= 0; index--)
-		{
-			if (index < DialogProgress)
-			{
-				UpdateCharacter(Enemies[index]);
-			}
-		}
-		for (int index = CharBaseCount - 1; index >= 0; index--)
-		{
-			if (index < CharBaseCount)
-			{
-				UpdateCharacter(CharBases[index]);
-			}
-		}
+		UpdateGroup(Players, ref PlayerCount);
+		UpdateGroup(Pets, ref PetCount);
+		UpdateGroup(Enemies, ref DialogProgress);
+		UpdateGroup(CharBases, ref CharBaseCount);
 		for (int index = AllCharacters.Count - 1; index >= 0; index--)
 		{
 			CharBase character = AllCharacters[index];
