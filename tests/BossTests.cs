@@ -115,13 +115,16 @@ public class BossTests
 		Play(() => knox.cachedTransform.position.x <= -Director.PlayerSpacing + knox.factorRadius + 0.1f, 20f);
 	}
 
-	// 4: the Evil Chief orders chaos and raises his wall; below 70% health he hides among three copies at the
-	// smoke posts with his health ratio; when he falls they fall too, and his defeat ends the game (level 5)
+	// 4: the Evil Chief orders chaos and raises his wall; below 70% health his next order hides him among three
+	// copies at the smoke posts with his health ratio; when he falls they fall too, and his defeat ends the game
+	// (level 5). The test readies that next order rather than wait out its cooldown.
 	[Fact]
 	public void TheEvilChiefUsesChaosAndWallHidesAmongCopiesThatFallWithHim()
 	{
 		EvilChief chief = Fight<EvilChief>(BattleDirector.FinalStageId);
 		Play(() => chief.all[0].tickCount > 0 && chief.all[1].tickCount > 0, 20f);
+		Play(() => chief.hp / chief.maxHp < 0.7f, 30f);
+		chief.all[0].StartCoolDown(true);
 		Play(() => Enemies.OfType<EvilChief>().Count() == 4, 30f);
 		EvilChief[] copies = Enemies.OfType<EvilChief>().Where(copy => copy != chief).ToArray();
 		Assert.All(copies.Append(chief), one => Assert.Equal(Director.PlayerSpacing - one.factorRadius, Mathf.Abs(one.cachedTransform.position.x), 3));
@@ -131,5 +134,14 @@ public class BossTests
 		chief.TakeDamage(chief.hp * 10f, null, false, true);
 		Assert.All(copies, copy => Assert.False(copy.isAlive));
 		Won(BattleDirector.FinalStageId, 5, 30f);
+	}
+
+	// 5: a team at the top of the level table beats him by play alone, with no health set by hand: the stage is
+	// saved as cleared and the game goes on to the congratulations (level 5)
+	[Fact]
+	public void ATopLevelTeamBeatsTheEvilChiefByPlayAndTheGameGoesOn()
+	{
+		Fight<EvilChief>(BattleDirector.FinalStageId);
+		Won(BattleDirector.FinalStageId, 5, 180f);
 	}
 }
