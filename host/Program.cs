@@ -90,6 +90,10 @@ public static class Program
 	// SendMessage with the argument converted to the type the receiving event takes.
 	static void Send(GameObject target, string method, string arg)
 	{
+		if (target == null)
+		{
+			return;
+		}
 		object value = arg;
 		foreach (MonoBehaviour script in target.GetComponents<MonoBehaviour>())
 		{

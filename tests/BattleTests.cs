@@ -80,6 +80,13 @@ public class BattleTests
 		Enemy gunman = Director.Enemies.First(enemy => enemy.name == "Gunman");
 		Assert.Equal(CharacterPreset.SpawnRight, gunman.EnemyKind);
 		Assert.True(gunman.cachedTransform.position.x > Director.PlayerSpacing);
+
+		// a teleporting entrance ends (free to act again) also when the art has no teleIn clip
+		gunman.aqm();
+		gunman.aes.AddClip(gunman.aes["idle"].clip, "idle");
+		gunman.aka = true;
+		gunman.StartCoroutine(gunman.DropAnimRoutine());
+		RunUntil(() => !gunman.aka, 2f);
 	}
 
 	// 2: a hero is selected by a tap, sent to the ground or onto an enemy, and uses its ability slots
@@ -200,7 +207,8 @@ public class BattleTests
 	}
 
 	// Rules: a hit takes the defense off (doubled on a critical) and knocks the victim away from the attacker;
-	// a hero picks an enemy by itself only within its search range (3 for melee, 4.5 for ranged)
+	// a hero picks an enemy by itself only within its search range (3 for melee, 4.5 for ranged);
+	// a character turns both ways; a reflecting buff (DamReflect=30) stays at 30% however often stats are refreshed
 	[Fact]
 	public void DamageCriticalKnockBackAndTargetChoice()
 	{
@@ -227,6 +235,19 @@ public class BattleTests
 		annie.cachedTransform.position = bandit.cachedTransform.position + new Vector3(-4f, 0f, 0f);
 		annie.SearchTarget();
 		Assert.Same(bandit, annie.target);
+
+		jake.FaceLeft();
+		Assert.True(jake.IsFacingLeft());
+		jake.FaceRight();
+		Assert.False(jake.IsFacingLeft());
+
+		StyleSettings mirror = jake.styleSlots[jake.styleSlotCount++];
+		mirror.Layer = 47;
+		mirror.Opacity = 30f;
+		mirror.Scale = 10f;
+		jake.RefreshStats();
+		jake.RefreshStats();
+		Assert.Equal(30, jake.reflectPercent);
 	}
 
 	// Rules: a passive (Quick Hands: CoolDown -2) shortens an ability's cool-down, which once run makes it ready again by itself

@@ -83,6 +83,16 @@ public class OpeningTests
 		Assert.Contains(World.Errors(), line => line.Contains("objName,animName"));
 	}
 
+	// The host's start: a command naming an object that isn't on screen is reported and the next one still runs.
+	[Fact]
+	public void HostSkipsACommandForAnObjectNotOnScreen()
+	{
+		string prefs = World.Start(0);
+		Assert.Equal(0, Program.Main(new[] { "--prefs", prefs, "send", "Nobody", "playAudio", "0", "send", "Opening", "playAudio", "2" }));
+		StandIn.EchoLog = false;
+		Assert.Contains(World.Errors(), line => line.Contains("audio clip at index: 2"));
+	}
+
 	[Fact]
 	public void AnimationEventsFadeAndLoadTheirLevelsThroughLoading()
 	{

@@ -1073,6 +1073,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		else
 		{
 			simpleEffect = SimpleEffect.Spawn(effectName, null, null, null, null, 1, 0, 0);
+			slot = poolCount;
 			pool[slot] = simpleEffect;
 			poolCount++;
 			simpleEffect.watchForOwnerDie = watchOwner;

@@ -633,6 +633,7 @@ public class CharBase : MonoBehaviour {
     dodgeChance = 0f;
     isStunned = false;
     isConfused = false;
+    reflectPercent = 0;
   }
 
   protected void addAbility(AbilityDef[] abilities = null) {
@@ -2038,7 +2039,7 @@ public class CharBase : MonoBehaviour {
   }
 
   public bool IsFacingLeft() {
-    return actual.localScale.x > 0f;
+    return actual.localScale.x < 0f;
   }
 
   public void FaceLeft() {

@@ -73,7 +73,7 @@ public class CountMesh : MonoBehaviour, CanObfusMethod
         this.Reset();
         this.duration = duration;
         this.delay = delay;
-        SeekTo(elapsed);
+        SeekTo(elapsed - delay);
     }
 
     //ignore all detail ,directly show the result of elapsed time

@@ -191,7 +191,7 @@ public class Enemy : CharBaseWithAbility {
     if (this.aes["teleIn"]) {
       this.amy("teleIn", UnityEngine.PlayMode.StopSameLayer);
     }
-    this.StartCoroutine(this.aqq(this.aes["teleIn"].length - 0.15f));
+    this.StartCoroutine(this.aqq(this.aes["teleIn"] ? this.aes["teleIn"].length - 0.15f : 0f));
     this.ahj.Launch();
     float duration = 1f;
     this.aoa(1f, 1f, 1f, -1f);

@@ -482,7 +482,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
             currentScale = myTransform.localScale;
             if (currentScale.x > 0)
             {
-                currentScale.x = -1;
+                currentScale.x = -currentScale.x;
                 myTransform.localScale = currentScale;
             }
         }
@@ -491,7 +491,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
             currentScale = myTransform.localScale;
             if (currentScale.x < 0)
             {
-                currentScale.x = 1;
+                currentScale.x = -currentScale.x;
                 myTransform.localScale = currentScale;
             }
         }
