@@ -583,6 +583,7 @@ public sealed partial class BattleDirector {
 		get { return PlayerSpacing; }
 	}
 
+	// the field's z bounds as the bosses use them: they step in from the near one by subtracting, from the far one by adding
 	public float arenaNearZ
 	{
 		get { return CameraHeight; }
@@ -603,6 +604,7 @@ public sealed partial class BattleDirector {
 		return !IsTurnActive && unit.CanUseAbility();
 	}
 
+	// Boss.cs asks this of a boss running off after its last scene: it leaves the battle once out of the field.
 	public bool IsActivePlayerNearby(Vector3 position, float radius)
 	{
 		return IsOutOfField(position, radius);
