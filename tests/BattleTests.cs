@@ -242,7 +242,7 @@ public class BattleTests
 		Assert.False(jake.IsFacingLeft());
 
 		StyleSettings mirror = jake.styleSlots[jake.styleSlotCount++];
-		mirror.Layer = 47;
+		mirror.Layer = AbilityDef.EffectDamReflect;
 		mirror.Opacity = 30f;
 		mirror.Scale = 10f;
 		jake.RefreshStats();
