@@ -82,11 +82,11 @@ public class BattleTests
 		Assert.True(gunman.cachedTransform.position.x > Director.PlayerSpacing);
 
 		// a teleporting entrance ends (free to act again) also when the art has no teleIn clip
-		gunman.aqm();
-		gunman.aes.AddClip(gunman.aes["idle"].clip, "idle");
-		gunman.aka = true;
+		gunman.LoadTeleportEffect();
+		gunman.ANIMATION.AddClip(gunman.ANIMATION["idle"].clip, "idle");
+		gunman.holding = true;
 		gunman.StartCoroutine(gunman.DropAnimRoutine());
-		RunUntil(() => !gunman.aka, 2f);
+		RunUntil(() => !gunman.holding, 2f);
 	}
 
 	// 2: a hero is selected by a tap, sent to the ground or onto an enemy, and uses its ability slots

@@ -15,6 +15,5 @@ namespace App.Effects
 		public static void Check(bool condition, string message) { Assert(condition, message); }
 		public static void Verify(bool condition, string message) { Assert(condition, message); }
 		public static void Report(bool condition, string message) { Assert(condition, message); }
-		public static void btp(bool condition, string message) { Assert(condition, message); }
 	}
 }

@@ -3027,42 +3027,6 @@ public class CharBase : MonoBehaviour {
     teleportEffect.Launch();
   }
 
-  // The short names EnemyAI and CharacterView use for the members above.
-  protected GameData aem { get { return gameData; } }
-  protected BattleDirector aen { get { return director; } }
-  public Transform aep { get { return aligned; } }
-  public Animation aes { get { return ANIMATION; } }
-  public bool afi { get { return approaching; } set { approaching = value; } }
-  public bool afw { get { return randomRetarget; } }
-  public int afz { get { return state; } }
-  public CharBase agk { get { return target; } }
-  public SimpleEffect ahj { get { return teleportEffect; } }
-  public float ahz { get { return bodyRadius; } }
-  public float aid { get { return factorRadius; } }
-  public bool aiq { get { return isMelee; } }
-  public float ais { get { return attack; } set { attack = value; } }
-  public float aiu { get { return maxHp; } set { maxHp = value; } }
-  public float aiv { get { return hp; } }
-  public bool ajs { get { return isUntargetable; } set { isUntargetable = value; } }
-  public bool ajz { get { return frozen; } set { frozen = value; } }
-  public bool aka { get { return holding; } set { holding = value; } }
-  public bool akc { get { return ACTIVE; } set { ACTIVE = value; } }
-  protected SimpleEffect alw { get { return deathEffect; } set { deathEffect = value; } }
-  protected void alx() { ResetRetargetThreshold(); }
-  public void amy(string animName, PlayMode playMode) { PlayAnim(animName, playMode); }
-  public void ann() { SearchTarget(); }
-  public void aoa(float r, float g, float b, float a) { Flash(r, g, b, a); }
-  protected void aob(float duration) { SetFlashDuration(duration); }
-  protected void aop(Vector3 position) { FacePosition(position); }
-  public void aot() { FaceLeft(); }
-  public void aou() { FaceRight(); }
-  public void apg(ref Vector3 destination, bool special) { MoveToPosition(ref destination, special); }
-  public void apz() { Remove(); }
-  public bool aqc() { return HasRunningAbility(); }
-  public void aqm() { LoadTeleportEffect(); }
-  public IEnumerator aqq(float delay) { return IdleAfter(delay); }
-  public void aqs(int index, bool restart) { PlaySound(index, restart); }
-
   private enum Settings {
     None = 0,
     Idle = 1,

@@ -8,7 +8,7 @@ namespace App.Effects{
 	// A battle's dialog script is the text file Resources/dialog/<name>: a header line, then rows of
 	// who (one of Codes: P the hero, E the other side, DP the hero's deputy), face (cell of the speaker's
 	// 4x4 portrait sheet), text, task and the task's arguments. A row with a text shows it in the dialog
-	// frame until a tap, then its task runs. A wait closes the frame and holds the script until boe().
+	// frame until a tap, then its task runs. A wait closes the frame and holds the script until Resume().
 	public sealed partial class CharacterView {
 		public const string TutorialDialog = "tutor/Battle";
 		private const string DialogPathPrefix = "dialog/";
@@ -81,7 +81,7 @@ namespace App.Effects{
 			label.text = row[ColumnText];
 		}
 
-		// holds the script: the frame goes away while the row's task runs, until boe()
+		// holds the script: the frame goes away while the row's task runs, until Resume()
 		public void Pause (){
 			Close();
 			isPaused = true;
@@ -89,7 +89,7 @@ namespace App.Effects{
 		}
 
 		// the task the script waited for is over: on to the next row
-		public void boe (){
+		public void Resume (){
 			if (!isPaused){
 				return;
 			}
@@ -136,7 +136,7 @@ namespace App.Effects{
 			}
 		}
 
-		// true when the script waits for boe()
+		// true when the script waits for Resume()
 		private bool RunTask (string[] row){
 			string task = Cell(row, ColumnTask);
 			switch (task){
@@ -185,7 +185,7 @@ namespace App.Effects{
 		}
 
 		// a new character of the kind a code names (E an enemy preset, else a hero), for the portrait camera
-		private CharBase bok (string str, int charID){
+		private CharBase CreateCharacter (string str, int charID){
 			CharacterConfig config;
 			if (str == Codes[1]){
 				config = gameData.Presets[charID];
@@ -230,14 +230,14 @@ namespace App.Effects{
 			Next();
 		}
 
-		// checks the row's wait again and again until it calls boe()
+		// checks the row's wait again and again until it calls Resume()
 		private IEnumerator waitUntil (string task, CharBase cb){
 			int index = currentIndex;
 			if (cb == null && task != "waitDialogClosing"){
-				boe();
+				Resume();
 				yield break;
 			}
-			float p = task == "waitEPRecover" ? cb.aiv : 0f;
+			float p = task == "waitEPRecover" ? cb.hp : 0f;
 			while (isPaused && secondaryIndex == index){
 				yield return director.Owner.StartCoroutine(check(task, cb, p));
 			}

@@ -36,14 +36,14 @@ namespace App.Effects{
 			director.MainCamera.enabled = true;
 			spawnCount++;
 
-			CharBase core = bok (str, charID);
+			CharBase core = CreateCharacter (str, charID);
 			
-			core.ajz = true;
-			core.aep.position = Vector3.zero;
-			GameUtil.bwp (core.aep.gameObject, 17);
+			core.frozen = true;
+			core.aligned.position = Vector3.zero;
+			GameUtil.SetLayer (core.aligned.gameObject, 17);
 			
 			yield return new WaitForEndOfFrame ();
-			core.apz ();
+			core.Remove ();
 
 			spawnCount--;
 			if (spawnCount == 0){
@@ -54,52 +54,52 @@ namespace App.Effects{
 		
 		public IEnumerator waitHPDeath (CharBase cb){
 			yield return new WaitForSeconds(0.15f);
-			if (cb.aiv <= 0){
-				boe();
+			if (cb.hp <= 0){
+				Resume();
 			}
 		}
 		
 		public IEnumerator waitEPDeath (CharBase cb){
 			yield return new WaitForSeconds(0.15f);
-			if (cb.afz == 0){
-				boe();
+			if (cb.state == 0){
+				Resume();
 			}
 		}
 		
 		public IEnumerator waitEPRecover (CharBase cb, float p){
 			yield return new WaitForSeconds(0.15f);
-			if (Mathf.Abs(cb.aiv - p) > 0.1f){
-				boe();
+			if (Mathf.Abs(cb.hp - p) > 0.1f){
+				Resume();
 			}
 		}
 		
 		public IEnumerator waitAPDeath (CharBase cb){
 			yield return new WaitForSeconds(0.15f);
-			if (!cb.aqc()){
-				boe();
+			if (!cb.HasRunningAbility()){
+				Resume();
 			}
 		}
 		
 		public IEnumerator waitRemoveHitBox (float a, CharBase cb){
 			yield return new WaitForSeconds(a);
-			cb.ajz = false;
+			cb.frozen = false;
 		}
 
 		public IEnumerator waitDialogClosing(){
 			yield return new WaitForSeconds(0.15f);
 			if (director.IsDialogClosing){
-				boe();
+				Resume();
 			}
 		}
 
 		public IEnumerator waitThenEnd(float a){
 			yield return new WaitForSeconds(a);
-			boe();
+			Resume();
 		}
 
 		public IEnumerator taskDisconnectCopyControl(){
-			yield return director.Owner.StartCoroutine (director.wl ());
-			boe();
+			yield return director.Owner.StartCoroutine (director.WaitForIdleRoutine ());
+			Resume();
 		}
 	}
 }

@@ -8,19 +8,19 @@ public class FaderScript : MonoBehaviour {
 	Renderer[] gameRenderer = new Renderer[maxRenderer];
 
 	void Awake (){
-		App.Effects.GameUtil.bwq (gameObject, gameRenderer);
+		App.Effects.GameUtil.GetRenderers (gameObject, gameRenderer);
 		enabled = false;
 	}
 	
 	public void start (){
 		elapsed = 0f;
 		enabled = true;
-		App.Effects.GameUtil.bwr (gameRenderer, true);
+		App.Effects.GameUtil.SetRenderersEnabled (gameRenderer, true);
 	}
 	
 	public void end (){
 		enabled = false;
-		App.Effects.GameUtil.bwr (gameRenderer, false);
+		App.Effects.GameUtil.SetRenderersEnabled (gameRenderer, false);
 	}
 	
 	void Update (){
@@ -31,6 +31,6 @@ public class FaderScript : MonoBehaviour {
 		}
 		
 		float progress = iTween.easeInCubic (1.0f, 0.0f, elapsed / duration);
-		App.Effects.GameUtil.bwu (gameRenderer, progress);
+		App.Effects.GameUtil.SetAlpha (gameRenderer, progress);
 	}
 }

@@ -70,7 +70,6 @@ namespace App.Effects
 			}
 		}
 		public static void FillArray<T>(T[] array, T value) { Fill<T>(array, value); }
-		public static void bvz<T>(T[] array, T value) { Fill<T>(array, value); }
 		//
 		public static T[] CreateArray<T>(int count) where T : new()
 		{
@@ -106,7 +105,6 @@ namespace App.Effects
 		{
 			return value / 100f;
 		}
-		public static float bxq(float value) { return Percent(value); }
 		// what is left of a damage after a reduction of that many percent
 		public static float ReductionFactor(float percent)
 		{
@@ -122,7 +120,7 @@ namespace App.Effects
 		{
 			return UnityEngine.Random.Range(0f, 100f) < chance;
 		}
-		public static bool bxs() { return Roll(50f); }
+		public static bool FlipCoin() { return Roll(50f); }
 		//
 		public static bool Approximately(float a, float b)
 		{
@@ -205,7 +203,6 @@ namespace App.Effects
 				SetLayer(go.transform.GetChild(i).gameObject, layer);
 			}
 		}
-		public static void bwp(GameObject go, int layer) { SetLayer(go, layer); }
 		// the node of that name anywhere below root (Find answers when there is none)
 		public static Transform FindDeep(Transform root, string name)
 		{
@@ -231,7 +228,7 @@ namespace App.Effects
 			t.position += delta;
 		}
 		public static void SetPositionX(Transform t, float x) { Vector3 p = t.position; t.position = new Vector3(x, p.y, p.z); }
-		public static void bww(Transform t, float y) { Vector3 p = t.position; t.position = new Vector3(p.x, y, p.z); }
+		public static void SetPositionY(Transform t, float y) { Vector3 p = t.position; t.position = new Vector3(p.x, y, p.z); }
 		public static void SetPositionZ(Transform t, float z) { Vector3 p = t.position; t.position = new Vector3(p.x, p.y, z); }
 		public static void SetLocalPositionX(Transform t, float x) { Vector3 p = t.localPosition; t.localPosition = new Vector3(x, p.y, p.z); }
 		//
@@ -254,7 +251,6 @@ namespace App.Effects
 			int count = 0;
 			CollectRenderers(go, into, ref count);
 		}
-		public static void bwq(GameObject go, Renderer[] into) { GetRenderers(go, into); }
 		//
 		public static void SetRenderersEnabled(Renderer[] renderers, bool enabled)
 		{
@@ -266,7 +262,6 @@ namespace App.Effects
 				}
 			}
 		}
-		public static void bwr(Renderer[] renderers, bool enabled) { SetRenderersEnabled(renderers, enabled); }
 		//
 		public static void SetAlpha(Renderer[] renderers, float alpha)
 		{
@@ -280,7 +275,6 @@ namespace App.Effects
 				}
 			}
 		}
-		public static void bwu(Renderer[] renderers, float alpha) { SetAlpha(renderers, alpha); }
 		//
 		public static void SetRenderQueue(Renderer[] renderers, int queue)
 		{

@@ -9,16 +9,16 @@ public class HeadBlowScript : SimpleEffect {
 	
 	public override void Awake(){
 		base.Awake ();
-		Asserter.btp (playThreeAnimation, null);
+		Asserter.Assert (playThreeAnimation, null);
 	}
 	
 	protected override void OnBeforeEndAnimation (){
-		GameUtil.bwp (gameObject, 11);
+		GameUtil.SetLayer (gameObject, 11);
 		this.SetRenderQueue (3002);
 	}
 	
 	public override void Launch (){
-		BattleDirector director = BattleDirector.ua ();
+		BattleDirector director = BattleDirector.Instance ();
 		base.Launch ();
 		SetParent (director.CurrentStage);
 		startPosY = myTransform.position.y;
@@ -34,7 +34,7 @@ public class HeadBlowScript : SimpleEffect {
 				isCrossThreshold = true;
 			}
 			float y = startPosY + (progress * endOffsetY);
-			GameUtil.bww (myTransform, y);
+			GameUtil.SetPositionY (myTransform, y);
 		}
 	}
 }

@@ -25,7 +25,7 @@ public class Player : CharBaseWithAbility {
     base.Initialize(config);
     Occupation occupation = config as Occupation;
     all = new Ability[30];
-    aln = new AbilityDef[30];
+    abilityDefs = new AbilityDef[30];
     ApplyAbilityList(gameData.AbilityOrder[occupation.OccupationId], gameData.ShopRows[occupation.OccupationId], occupation.Learned, occupation.Equipped, occupation.OccupationTitle);
   }
 

@@ -37,11 +37,11 @@ public class AnimEvent : MonoBehaviour
     }
 
     public void startTutorial() {
-        App.Effects.BattleDirector.xt();
+        App.Effects.BattleDirector.StartTutorial();
     }
 
     public void loadUIScene() {
-			App.Effects.BattleDirector.xu();
+			App.Effects.BattleDirector.SkipIntro();
 		}
 
 }

@@ -25,7 +25,7 @@ namespace App.Effects
     {
       this.TargetCounts = new int[16];
       this.TargetNames = new string[5];
-      GameUtil.bvz<int>(this.ActionOrder, -1);
+      GameUtil.Fill<int>(this.ActionOrder, -1);
     }
 
     public int coinReward

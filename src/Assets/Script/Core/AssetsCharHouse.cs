@@ -73,7 +73,7 @@ namespace App.Effects
 
     private GameData()
     {
-      Asserter.btp(GameData.instance == null, null);
+      Asserter.Assert(GameData.instance == null, null);
       GameData.instance = this;
       for (int i = 0; i < 6; i++)
       {
@@ -84,7 +84,7 @@ namespace App.Effects
 
       using (sol)
       {
-        bjz();
+        LoadSettings();
       }
     }
   }

@@ -3,10 +3,6 @@ using App.Effects;
 
 public class CharBaseWithAbility : CharBase {
   public CharBaseWithAbility() { }
-  public int alm { get { return abilityNum; } set { abilityNum = value; } }
-  protected AbilityDef[] aln { get { return abilityDefs; } set { abilityDefs = value; } }
-  public int alo { get { return abilityDefCount; } set { abilityDefCount = value; } }
-  protected void amj(AbilityDef[] abilities) { addAbility(abilities); }
   protected void ApplyAbilityList(int[] abilityIds, AbilityDef[] abilities, bool[] passiveFlags, bool[] activeFlags, string iconName) {
     int index, abilityIndex;
     int count = abilityIds.Length;
@@ -22,13 +18,13 @@ public class CharBaseWithAbility : CharBase {
           AbilityDef passive = abilities[abilityIndex];
 
           if (passive.IsPassive) {
-            AbilityDef[] passiveList = this.aln;
-            this.alo = (slot = this.alo) + 1;
+            AbilityDef[] passiveList = this.abilityDefs;
+            this.abilityDefCount = (slot = this.abilityDefCount) + 1;
             passiveList[slot] = passive;
           }
         }
       }
-      this.amj(abilities);
+      this.addAbility(abilities);
       index = 0;
       for (; index < count; index++) {
         abilityIndex = abilityIds[index];
@@ -40,9 +36,9 @@ public class CharBaseWithAbility : CharBase {
 
           if (!active.IsPassive) {
             Ability ability = this.CreateAbility(active);
-            ability.stepCount = this.alm;
+            ability.stepCount = this.abilityNum;
             Ability[] abilityList = this.all;
-            this.alm = (slot = this.alm) + 1;
+            this.abilityNum = (slot = this.abilityNum) + 1;
             abilityList[slot] = ability;
             if (iconName != null) {
               ability.LoadIcon(iconName);
@@ -60,8 +56,8 @@ public class CharBaseWithAbility : CharBase {
   private Ability CreateAbility(AbilityDef def) {
     Ability ability = new Ability();
     ability.Initialize(this, def);
-    for (int i = 0; i < this.alo; i++) {
-      AbilityDef passive = this.aln[i];
+    for (int i = 0; i < this.abilityDefCount; i++) {
+      AbilityDef passive = this.abilityDefs[i];
       int mode = 0;
       if (passive.IsGlobalTrigger) {
         if (passive.TriggerKey == def.SourceKey || "_ALL" == passive.TriggerKey) {
@@ -134,7 +130,7 @@ public class CharBaseWithAbility : CharBase {
             break;
           case 1:
             if (effectKey == 3) {
-              Asserter.btp(ability.range > 0f, null);
+              Asserter.Assert(ability.range > 0f, null);
               ability.range += value;
               applied = true;
             }
@@ -156,23 +152,23 @@ public class CharBaseWithAbility : CharBase {
             break;
           case 2:
             if (effectKey == 3) {
-              Asserter.btp(ability.range > 0f, null);
-              ability.range += ability.range * GameUtil.bxq(value);
+              Asserter.Assert(ability.range > 0f, null);
+              ability.range += ability.range * GameUtil.Percent(value);
               applied = true;
             }
             else if (effectKey == 5) {
-              ability.coolDownBase += ability.coolDownBase * GameUtil.bxq(value);
+              ability.coolDownBase += ability.coolDownBase * GameUtil.Percent(value);
               applied = true;
             }
             else if (effectKey == 4) {
-              ability.power += ability.power * GameUtil.bxq(value);
+              ability.power += ability.power * GameUtil.Percent(value);
               applied = true;
             }
             else if (effectKey == 28) {
-              ability.effectValues[i] += ability.effectValues[i] * GameUtil.bxq(value);
+              ability.effectValues[i] += ability.effectValues[i] * GameUtil.Percent(value);
             }
             else if (ability.effectCodes[i] == effectKey) {
-              ability.effectValues[i] += ability.effectValues[i] * GameUtil.bxq(value);
+              ability.effectValues[i] += ability.effectValues[i] * GameUtil.Percent(value);
               applied = true;
             }
             break;

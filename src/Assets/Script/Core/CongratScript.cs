@@ -6,7 +6,7 @@ public class CongratScript : MonoBehaviour {
 
 	public void Awake() {
 
-    if (GameData.bkj())
+    if (GameData.IsSoundEnabled())
     {
         mainSound.Play();
     }

@@ -15,51 +15,51 @@ public class Enemy : CharBaseWithAbility {
     base.Initialize(config);
     CharacterPreset preset = config as CharacterPreset;
     this.EnemyKind = preset.PresetId;
-    if (this.afw) {
-      this.alx();
+    if (this.randomRetarget) {
+      this.ResetRetargetThreshold();
     }
     if (this.EnemyKind == 3) {
-      this.aqm();
+      this.LoadTeleportEffect();
     }
     if (preset.PresetEffectName != null) {
-      this.alw = SimpleEffect.Spawn(preset.PresetEffectName, null, null, null, null, 0, 0, 0);
+      this.deathEffect = SimpleEffect.Spawn(preset.PresetEffectName, null, null, null, null, 0, 0, 0);
     }
 		all = new Ability[30];
-		aln = new AbilityDef[30];
-    ApplyAbilityList(preset.AbilityIds, aem.ItemStacks, preset.AbilityEnabled, preset.AbilityEnabled, null);
+		abilityDefs = new AbilityDef[30];
+    ApplyAbilityList(preset.AbilityIds, gameData.ItemStacks, preset.AbilityEnabled, preset.AbilityEnabled, null);
   }
   protected override void ResetStats() {
     base.ResetStats();
-    this.ais *= this.SpeedScale;
-      this.aiu *= this.SpeedScale;
+    this.attack *= this.SpeedScale;
+      this.maxHp *= this.SpeedScale;
   }
   private float RandomX() {
-    return UnityEngine.Random.Range(-this.aen.PlayerSpacing + this.aid, this.aen.PlayerSpacing - this.aid);
+    return UnityEngine.Random.Range(-this.director.PlayerSpacing + this.factorRadius, this.director.PlayerSpacing - this.factorRadius);
   }
   private float SideRange() {
-    return (this.aen.PlayerSpacing - this.aid) * 2f / 5f;
+    return (this.director.PlayerSpacing - this.factorRadius) * 2f / 5f;
   }
   private float RandomLeftX() {
-    float min = -this.aen.PlayerSpacing + this.aid;
+    float min = -this.director.PlayerSpacing + this.factorRadius;
     float max = min + this.SideRange();
     return UnityEngine.Random.Range(min, max);
   }
   private float RandomRightX() {
-    float max = this.aen.PlayerSpacing - this.aid;
+    float max = this.director.PlayerSpacing - this.factorRadius;
     float min = max - this.SideRange();
     return UnityEngine.Random.Range(min, max);
   }
   private float RandomZ() {
-    return UnityEngine.Random.Range(this.aen.EnemySpacing + this.aid, this.aen.CameraHeight - this.aid);
+    return UnityEngine.Random.Range(this.director.EnemySpacing + this.factorRadius, this.director.CameraHeight - this.factorRadius);
   }
   private float FindFreeZ() {
     float z = this.RandomZ();
     for (int attempt = 0; attempt < 6; attempt++) {
       bool isFree = true;
-      for (int i = 0; i < this.aen.DialogProgress; i++) {
-        Enemy other = this.aen.Enemies[i];
-        if (other.akc && other.afi) {
-          float distance = Mathf.Abs(other.aep.position.z - z);
+      for (int i = 0; i < this.director.DialogProgress; i++) {
+        Enemy other = this.director.Enemies[i];
+        if (other.ACTIVE && other.approaching) {
+          float distance = Mathf.Abs(other.aligned.position.z - z);
           if (distance < 0.6f) {
             isFree = false;
             break;
@@ -74,10 +74,10 @@ public class Enemy : CharBaseWithAbility {
     return z;
   }
   public void Spawn() {
-    this.afi = true;
+    this.approaching = true;
     int kind = this.EnemyKind;
     if (this.EnemyKind == 2) {
-      if (GameUtil.bxs()) {
+      if (GameUtil.FlipCoin()) {
         kind = 0;
       }
       else {
@@ -87,13 +87,13 @@ public class Enemy : CharBaseWithAbility {
     bool faceRandom = false;
     switch (kind) {
       case 0:
-        this.aep.localPosition = new UnityEngine.Vector3(-this.aen.PlayerSpacing - this.aid, 0f, this.FindFreeZ());
-        this.aou();
+        this.aligned.localPosition = new UnityEngine.Vector3(-this.director.PlayerSpacing - this.factorRadius, 0f, this.FindFreeZ());
+        this.FaceRight();
         this.WalkIn();
         break;
       case 1:
-        this.aep.localPosition = new UnityEngine.Vector3(this.aen.PlayerSpacing + this.aid, 0f, this.FindFreeZ());
-        this.aot();
+        this.aligned.localPosition = new UnityEngine.Vector3(this.director.PlayerSpacing + this.factorRadius, 0f, this.FindFreeZ());
+        this.FaceLeft();
         this.WalkIn();
         break;
       case 4:
@@ -101,107 +101,107 @@ public class Enemy : CharBaseWithAbility {
         base.StartCoroutine(this.DropInRoutine());
         break;
       case 3: {
-        this.aka = true;
-        this.ajs = true;
+        this.holding = true;
+        this.isUntargetable = true;
         base.StartCoroutine(this.DropAnimRoutine());
         break;
                      }
       case 5:
-        this.aot();
+        this.FaceLeft();
         break;
       case 6: {
         faceRandom = true;
-        this.ann();
-        if (this.agk == null) {
+        this.SearchTarget();
+        if (this.target == null) {
           UnityEngine.Vector3 target = new UnityEngine.Vector3(this.RandomX(), 0f, this.RandomZ());
-          this.apg(ref target, false);
+          this.MoveToPosition(ref target, false);
         }
         break;
               }
       case 7: {
-        this.aka = true;
-        this.ajs = true;
+        this.holding = true;
+        this.isUntargetable = true;
         base.StartCoroutine(this.RandomMoveRoutine());
         break;
               }
     }
     if (faceRandom) {
-      if (GameUtil.bxs()) {
-        this.aot();
+      if (GameUtil.FlipCoin()) {
+        this.FaceLeft();
       }
       else {
-        this.aou();
+        this.FaceRight();
       }
     }
   }
   private void WalkIn() {
     float x;
     UnityEngine.Vector3 local;
-    if (this.aep.position.x < 0f) {
-      if (this.aiq) {
-        x = -this.aen.PlayerSpacing + this.aid;
+    if (this.aligned.position.x < 0f) {
+      if (this.isMelee) {
+        x = -this.director.PlayerSpacing + this.factorRadius;
       }
       else {
         x = this.RandomLeftX();
       }
-      local = new UnityEngine.Vector3(x, 0f, this.aep.localPosition.z);
+      local = new UnityEngine.Vector3(x, 0f, this.aligned.localPosition.z);
     }
     else {
-      if (this.aiq) {
-        x = this.aen.PlayerSpacing - this.aid;
+      if (this.isMelee) {
+        x = this.director.PlayerSpacing - this.factorRadius;
       }
       else {
         x = this.RandomRightX();
       }
-      local = new UnityEngine.Vector3(x, 0f, this.aep.localPosition.z);
+      local = new UnityEngine.Vector3(x, 0f, this.aligned.localPosition.z);
     }
-    UnityEngine.Vector3 target = this.aen.ClampToField(local, this.ahz);
-    this.apg(ref target, false);
+    UnityEngine.Vector3 target = this.director.ClampToField(local, this.bodyRadius);
+    this.MoveToPosition(ref target, false);
   }
   private IEnumerator DropInRoutine() {
-    this.aka = true;
-    this.ajs = true;
+    this.holding = true;
+    this.isUntargetable = true;
     UnityEngine.Vector3 target = new UnityEngine.Vector3(this.RandomX(), 0f, this.RandomZ());
-    UnityEngine.Transform drop = UnityEngine.Object.Instantiate(this.aen.Prefabs.characterDropTrans) as UnityEngine.Transform;
+    UnityEngine.Transform drop = UnityEngine.Object.Instantiate(this.director.Prefabs.characterDropTrans) as UnityEngine.Transform;
     UnityEngine.Transform actual = drop.Find("actual");
     UnityEngine.Animation dropAnimation = actual.animation;
     string clipName = dropAnimation.clip.name;
     float clipLength = dropAnimation[clipName].length;
     drop.localPosition = target;
-    UnityEngine.Transform oldParent = this.aep.parent;
-    this.aep.parent = actual;
-    this.aep.localPosition = UnityEngine.Vector3.zero;
+    UnityEngine.Transform oldParent = this.aligned.parent;
+    this.aligned.parent = actual;
+    this.aligned.localPosition = UnityEngine.Vector3.zero;
     dropAnimation.Play(clipName);
     yield return new UnityEngine.WaitForSeconds(clipLength);
-    this.aep.parent = oldParent;
-    this.aep.localPosition = target;
+    this.aligned.parent = oldParent;
+    this.aligned.localPosition = target;
     UnityEngine.Object.Destroy(drop.gameObject);
-    this.aka = false;
-    this.ajs = false;
-    this.aen.SortRenderOrder();
+    this.holding = false;
+    this.isUntargetable = false;
+    this.director.SortRenderOrder();
   }
   public IEnumerator DropAnimRoutine() {
     UnityEngine.Vector3 position = new UnityEngine.Vector3(this.RandomX(), 0f, this.RandomZ());
-    this.aep.localPosition = position;
+    this.aligned.localPosition = position;
     yield return this.StartCoroutine(this.RandomMoveRoutine());
   }
   public IEnumerator RandomMoveRoutine() {
-    this.aop(UnityEngine.Vector3.zero);
-    this.aqs(3, false);
-    if (this.aes["teleIn"]) {
-      this.amy("teleIn", UnityEngine.PlayMode.StopSameLayer);
+    this.FacePosition(UnityEngine.Vector3.zero);
+    this.PlaySound(3, false);
+    if (this.ANIMATION["teleIn"]) {
+      this.PlayAnim("teleIn", UnityEngine.PlayMode.StopSameLayer);
     }
-    this.StartCoroutine(this.aqq(this.aes["teleIn"] ? this.aes["teleIn"].length - 0.15f : 0f));
-    this.ahj.Launch();
+    this.StartCoroutine(this.IdleAfter(this.ANIMATION["teleIn"] ? this.ANIMATION["teleIn"].length - 0.15f : 0f));
+    this.teleportEffect.Launch();
     float duration = 1f;
-    this.aoa(1f, 1f, 1f, -1f);
-    this.aob(duration);
+    this.Flash(1f, 1f, 1f, -1f);
+    this.SetFlashDuration(duration);
     yield return new UnityEngine.WaitForSeconds(duration);
-    this.aka = false;
-    this.ajs = false;
-    if (this.aiv > 0f && !this.akc) {
-      this.akc = true;
+    this.holding = false;
+    this.isUntargetable = false;
+    if (this.hp > 0f && !this.ACTIVE) {
+      this.ACTIVE = true;
     }
-    this.aen.SortRenderOrder();
+    this.director.SortRenderOrder();
   }
 }

@@ -129,17 +129,12 @@ namespace App.Effects
       return GameData.GetInstance().IsSoundOn;
     }
 
-    public static bool bkj()
-    {
-      return GameData.IsSoundEnabled();
-    }
-
     public static bool checkSystem()
     {
       return GameData.IsSoundEnabled();
     }
 
-    private void bjz()
+    private void LoadSettings()
     {
       this.IsMusicOn = PlayerPrefs.GetInt("Music", 1) != 0;
       this.IsSoundOn = PlayerPrefs.GetInt("Sound", 1) != 0;

@@ -90,7 +90,7 @@ public sealed partial class BattleDirector {
 			currentPose++;
 			moveMarker.position = offscreenPos;
 			HideHand();
-			director.characterView.boe();
+			director.characterView.Resume();
 		}
 
 		// the hand goes from one point to the other and again, showing a tap and where the next one goes

@@ -28,11 +28,6 @@ public sealed partial class BattleDirector {
 		return GetInstance();
 	}
 
-	public static BattleDirector ua()
-	{
-		return GetInstance();
-	}
-
 	public static void SkipIntro()
 	{
 		UIScript.previousSceneIsTitle = true;
@@ -40,15 +35,10 @@ public sealed partial class BattleDirector {
 		Application.LoadLevel(2);
 	}
 
-	public static void xt()
+	public static void StartTutorial()
 	{
 		LoadingScript.pendingLoadLevel = 3;
 		Application.LoadLevel(2);
-	}
-
-	public static void xu()
-	{
-		SkipIntro();
 	}
 
 	public void Initialize()
@@ -226,11 +216,6 @@ public sealed partial class BattleDirector {
 	public void OnApplicationQuit()
 	{
 		gameData.Save();
-	}
-
-	public IEnumerator wl()
-	{
-		return WaitForIdleRoutine();
 	}
 
 	public Vector3 ClampToField(Vector3 position, float radius)

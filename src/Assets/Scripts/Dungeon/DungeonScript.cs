@@ -793,7 +793,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		}
 	}
 
-	private IEnumerator WaitForIdleRoutine()
+	public IEnumerator WaitForIdleRoutine()
 	{
 		bool anyAlive;
 		do
