@@ -1,15 +1,4 @@
-using UnityEngine;
-namespace App.Effects
+// Marks a class whose names the obfuscator may all rename.
+public interface CanObfusFull
 {
-    public sealed class StyleSettings : CanObfusFull
-    {
-        public int Layer;
-        public bool IsVisible;
-        public float Opacity;
-        public Color Tint;
-        public float Scale;
-        public StyleSettings()
-        {
-        }
-    }
 }

@@ -1,4 +1,0 @@
-// Marks a class whose names the obfuscator may all rename.
-public interface CanObfusFull
-{
-}
