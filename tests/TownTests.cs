@@ -1,4 +1,4 @@
-// The town (level 4): each job of issue 5 played by taps through the host's level setup, read back
+// The town (level 4): each of its jobs played by taps through the host's level setup, read back
 // from the town's texts, the session (GameData) and the save.
 using System;
 using App.Effects;
