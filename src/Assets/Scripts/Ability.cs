@@ -149,13 +149,13 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		UnityEngine.Object tmp1 = UnityEngine.Resources.Load(this.data.HitEffect);
 		UnityEngine.Object tmp2 = UnityEngine.Resources.Load(this.data.SecondEffect);
 		UnityEngine.Object tmp3 = UnityEngine.Resources.Load(this.data.AffectEffect);
-		GameUtil.AssignClip(character.gameObject, this.audioSources, 0, this.data.StartSound);
-		GameUtil.AssignClip(character.gameObject, this.audioSources, 1, this.data.CastSound);
-		GameUtil.AssignClip(character.gameObject, this.audioSources, 2, this.data.ReleaseSound);
-		GameUtil.AssignClip(character.gameObject, this.audioSources, 3, this.data.FinishSound);
-		GameUtil.AssignClip(character.gameObject, this.audioSources, 4, this.data.HitSound);
-		GameUtil.AssignClip(character.gameObject, this.audioSources, 5, this.data.SecondSound);
-		GameUtil.AssignClip(character.gameObject, this.audioSources, 6, this.data.AffectSound);
+		GameUtil.AttachSound(character.gameObject, this.audioSources, 0, this.data.StartSound);
+		GameUtil.AttachSound(character.gameObject, this.audioSources, 1, this.data.CastSound);
+		GameUtil.AttachSound(character.gameObject, this.audioSources, 2, this.data.ReleaseSound);
+		GameUtil.AttachSound(character.gameObject, this.audioSources, 3, this.data.FinishSound);
+		GameUtil.AttachSound(character.gameObject, this.audioSources, 4, this.data.HitSound);
+		GameUtil.AttachSound(character.gameObject, this.audioSources, 5, this.data.SecondSound);
+		GameUtil.AttachSound(character.gameObject, this.audioSources, 6, this.data.AffectSound);
 	}
 	public void LoadIcon(string prefix) 
 	{
@@ -233,8 +233,8 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		bool wasInterrupted = false;
 		bool hasTargets = AbilityDef.NeedsTarget(this.data.TargetType, this.data.FlyMode);
 		float waitTime = 0f;
-		if (this.owner.canGuard) {
-			this.owner.SetGuard(true);
+		if (this.owner.isAttacking) {
+			this.owner.CancelAttack(true);
 		}
 		this.owner.ResetPose();
 		if (!this.isCancelled) {
@@ -285,7 +285,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		} else {
 			if (this.data.PrepareAnimation != null) 
 			{
-				this.owner.RewindAnimation(this.data.PrepareAnimation);
+				this.owner.StopAnim(this.data.PrepareAnimation);
 				this.owner.CrossFade(this.data.PrepareAnimation);
 				waitTime = this.owner.anim[this.data.PrepareAnimation].length;
 				yield return new WaitForSeconds(waitTime);
@@ -354,7 +354,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 
 		//Real action
 		if (!this.isCancelled && this.attackAnim != null) {
-			this.owner.RewindAnimation(this.attackAnim);
+			this.owner.StopAnim(this.attackAnim);
 			if (this.data.PrepareAnimation != null) {
 				this.owner.PlayAnimation(this.attackAnim, PlayMode.StopSameLayer);
 			} else {
@@ -411,7 +411,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			if (this.repeatCount > 0) {
 				float savedHitInterval = this.owner.hitInterval;
 				this.owner.hitInterval = this.repeatInterval;
-				Asserter.Check(this.targetsEnemies, null);
+				Asserter.Assert(this.targetsEnemies, null);
 				this.owner.SetTarget(this.target);
 
 				while (!this.isCancelled && this.repeatCount > 0) {
@@ -447,7 +447,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			this.PlayAudio(2, false);
 			if (this.flyEffect != null) {
 				if (this.data.FlyEffectNode == 7) {
-					Asserter.Report(false, "Wrong setting of data.effectAthNode");
+					Asserter.Assert(false, "Wrong setting of data.effectAthNode");
 					this.flyEffect.SetOwnerTransform(this.owner.nodes[5]);
 				} else {
 					this.flyEffect.SetOwnerTransform(this.owner.nodes[this.data.FlyEffectNode]);
@@ -588,8 +588,8 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 					this.owner.isAlive = false;
 					this.owner.SetShielded(false);
 					this.director.RemoveCharacter(this.owner);
-					if (this.owner.isSupport) {
-						this.owner.DetachShadow();
+					if (this.owner.isBoss) {
+						this.owner.Unregister();
 						this.owner.DetachAura();
 					}
 					if (this.owner.hitCollider != null) {
@@ -656,7 +656,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 
 	private void AcquireTarget(bool allies, bool enemies)
 	{
-		Asserter.Check(allies ? true : enemies, null);
+		Asserter.Assert(allies ? true : enemies, null);
 
 		if (!this.isCancelled && this.target == null) {
 			if (allies) {
@@ -1082,7 +1082,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		simpleEffect.SetOwner(unit);
 		if (node == 7)
 		{
-			Asserter.Check(false, "Wrong setting of attachNode");
+			Asserter.Assert(false, "Wrong setting of attachNode");
 			simpleEffect.SetOwnerTransform(unit.nodes[6]);
 		}
 		else
@@ -1182,7 +1182,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		{
 			string key = keys[i];
 			int index = Array.IndexOf<string>(data.SaveKeys, key);
-			Asserter.Check(index != -1, null);
+			Asserter.Assert(index != -1, null);
 			ids[i] = index;
 		}
 		return ids;
@@ -1217,7 +1217,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 				this.targetsCollected = true;
 				break;
 			case 62:
-				this.owner.SwapForm();
+				this.owner.retargetRequested = true;
 				break;
 			case 53:
 				summonId = (int)value;
@@ -1227,7 +1227,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 				this.owner.partner = this.director.SummonPartner(this.owner, summonId, this.flyEffect.myTransform.position, value);
 				break;
 			case 8:
-				this.owner.SetTargetRate(this.effectArgs[i]);
+				this.owner.CoolDownAbility(this.effectArgs[i]);
 				break;
 			}
 			if (addStyle)
@@ -1242,12 +1242,12 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 				}
 			}
 		}
-		this.owner.RefreshAnimation();
+		this.owner.RefreshStats();
 	}
 
 	private bool IsProtected(CharBase unit)
 	{
-		if (unit.isSupport) {
+		if (unit.isBoss) {
 			if (this.sealsTarget || this.bindsTarget || this.capturesTarget)
 			{
 				return true;
@@ -1302,19 +1302,19 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 						addStyle = true;
 						break;
 					case 25:
-						if (!charBase.isSupport)
+						if (!charBase.isBoss)
 						{
 							addStyle = true;
 						}
 						break;
 					case 26:
-						if (charBase.isSupport)
+						if (charBase.isBoss)
 						{
 							addStyle = true;
 						}
 						break;
 					case 15:
-						charBase.SetGuard(false);
+						charBase.CancelAttack(false);
 						break;
 					case 34:
 						charBase.RemoveStatus(33);
@@ -1339,7 +1339,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 						this.DrawByIds(charBase);
 						break;
 					case 63:
-						charBase.StartCoroutine(charBase.SpecialAttackRoutine(this.effectArgs[j], this.data.Power));
+						charBase.StartCoroutine(charBase.SwapBodyMesh(this.effectArgs[j], this.data.Power));
 						break;
 					}
 					if (addStyle)
@@ -1365,7 +1365,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 						style.Scale = this.power;
 					}
 				}
-				charBase.RefreshAnimation();
+				charBase.RefreshStats();
 			}
 		}
 	}
@@ -1376,7 +1376,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		{
 			return unit.styleSlots[unit.styleSlotCount++];
 		}
-		Asserter.Report(false, "Adjust larger AE_Length");
+		Asserter.Assert(false, "Adjust larger AE_Length");
 		return null;
 	}
 
@@ -1499,7 +1499,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		}
 		if (canCapture)
 		{
-			unit.StartCoroutine(unit.CaptureRoutine(this.owner, duration, value));
+			unit.StartCoroutine(unit.KnockDown(this.owner, duration, value));
 		}
 		else
 		{
@@ -1612,6 +1612,6 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		{
 			return;
 		}
-		GameUtil.StopClip(this.audioSources, index);
+		GameUtil.StopSound(this.audioSources, index);
 	}
 }

@@ -66,7 +66,7 @@ public class AnimEventHandler : MonoBehaviour
 
         if (slot >= audioClips.Length)
         {
-            Asserter.Check(false, "The audio clip at index: " + slot + " not exist");
+            Asserter.Assert(false, "The audio clip at index: " + slot + " not exist");
             return;
         }
         bool isFounded = false;
@@ -87,7 +87,7 @@ public class AnimEventHandler : MonoBehaviour
         }
         if (!isFounded)
         {
-            Asserter.Check(false, "Enlarge AudioSouceLen");
+            Asserter.Assert(false, "Enlarge AudioSouceLen");
         }
     }
 
@@ -96,7 +96,7 @@ public class AnimEventHandler : MonoBehaviour
         GameObject o = GameObject.Find(objName);
         if (o == null)
         {
-            Asserter.Check(false, "Cannot find object: " + objName);
+            Asserter.Assert(false, "Cannot find object: " + objName);
             return;
         }
         GameUtil.ShowHide(o.transform, enable);
@@ -107,20 +107,20 @@ public class AnimEventHandler : MonoBehaviour
         string[] list = objectName_and_slot_and_layer.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
         if (list.Length < 2)
         {
-            Asserter.Check(false, "Wrong format: Must be in this format: objName,slot");
+            Asserter.Assert(false, "Wrong format: Must be in this format: objName,slot");
             return;
         }
         GameObject parent = GameObject.Find(list[0]);
         if (parent == null)
         {
 
-            Asserter.Check(false, "Cannot find object: " + list[0]);
+            Asserter.Assert(false, "Cannot find object: " + list[0]);
             return;
         }
         int slot = GameUtil.ParseInt(list[1]);
         if (slot >= effectsPool.Length)
         {
-            Asserter.Check(false, "The effect prefabs at index: " + slot + " not exist");
+            Asserter.Assert(false, "The effect prefabs at index: " + slot + " not exist");
             return;
         }
         SimpleEffect ef = effectsPool[slot];
@@ -140,26 +140,26 @@ public class AnimEventHandler : MonoBehaviour
         string[] list = objectName_and_animName.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
         if (list.Length != 2)
         {
-            Asserter.Check(false, "Wrong format: Must be in this format: objName,animName");
+            Asserter.Assert(false, "Wrong format: Must be in this format: objName,animName");
             return;
         }
         string objName = list[0];
         GameObject o = GameObject.Find(objName);
         if (o == null)
         {
-            Asserter.Check(false, "Cannot find object: " + list[0]);
+            Asserter.Assert(false, "Cannot find object: " + list[0]);
             return;
         }
         string animName = list[1];
         Animation anim = o.animation;
         if (anim == null)
         {
-            Asserter.Check(false, "No animation found for: " + objName);
+            Asserter.Assert(false, "No animation found for: " + objName);
             return;
         }
         if (anim[animName] == null)
         {
-            Asserter.Check(false, "Animation not exist: " + animName);
+            Asserter.Assert(false, "Animation not exist: " + animName);
             return;
         }
 

@@ -12,8 +12,5 @@ namespace App.Effects
 				Debug.LogError(message == null ? "Assertion failed" : "Assertion failed: " + message);
 			}
 		}
-		public static void Check(bool condition, string message) { Assert(condition, message); }
-		public static void Verify(bool condition, string message) { Assert(condition, message); }
-		public static void Report(bool condition, string message) { Assert(condition, message); }
 	}
 }

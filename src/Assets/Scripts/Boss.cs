@@ -41,7 +41,7 @@ public class Boss : Enemy
 	public override void Initialize(CharacterConfig config)
 	{
 		base.Initialize(config);
-		neverActive = true;
+		skipDeathAnim = true;
 		engaged = false;
 		CharacterPreset preset = config as CharacterPreset;
 		if (preset.PresetName != null)
@@ -132,7 +132,7 @@ public class Boss : Enemy
 				else if (!introFinished && host.playerCount == 1)
 				{
 					introFinished = true;
-					Disable();
+					CancelAbilities();
 					host.FinishBossCutscene(this, bossId);
 				}
 			}
@@ -216,7 +216,7 @@ public class Boss : Enemy
 	}
 
 	// The names the bosses use for members of CharBase. Once its health is spent (UpdateCooldown) a boss plays its last
-	// scene: Die stops after OnDeath (neverActive), it walks to its spot, plays its death, and when the scene is over it
+	// scene: Die stops after OnDeath (skipDeathAnim), it walks to its spot, plays its death, and when the scene is over it
 	// runs off (StartIntroAnimation, UpdateMovement) and leaves the battle once out of the field (ReachTarget).
 	protected BattleDirector host { get { return director; } }
 	protected GameData catalog { get { return gameData; } }
@@ -225,8 +225,6 @@ public class Boss : Enemy
 	protected Animation animations { get { return ANIMATION; } }
 	protected string idleAnimation { get { return IDLE_ANIM; } }
 	protected float distanceToWall { get { return factorRadius; } }
-	protected bool neverActive { get { return skipDeathAnim; } set { skipDeathAnim = value; } }
-	protected bool final { get { return keepAbilitiesOnDeath; } set { keepAbilitiesOnDeath = value; } }
 	protected bool hasAuthority { get { return GameUtil.IsServer(); } }
 	protected bool attackMode { get { return isCasting; } }
 	protected bool holdPosition { get { return holding; } set { holding = value; } }
@@ -235,12 +233,10 @@ public class Boss : Enemy
 	protected void FastBossMove(ref Vector3 destination, bool special) { MoveToPosition(ref destination, special); }
 	protected void CrossFadeAnimation(string animName) { CrossFadeAnim(animName); }
 	protected IEnumerator IntroCo() { return PlayDeathEffects(); }
-	protected void Disable() { CancelAbilities(); }
 	protected void StartIntroAnimation() { RunAway(); }
 	protected void UpdateMovement() { UpdatePush(); }
 	protected void ReachTarget() { Remove(); }
 	protected void EndCutscene() { FinishDeath(); }
-	protected void StopAbility(Ability ability) { ability.Cancel(); }
 
 	// true while the boss still walks to the spot it was sent to (MoveToPosition: 1, or 4 when forced)
 	protected bool IsForcedInWalkingState(bool animate)

@@ -671,7 +671,7 @@ public class CharBase : MonoBehaviour {
                   break;
                 }
               }
-              Asserter.Verify(found, "Cannot reference the ability: " + def.TriggerKey);
+              Asserter.Assert(found, "Cannot reference the ability: " + def.TriggerKey);
             }
           }
           break;
@@ -1045,7 +1045,7 @@ public class CharBase : MonoBehaviour {
     isMoving = false;
     if (ACTIVE && state == 0) {
       if (target) {
-        Asserter.Verify(false, null);
+        Asserter.Assert(false, null);
         state = 2;
       }
     }
@@ -2142,15 +2142,15 @@ public class CharBase : MonoBehaviour {
   }
 
   private void MoveAttackerSlot(int from, int to) {
-    Asserter.Verify(ATTACKER[to] == null, null);
-    Asserter.Verify(ATTACKER[from] != null, null);
+    Asserter.Assert(ATTACKER[to] == null, null);
+    Asserter.Assert(ATTACKER[from] != null, null);
     ATTACKER[to] = ATTACKER[from];
     ATTACKER[to].attackerSlot = to;
     ATTACKER[from] = null;
   }
 
   private void AddAttacker(CharBase attacker) {
-    Asserter.Verify(attacker.ACTIVE, null);
+    Asserter.Assert(attacker.ACTIVE, null);
     Vector3 position = aligned.position;
     float myX = position.x;
     float myZ = position.z;
@@ -2526,7 +2526,7 @@ public class CharBase : MonoBehaviour {
     CancelOtherAbilities();
     CancelAttack(true);
     if (ANIMATION[KNOCKDOWN_START_ANIM] != null) {
-      Asserter.Verify(duration > ANIMATION[KNOCKDOWN_START_ANIM].length, null);
+      Asserter.Assert(duration > ANIMATION[KNOCKDOWN_START_ANIM].length, null);
       if (hasBeenHitInEyes) {
         StopAnim(BE_HIT_EYES_ANIM);
       }
@@ -2690,7 +2690,7 @@ public class CharBase : MonoBehaviour {
     }
   }
 
-  private void Unregister() {
+  public void Unregister() {
     director.ClearTargetsOn(this);
     SetTarget(null);
     Asserter.Assert(attackerSlot == -1, null);
@@ -2944,10 +2944,8 @@ public class CharBase : MonoBehaviour {
   public bool isPlayer { get { return isHero; } }
   public bool isLeader { get { return characterInformation.IsBoss; } }
   public bool isBoss { get { return characterInformation.IsBoss; } }
-  public bool isSupport { get { return characterInformation.IsBoss; } }
   public bool isLinked { get { return isMarked; } }
   public bool isVanished { get { return syncFlip; } set { syncFlip = value; } }
-  public bool canGuard { get { return isAttacking; } }
   public bool canTurn { get { return enteredField; } set { enteredField = value; } }
   public bool hitsAtRoot { get { return isMelee; } }
   public Animation anim { get { return ANIMATION; } }
@@ -2984,26 +2982,18 @@ public class CharBase : MonoBehaviour {
   public bool isFacingLeft() { return IsFacingLeft(); }
   public void PlayAnimation(string animName, PlayMode playMode = PlayMode.StopSameLayer) { PlayAnim(animName, playMode); }
   public void CrossFade(string animName) { CrossFadeAnim(animName); }
-  public void RewindAnimation(string animName) { StopAnim(animName); }
-  public void RefreshAnimation() { RefreshStats(); }
   public void RemoveStatus(int layer) { EndBuff(layer); }
-  public void SetGuard(bool stopAnim) { CancelAttack(stopAnim); }
   public void ResetPose() { PlayIdle(); }
   public bool IsPosing() { return animSetting != Settings.Idle; }
   public void LockTarget(CharBase other) { FaceCharacter(other); }
   public void SetNavMode(int mode) { noAutoTarget = mode != 0; }
   public Vector3 GetApproachPoint(CharBase other) { return GetApproachPosition(other); }
   public void Knockback(CharBase attacker, float force) { KnockBack(attacker, force); }
-  public IEnumerator CaptureRoutine(CharBase attacker, float duration, float force) { return KnockDown(attacker, duration, force); }
-  public IEnumerator SpecialAttackRoutine(string nodeName, float duration) { return SwapBodyMesh(nodeName, duration); }
   public void BeginChannel(CharBaseGotHitNotifier notifier, CharBase[] targets, int count, float speed, string animName) { StartCharge(notifier, targets, count, speed, animName); }
   public void EndChannel() { EndCharge(); }
   public void PrepareDespawn() { LoadTeleportEffect(); }
   public void Reappear() { ResetScale(); }
   public void ReleasePartner() { ReleasePet(); }
-  public void SetTargetRate(string abilityName) { CoolDownAbility(abilityName); }
-  public void SwapForm() { retargetRequested = true; }
-  public void DetachShadow() { Unregister(); }
   public void DetachAura() { ClearBuffs(); }
   public void PlayVictory() { Select(); }
   public void PlayRetreat() { Retreat(); }

@@ -37,9 +37,9 @@ public class EvilChief : Boss
 
 	public override void Initialize(CharacterConfig config)
 	{
-		final = true;
+		keepAbilitiesOnDeath = true;
 		sceneIndex = Array.IndexOf(catalog.unitIds, "ECC");
-		Asserter.Check(sceneIndex != -1, null);
+		Asserter.Assert(sceneIndex != -1, null);
 		base.Initialize(config);
 		chaos = all[0];
 		wall = all[1];
@@ -120,7 +120,7 @@ public class EvilChief : Boss
 			}
 			endChief = true;
 			engaged = true;
-			Disable();
+			CancelAbilities();
 			chaos.isSelectable = false;
 			chaos.despawnsTarget = true;
 			chaos.StartCoolDown(true);
@@ -165,7 +165,7 @@ public class EvilChief : Boss
 		{
 			if (hasAuthority)
 			{
-				StopAbility(chaos);
+				chaos.Cancel();
 				ReleaseMinions();
 			}
 		}
@@ -211,7 +211,7 @@ public class EvilChief : Boss
 			z = host.arenaFarZ + distanceToWall;
 			break;
 		default:
-			Asserter.Check(false, null);
+			Asserter.Assert(false, null);
 			x = 0f;
 			z = 0f;
 			break;

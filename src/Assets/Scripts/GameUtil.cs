@@ -69,7 +69,6 @@ namespace App.Effects
 				array[i] = value;
 			}
 		}
-		public static void FillArray<T>(T[] array, T value) { Fill<T>(array, value); }
 		//
 		public static T[] CreateArray<T>(int count) where T : new()
 		{
@@ -90,7 +89,6 @@ namespace App.Effects
 			}
 			return sequence;
 		}
-		public static int[] Range(int count, int start) { return CreateSequence(count, start); }
 		//
 		public static void Shuffle(int[] array)
 		{
@@ -298,8 +296,6 @@ namespace App.Effects
 		{
 			AttachClip(owner, sources, index, BattleDirector.SoundPathPrefix, clipName, false);
 		}
-		public static void AssignClip(GameObject owner, AudioSource[] sources, int index, string clipName) { AttachSound(owner, sources, index, clipName); }
-		public static void SetupSound(GameObject owner, AudioSource[] sources, int index, string clipName) { AttachSound(owner, sources, index, clipName); }
 		// music plays on in a loop
 		public static void SetupMusic(GameObject owner, AudioSource[] sources, int index, string clipName)
 		{
@@ -326,7 +322,6 @@ namespace App.Effects
 				source.Play();
 			}
 		}
-		public static void PlayAudio(AudioSource[] sources, int index, bool restart) { PlaySound(sources, index, restart); }
 		public static void PlayClip(AudioSource[] sources, int index, bool loop)
 		{
 			if (sources[index] != null)
@@ -343,7 +338,5 @@ namespace App.Effects
 				sources[index].Stop();
 			}
 		}
-		public static void StopAudio(AudioSource[] sources, int index) { StopSound(sources, index); }
-		public static void StopClip(AudioSource[] sources, int index) { StopSound(sources, index); }
 	}
 }

@@ -705,14 +705,14 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		#endregion
 		
 		GameUtil.SetupMusic(gameObject, squeaky, BACK, state);
-		GameUtil.SetupSound(gameObject, sfx, BACK, "menuOthers");
-		GameUtil.SetupSound(gameObject, sfx, FRONT, "saloonDoor");
-		GameUtil.SetupSound(gameObject, sfx, 2, "Battle");
-		GameUtil.SetupSound(gameObject, sfx, 3, "goBattle");
-		GameUtil.SetupSound(gameObject, sfx, 4, "equip");
-		GameUtil.SetupSound(gameObject, sfx, 5, "shopBuySell");
-		GameUtil.SetupSound(gameObject, sfx, 6, "shopBuySell");
-		GameUtil.SetupSound(gameObject, sfx, 7, "learn");
+		GameUtil.AttachSound(gameObject, sfx, BACK, "menuOthers");
+		GameUtil.AttachSound(gameObject, sfx, FRONT, "saloonDoor");
+		GameUtil.AttachSound(gameObject, sfx, 2, "Battle");
+		GameUtil.AttachSound(gameObject, sfx, 3, "goBattle");
+		GameUtil.AttachSound(gameObject, sfx, 4, "equip");
+		GameUtil.AttachSound(gameObject, sfx, 5, "shopBuySell");
+		GameUtil.AttachSound(gameObject, sfx, 6, "shopBuySell");
+		GameUtil.AttachSound(gameObject, sfx, 7, "learn");
 		
 		if (LoadingScript.pendingLoadLevel == -1)
 		{
@@ -4754,13 +4754,13 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		
 		if (!squeaky[index].isPlaying)
 		{
-			GameUtil.PlayAudio(squeaky, index, false);
+			GameUtil.PlaySound(squeaky, index, false);
 		}
 	}
 	
 	public void StopMusic (int index)
 	{
-		GameUtil.StopAudio(squeaky, index);
+		GameUtil.StopSound(squeaky, index);
 	}
 	
 	public void PlaySound (int index)
@@ -4770,7 +4770,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 			return;
 		}
 		
-		GameUtil.PlayAudio(sfx, index, false);
+		GameUtil.PlaySound(sfx, index, false);
 	}
 	#endregion
 	

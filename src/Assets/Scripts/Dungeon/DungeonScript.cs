@@ -268,7 +268,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 	public static readonly Quaternion CameraTiltUp = Quaternion.Euler( CameraTiltAngle, 0, 0);
 	
 	public static Color HighlightColor = new Color(0.25f, 0.25f, 0.25f);
-	private static int[] dialogTypes = GameUtil.Range(Math.Max(6, Math.Max(4, 10)), 0);
+	private static int[] dialogTypes = GameUtil.CreateSequence(Math.Max(6, Math.Max(4, 10)), 0);
 	
 	public void dialogStarted(bool useUpperDialog)
 	{

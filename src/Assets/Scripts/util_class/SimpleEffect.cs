@@ -510,7 +510,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
 			//
 			watchHitDetector = false;
 			//
-			GameUtil.FillArray<CharBase>(charBaseDontHitList, null);
+			GameUtil.Fill<CharBase>(charBaseDontHitList, null);
 			watchDontHitDetectorListSize = 0;
 		}
     }
@@ -815,7 +815,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
 		if (ownerNodeName != null)
 		{
 			ownerTransform = owner_.handControlNode.Find(ownerNodeName);
-			Asserter.Verify(ownerTransform != null, null);
+			Asserter.Assert(ownerTransform != null, null);
 		}
 		if (ownerTransform == null)
 		{
@@ -831,7 +831,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
 			if (targetNodeName != null)
 			{
 				targetTransform = target_.handControlNode.Find(targetNodeName);
-				Asserter.Verify(targetTransform != null, null);
+				Asserter.Assert(targetTransform != null, null);
 			}
 			if (targetTransform == null)
 			{
