@@ -202,12 +202,12 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 
 	private bool IsAllyTargetType(int targetType)
 	{
-		return targetType >= 2 && !(targetType > 3);
+		return targetType >= 2 && targetType <= 3;
 	}
 
 	private bool IsEnemyTargetType(int targetType)
 	{
-		return targetType >= 4 && !(targetType > 6);
+		return targetType >= 4 && targetType <= 6;
 	}
 
 	public IEnumerator RunAbility() {
@@ -656,7 +656,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 
 	private void AcquireTarget(bool allies, bool enemies)
 	{
-		Asserter.Assert(allies ? true : enemies, null);
+		Asserter.Assert(allies || enemies, null);
 
 		if (!this.isCancelled && this.target == null) {
 			if (allies) {

@@ -86,7 +86,7 @@ public class Boss : Enemy
 	public override void UpdateCooldown()
 	{
 		base.UpdateCooldown();
-		if (!(health <= 0f))
+		if (health > 0f)
 		{
 			return;
 		}

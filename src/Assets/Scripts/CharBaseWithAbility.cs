@@ -6,7 +6,6 @@ public class CharBaseWithAbility : CharBase {
   protected void ApplyAbilityList(int[] abilityIds, AbilityDef[] abilities, bool[] passiveFlags, bool[] activeFlags, string iconName) {
     int index, abilityIndex;
     int count = abilityIds.Length;
-    int slot;
    	
     index = 0;
       for (; index < count; index++) {
@@ -18,9 +17,7 @@ public class CharBaseWithAbility : CharBase {
           AbilityDef passive = abilities[abilityIndex];
 
           if (passive.IsPassive) {
-            AbilityDef[] passiveList = this.abilityDefs;
-            this.abilityDefCount = (slot = this.abilityDefCount) + 1;
-            passiveList[slot] = passive;
+            this.abilityDefs[this.abilityDefCount++] = passive;
           }
         }
       }
@@ -37,9 +34,7 @@ public class CharBaseWithAbility : CharBase {
           if (!active.IsPassive) {
             Ability ability = this.CreateAbility(active);
             ability.stepCount = this.abilityNum;
-            Ability[] abilityList = this.all;
-            this.abilityNum = (slot = this.abilityNum) + 1;
-            abilityList[slot] = ability;
+            this.all[this.abilityNum++] = ability;
             if (iconName != null) {
               ability.LoadIcon(iconName);
             }

@@ -54,7 +54,7 @@ public class DrKnox : Boss
 		float x;
 		if (GameUtil.IsServer())
 		{
-			x = (0f - host.arenaHalfWidth) + distanceToWall;
+			x = -host.arenaHalfWidth + distanceToWall;
 		}
 		else
 		{

@@ -114,7 +114,7 @@ public class EvilChief : Boss
 		base.ChangeHp(delta, isDamage, rangedDamage);
 		if (heroChief)
 		{
-			if (!(health <= 0f) || endChief)
+			if (health > 0f || endChief)
 			{
 				return;
 			}
@@ -181,7 +181,7 @@ public class EvilChief : Boss
 				EvilChief evilChief = backups[i];
 				if (evilChief != null)
 				{
-					evilChief.ChangeHp(0f - backups[i].health * 2f, true, true);
+					evilChief.ChangeHp(-backups[i].health * 2f, true, true);
 				}
 			}
 			backups = null;
@@ -195,7 +195,7 @@ public class EvilChief : Boss
 		switch (index)
 		{
 		case 0:
-			x = (0f - host.arenaHalfWidth) + distanceToWall;
+			x = -host.arenaHalfWidth + distanceToWall;
 			z = host.arenaNearZ - 3.5f * distanceToWall;
 			break;
 		case 1:
@@ -203,7 +203,7 @@ public class EvilChief : Boss
 			z = host.arenaNearZ - 3.5f * distanceToWall;
 			break;
 		case 2:
-			x = (0f - host.arenaHalfWidth) + distanceToWall;
+			x = -host.arenaHalfWidth + distanceToWall;
 			z = host.arenaFarZ + distanceToWall;
 			break;
 		case 3:

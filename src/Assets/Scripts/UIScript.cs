@@ -3128,9 +3128,9 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 	
 	void RecruitListArrowUpdate ()
 	{
-		bool flag = recruitNumRecruitList > 1;
-		recruitLeftArrow.enabled = flag;
-		recruitRightArrow.enabled = flag;
+		bool canScroll = recruitNumRecruitList > 1;
+		recruitLeftArrow.enabled = canScroll;
+		recruitRightArrow.enabled = canScroll;
 		
 		Occupation character = GetSelectedCharacter();
 		
@@ -4202,7 +4202,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 	bool FindCharacterRendererIndex (SkinnedMeshRenderer[] itemSet, Transform findItem, ref int chosenIndex, out bool changed)
 	{
 		int targetIndex = chosenIndex;
-		bool flag = false;
+		bool found = false;
 		
 		int max = itemSet.Length;
 		for (int index = 0; index < max; ++index)
@@ -4210,7 +4210,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 			if (itemSet[index].transform == findItem)
 			{
 				targetIndex = index;
-				flag = true;
+				found = true;
 				break;
 			}
 		}
@@ -4225,7 +4225,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 			changed = false;
 		}
 		
-		return flag;
+		return found;
 	}
 	
 	#region portraits

@@ -456,42 +456,42 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		ResetTurnState();
 		CloseMenus();
 		
-		bool flag;
+		bool anyBusy;
 		do
 		{
 			yield return new WaitForSeconds(0.15f);
-			flag = false;
-			for (int index = 0; index < PlayerCount && !flag; index++)
+			anyBusy = false;
+			for (int index = 0; index < PlayerCount && !anyBusy; index++)
 			{
 				Player player = Players[index];
 				if (player.isAlive)
 				{
 					if (!player.IsIdle() || player.IsActing())
 					{
-						flag = true;
+						anyBusy = true;
 					}
 				}
 				else
 				{
-					flag = true;
+					anyBusy = true;
 				}
 			}
-			for (int index = 0; index < PetCount && !flag; index++)
+			for (int index = 0; index < PetCount && !anyBusy; index++)
 			{
 				Pet pet = Pets[index];
 				if (pet.isAlive)
 				{
 					if (!pet.IsIdle() || pet.IsActing())
 					{
-						flag = true;
+						anyBusy = true;
 					}
 				}
 				else
 				{
-					flag = true;
+					anyBusy = true;
 				}
 			}
-		} while (flag);
+		} while (anyBusy);
 		
 		while (holdTurn)
 		{
