@@ -146,9 +146,9 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			character.PrepareDespawn();
 		}
 
-		UnityEngine.Object tmp1 = UnityEngine.Resources.Load(this.data.HitEffect);
-		UnityEngine.Object tmp2 = UnityEngine.Resources.Load(this.data.SecondEffect);
-		UnityEngine.Object tmp3 = UnityEngine.Resources.Load(this.data.AffectEffect);
+		UnityEngine.Resources.Load(this.data.HitEffect);
+		UnityEngine.Resources.Load(this.data.SecondEffect);
+		UnityEngine.Resources.Load(this.data.AffectEffect);
 		GameUtil.AttachSound(character.gameObject, this.audioSources, 0, this.data.StartSound);
 		GameUtil.AttachSound(character.gameObject, this.audioSources, 1, this.data.CastSound);
 		GameUtil.AttachSound(character.gameObject, this.audioSources, 2, this.data.ReleaseSound);

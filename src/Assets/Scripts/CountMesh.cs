@@ -24,7 +24,7 @@ public class CountMesh : MonoBehaviour, CanObfusMethod
 
     void Awake()
     {
-        myRenderer  = (Renderer)renderer;
+        myRenderer  = renderer;
         mesh = GetComponent<MeshFilter>().mesh;
         vertices = new Vector3[24];
         uvs = new Vector2[24];

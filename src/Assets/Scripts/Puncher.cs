@@ -41,8 +41,8 @@ public class Puncher : MonoBehaviour, CanObfusMethod {
 		enabled = true;
 	}
 	
-	public static void CaptureScale (SkinnedMeshRenderer object1){
-		Puncher doll = object1.bones [0].GetComponent<Puncher> ();
+	public static void CaptureScale (SkinnedMeshRenderer skin){
+		Puncher doll = skin.bones [0].GetComponent<Puncher> ();
 		doll.updateOrgScale ();
 	}
 	
@@ -51,20 +51,20 @@ public class Puncher : MonoBehaviour, CanObfusMethod {
 		doll.updateOrgScale ();
 	}
 	
-	public static void Punch (SkinnedMeshRenderer object1, float x,float y, float z, float t, bool isUpdateOrg = false){
-		Puncher doll = object1.bones[0].GetComponent<Puncher> ();
+	public static void Punch (SkinnedMeshRenderer skin, float x,float y, float z, float t, bool isUpdateOrg = false){
+		Puncher doll = skin.bones[0].GetComponent<Puncher> ();
 		if (isUpdateOrg) doll.updateOrgScale ();
 		doll.StartPunch (x, y, z, t);
 	}
 	
-	public static void Punch (Transform t, float x,float y, float z, float t2, bool isUpdateOrg = false){
+	public static void Punch (Transform t, float x,float y, float z, float time, bool isUpdateOrg = false){
 		Puncher doll = t.GetComponent<Puncher> ();
 		if (isUpdateOrg) doll.updateOrgScale ();
-		doll.StartPunch (x, y, z, t2);
+		doll.StartPunch (x, y, z, time);
 	}
 	
-	public static void StopPunch (SkinnedMeshRenderer object1){
-		Puncher doll = object1.bones [0].GetComponent<Puncher> ();
+	public static void StopPunch (SkinnedMeshRenderer skin){
+		Puncher doll = skin.bones [0].GetComponent<Puncher> ();
 		doll.enabled = false;
 	}
 	

@@ -978,37 +978,37 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 						
 						dragItem.position = new Vector3(pos.x + selectDt.x, pos.y + selectDt.y, -2f);
 
-						bool tempFlag = true;
+						bool noDropTarget = true;
 						
 						if (Physics.Raycast(ray, out hit, 30.0f, 1 << 10))
 						{
 							objHit = hit.transform;
 							
-							int index1 = FindRendererIndex(eqItems, objHit);
-							if (index1 != -1)
+							int hitIndex = FindRendererIndex(eqItems, objHit);
+							if (hitIndex != -1)
 							{
-								if (!hasDragOutItem || selectedItemFromIndex != index1)
+								if (!hasDragOutItem || selectedItemFromIndex != hitIndex)
 								{
-									SetCanDragToItem(eqItems[index1], true, true, true);
-									tempFlag = false;
+									SetCanDragToItem(eqItems[hitIndex], true, true, true);
+									noDropTarget = false;
 								}
 							}
 							
-							if (index1 == -1)
+							if (hitIndex == -1)
 							{
-								index1 = FindRendererIndex(eqEquipmentSlots, objHit);
-								if (index1 != -1)
+								hitIndex = FindRendererIndex(eqEquipmentSlots, objHit);
+								if (hitIndex != -1)
 								{
-									if (hasDragOutItem || selectedItemFromIndex != index1)
+									if (hasDragOutItem || selectedItemFromIndex != hitIndex)
 									{
-										SetCanDragToItem(eqEquipmentSlots[index1], false, true, true);
-										tempFlag = false;
+										SetCanDragToItem(eqEquipmentSlots[hitIndex], false, true, true);
+										noDropTarget = false;
 									}
 								}
 							}
 						}
 						
-						if (tempFlag)
+						if (noDropTarget)
 						{
 							SetCanDragToItem(null, true, false, true);
 						}

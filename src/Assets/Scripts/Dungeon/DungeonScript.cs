@@ -322,7 +322,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 			));
 		
 		iTween.Stop(introStroke.gameObject);
-		Coroutine foor = Owner.StartCoroutine(DialogEndRoutine(0.5f));
+		Owner.StartCoroutine(DialogEndRoutine(0.5f));
 		if (!gameData.IsSaving) GameUtil.AfterDialog();
 	}
 	
