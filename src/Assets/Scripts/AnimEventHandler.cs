@@ -59,7 +59,7 @@ public class AnimEventHandler : MonoBehaviour
 
     public void playAudio(int slot)
     {
-        if (!GameData.checkSystem())
+        if (!GameData.IsSoundEnabled())
         {
             return;
         }

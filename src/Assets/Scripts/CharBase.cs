@@ -380,8 +380,8 @@ public class CharBase : MonoBehaviour {
   public virtual void Initialize() {
     Asserter.Assert(true, null);
     Asserter.Assert(true, null);
-    gameData = GameData.Instance();
-    director = BattleDirector.Instance();
+    gameData = GameData.GetInstance();
+    director = BattleDirector.GetInstance();
 
     aligned = transform;
     alignedNode = aligned.Find("aligned");

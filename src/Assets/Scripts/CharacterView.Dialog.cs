@@ -21,7 +21,7 @@ namespace App.Effects{
 		public CharacterView (BattleDirector a){
 			director = a;
 			dialogHandler = a;
-			gameData = GameData.Get();
+			gameData = GameData.GetInstance();
 			Transform frame = GameObject.Find("DialogFrame").transform;
 			material = frame.Find("portrait").renderer.material;
 			labelTransform = frame.Find("text");

@@ -18,7 +18,7 @@ public class HeadBlowScript : SimpleEffect {
 	}
 	
 	public override void Launch (){
-		BattleDirector director = BattleDirector.Instance ();
+		BattleDirector director = BattleDirector.GetInstance ();
 		base.Launch ();
 		SetParent (director.CurrentStage);
 		startPosY = myTransform.position.y;

@@ -490,7 +490,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		multipleTouched = TouchInput.GetSingletonInstance();
 		
 		GameData.SetupSession(simpleEffectCSV, itemCSV, playerAbilityCSV, enemyAbilityCSV, playerClassBaseStatCSV, enemyClassBaseStatCSV, playerCSV, petCSV, enemyIDTxt, enemyCSV, stageCSV, arenaCSV);
-		sess = GameData.GetSession();
+		sess = GameData.GetInstance();
 		sess.SetupHousePointer();
 		
 		hints = GameUtil.GetParseCSV(hintsCSV.text, 1, true);

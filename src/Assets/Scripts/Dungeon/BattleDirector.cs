@@ -23,11 +23,6 @@ public sealed partial class BattleDirector {
 		return ds;
 	}
 
-	public static BattleDirector Instance()
-	{
-		return GetInstance();
-	}
-
 	public static void SkipIntro()
 	{
 		UIScript.previousSceneIsTitle = true;

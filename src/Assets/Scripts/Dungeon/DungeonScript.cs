@@ -1088,7 +1088,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		public IntroSequence(BattleDirector a)
 		{
 			director = a;
-			data = GameData.Get();
+			data = GameData.GetInstance();
 			offscreenPos = new Vector3(-director.PlayerSpacing - 10f, 0f, 0f);
 			moveMarker = UnityEngine.Object.Instantiate(director.Prefabs.moveToTrans) as Transform;
 			moveMarker.position = offscreenPos;

@@ -12,7 +12,7 @@ public class OpeningScript : MonoBehaviour {
 	//
 	public void Awake()
 	{
-		touchQuerier = TouchInput.GetInstance();
+		touchQuerier = TouchInput.GetSingletonInstance();
 		//
 		GameUtil.PrepareScene();
 		//

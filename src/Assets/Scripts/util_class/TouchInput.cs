@@ -24,11 +24,6 @@ namespace App.Effects
 			return instance;
 		}
 		
-		public static TouchInput GetInstance ()
-		{
-			return GetSingletonInstance();
-		}
-		
 		public int TouchCount
 		{
 			get { return touchFingerCnt; }

@@ -109,29 +109,9 @@ namespace App.Effects
       return GameData.instance;
     }
 
-    public static GameData Instance()
-    {
-      return GameData.GetInstance();
-    }
-
-    public static GameData Get()
-    {
-      return GameData.GetInstance();
-    }
-
-    public static GameData GetSession()
-    {
-      return GameData.GetInstance();
-    }
-
     public static bool IsSoundEnabled()
     {
       return GameData.GetInstance().IsSoundOn;
-    }
-
-    public static bool checkSystem()
-    {
-      return GameData.IsSoundEnabled();
     }
 
     private void LoadSettings()
