@@ -14,9 +14,9 @@ public class BattleTests
 		World.Start(4);
 		GameData data = GameData.GetInstance();
 		data.NewGame();
-		data.IsSaving = false;
+		data.IsTutorial = false;
 		data.LastLevel = stage;
-		data.IsDirty = arena;
+		data.IsArena = arena;
 		if (jakeAlone)
 		{
 			data.Team[1] = -1;
@@ -185,7 +185,7 @@ public class BattleTests
 		}
 		RunUntil(() => Application.loadedLevel == 4, 20f);
 		data.Load();
-		int kills = data.bestScores[0];
+		int kills = data.ArenaBestKills[0];
 		Assert.InRange(kills, 10, 12);
 		Assert.Equal(500 + kills * data.ArenaStates[0].StateTarget, data.coins);
 		Assert.Contains(Enumerable.Range(0, 4).SelectMany(data.GetInventory), id => id > 0);

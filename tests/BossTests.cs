@@ -18,12 +18,12 @@ public class BossTests
 		string prefs = World.Start(4);
 		GameData data = GameData.GetInstance();
 		data.NewGame();
-		data.IsSaving = false;
+		data.IsTutorial = false;
 		data.LastLevel = stage;
 		for (int index = 0; index < GameData.TeamCount; index++)
 		{
 			data.Recruited[index] = data.Team[index] = index;
-			data.Players[index].Level = data.SkillRecords.Length - 1;
+			data.Players[index].Level = data.PlayerClassStats.Length - 1;
 			data.Players[index].Recalculate();
 		}
 		data.Save();
@@ -75,7 +75,7 @@ public class BossTests
 		Assert.Equal(next, Application.loadedLevel);
 		GameData data = GameData.GetInstance();
 		data.Load();
-		Assert.True(data.clearedLevels[stage]);
+		Assert.True(data.Passed[stage]);
 		Assert.Empty(World.Errors());
 	}
 

@@ -89,11 +89,11 @@ public class DialogTests
 		Assert.Equal(10, lines.Count);
 		Assert.Equal(new[] { MoveLine, AttackLine, AbilityLine }, pointed.OrderBy(line => lines.IndexOf(line)));
 		Assert.Equal(4, Application.loadedLevel);
-		Assert.True(GameData.GetInstance().clearedLevels[0]);
+		Assert.True(GameData.GetInstance().Passed[0]);
 		Assert.Equal(new string[0], World.Errors());
 		World.Start(4, prefs);
-		Assert.True(GameData.GetInstance().clearedLevels[0]);
-		Assert.True(GameData.GetInstance().IsTutorialDone);
+		Assert.True(GameData.GetInstance().Passed[0]);
+		Assert.True(GameData.GetInstance().BattleWon);
 	}
 
 	// 2: an ordinary battle's stage with a speaker (Dusty Road: the Sheriff) opens its dialog once the
@@ -104,7 +104,7 @@ public class DialogTests
 		string prefs = World.Start(4);
 		GameData sess = GameData.GetInstance();
 		sess.NewGame();
-		sess.IsSaving = false;
+		sess.IsTutorial = false;
 		sess.LastLevel = 1;
 		sess.Save();
 		World.Start(1, prefs);

@@ -28,7 +28,7 @@ public class SaveTests
 		NewGame();
 		GameData sess = GameData.GetInstance();
 		Assert.Equal(3, Application.loadedLevel);
-		Assert.True(sess.IsSaving);
+		Assert.True(sess.IsTutorial);
 		Assert.Equal(new[] { 0, 1, -1, -1 }, sess.Team);
 		Assert.Equal(GameData.StartMoney, sess.Money);
 		Assert.True(GameData.HasSave(2));
@@ -52,7 +52,7 @@ public class SaveTests
 		Assert.Equal(123, sess.coins);
 		Assert.Equal(new[] { 0, 1, 2, -1 }, sess.Team);
 		Assert.Equal(2, sess.Recruited[2]);
-		Assert.True(sess.clearedLevels[5]);
+		Assert.True(sess.Passed[5]);
 		Assert.False(sess.IsMusicOn);
 		Assert.Equal(4, Application.loadedLevel);
 		Assert.Empty(World.Errors());

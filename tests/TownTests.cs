@@ -13,7 +13,7 @@ public class TownTests
 	{
 		string prefs = World.Start(4);
 		GameData sess = GameData.GetInstance();
-		sess.IsSaving = false;
+		sess.IsTutorial = false;
 		if (setup != null)
 		{
 			setup(sess);
@@ -272,7 +272,7 @@ public class TownTests
 		World.Start(4, prefs);
 		Assert.Equal(1, Sess.MapSelectedIndex);
 		Assert.Equal(1, Sess.LastLevel);
-		Assert.False(Sess.IsNightMode);
+		Assert.False(Sess.MapSelectedIsArena);
 	}
 
 	// 9 hints
@@ -304,13 +304,13 @@ public class TownTests
 			World.Tap("Tn_Shop");
 		}
 		Assert.Equal("That's all, partner. Good luck out there!", Text("TownHintsBottom/HintsText"));
-		Assert.True(Sess.IsSaving);
+		Assert.True(Sess.IsTutorial);
 		World.Tap("Tn_Shop");
-		Assert.False(Sess.IsSaving);
+		Assert.False(Sess.IsTutorial);
 		Assert.StartsWith("Welcome to town!", Text("TownHintsFull/HintsText"));
 		Assert.Empty(World.Errors());
 		World.Start(4, prefs);
-		Assert.False(Sess.IsSaving);
+		Assert.False(Sess.IsTutorial);
 		World.Tap("Tn_Shop");
 		Assert.Equal("Sh_coin", StandIn.Find("Text of coin").transform.parent.name);
 	}

@@ -1181,7 +1181,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		for (int i = 0; i < keys.Length; i++)
 		{
 			string key = keys[i];
-			int index = Array.IndexOf<string>(data.SaveKeys, key);
+			int index = Array.IndexOf<string>(data.UnitIds, key);
 			Asserter.Assert(index != -1, null);
 			ids[i] = index;
 		}

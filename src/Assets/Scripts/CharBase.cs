@@ -1001,7 +1001,7 @@ public class CharBase : MonoBehaviour {
     if (isCasting) {
       return;
     }
-    if (!director.IsTurnActive && !gameData.IsSaving) {
+    if (!director.IsTurnActive && !gameData.IsTutorial) {
       if (!enteredField) {
         if (isHero) {
           if (state == 0 || state == 2) {
@@ -1607,7 +1607,7 @@ public class CharBase : MonoBehaviour {
       }
       moving = false;
     }
-    if (director.IsDialogActive || gameData.IsSaving) {
+    if (director.IsDialogActive || gameData.IsTutorial) {
       idleTimer = -1f;
     } else if (moving) {
       idleTimer = 0.2f;

@@ -26,7 +26,7 @@ public class Enemy : CharBaseWithAbility {
     }
 		all = new Ability[30];
 		abilityDefs = new AbilityDef[30];
-    ApplyAbilityList(preset.AbilityIds, gameData.ItemStacks, preset.AbilityEnabled, preset.AbilityEnabled, null);
+    ApplyAbilityList(preset.AbilityIds, gameData.EnemyAbilities, preset.AbilityEnabled, preset.AbilityEnabled, null);
   }
   protected override void ResetStats() {
     base.ResetStats();

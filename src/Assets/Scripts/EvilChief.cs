@@ -38,7 +38,7 @@ public class EvilChief : Boss
 	public override void Initialize(CharacterConfig config)
 	{
 		keepAbilitiesOnDeath = true;
-		sceneIndex = Array.IndexOf(catalog.unitIds, "ECC");
+		sceneIndex = Array.IndexOf(catalog.UnitIds, "ECC");
 		Asserter.Assert(sceneIndex != -1, null);
 		base.Initialize(config);
 		chaos = all[0];

@@ -742,7 +742,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		
 		UpdateByCurrSession();
 
-		if (sess.IsSaving)
+		if (sess.IsTutorial)
 		{
 			tutorial = new TutorialController(this);
 			tutorial.Begin();
@@ -752,7 +752,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 	void UpdateByCurrSession ()
 	{
 		mapCurrPageView = sess.CurrentChapter;
-		mapSelectedIsArena = sess.IsNightMode;
+		mapSelectedIsArena = sess.MapSelectedIsArena;
 		mapSelectedPinIndex = sess.MapSelectedIndex;
 		
 		uiMapRoot.localPosition = mapRootOrigPos;
@@ -797,7 +797,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 			cnt = 1;
 		} 
 
-		if (!sess.IsSaving && Input.GetKeyDown(KeyCode.Escape) && sceneIsTransitioning == 0 && !hasDialogState)
+		if (!sess.IsTutorial && Input.GetKeyDown(KeyCode.Escape) && sceneIsTransitioning == 0 && !hasDialogState)
 		{
 			if (currentPropertyObj == uiLoadSave)
 			{
@@ -823,7 +823,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 				continue;
 			}
 			
-			if (sess.IsSaving && tutorial != null)
+			if (sess.IsTutorial && tutorial != null)
 			{
 				if (currentPropertyObj != uiLoadSave)
 				{
@@ -1068,8 +1068,8 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 									
 									if (selectedItemFromIndex == 1 || selectedItemFromIndex == 2)
 									{
-										ItemData equippedItem = sess.EnemyRecords[equipment[selectedItemFromIndex]];
-										ItemData inventoryItem = sess.EnemyRecords[inventory[inventoryIndex]];
+										ItemData equippedItem = sess.Items[equipment[selectedItemFromIndex]];
+										ItemData inventoryItem = sess.Items[inventory[inventoryIndex]];
 										sameType = equippedItem.ItemType == inventoryItem.ItemType;
 									}
 									else
@@ -1093,7 +1093,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 							
 							if (slotIndex != -1)
 							{
-								ItemData item = sess.EnemyRecords[draggingItemIndex];
+								ItemData item = sess.Items[draggingItemIndex];
 								if (IsSlotForItem(slotIndex, item))
 								{
 									Occupation character = GetSelectedCharacter();
@@ -1650,7 +1650,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		ItemData item = null;
 		if (selectedItemIndex > 0)
 		{
-			item = sess.EnemyRecords[selectedItemIndex];
+			item = sess.Items[selectedItemIndex];
 		}
 		
 		if (item != null)
@@ -1880,7 +1880,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		{
 			if (visitedMapGoRenderer.enabled)
 			{
-				sess.IsDirty = mapSelectedIsArena;
+				sess.IsArena = mapSelectedIsArena;
 				sess.LastLevel = mapSelectedPinIndex;
 				PlaySound(3);
 				StartCoroutine(PunchThenCallback(visitedMapGoRenderer, new Callback(GoToBattle), null, false));
@@ -3299,7 +3299,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 	
 	bool CanUseItem (int itemId)
 	{
-		ItemData item = sess.EnemyRecords[itemId];
+		ItemData item = sess.Items[itemId];
 		return CanUseItem(item);
 	}
 	
@@ -3333,7 +3333,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 	{
 		if (show && selectedItemIndex > 0 && hasDragOutItem)
 		{
-			ItemData item = sess.EnemyRecords[selectedItemIndex];
+			ItemData item = sess.Items[selectedItemIndex];
 			
 			for (int index = 0; index < 5; ++index)
 			{
@@ -3361,7 +3361,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		ItemData item = null;
 		if (selectedItemIndex > 0)
 		{
-			item = sess.EnemyRecords[selectedItemIndex];
+			item = sess.Items[selectedItemIndex];
 		}
 		
 		for (int index = 0; index < 4; ++index)
@@ -3609,7 +3609,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		ItemData item = null;
 		if (selectedItemIndex > 0)
 		{
-			item = sess.EnemyRecords[selectedItemIndex];
+			item = sess.Items[selectedItemIndex];
 		}
 		
 		if (show && item != null)
@@ -3984,7 +3984,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		ItemData item = null;
 		if (selectedItemIndex > 0)
 		{
-			item = sess.EnemyRecords[selectedItemIndex];
+			item = sess.Items[selectedItemIndex];
 		}
 		
 		if (item != null)
@@ -4034,7 +4034,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		ItemData item = null;
 		if (selectedItemIndex > 0)
 		{
-			item = sess.EnemyRecords[selectedItemIndex];
+			item = sess.Items[selectedItemIndex];
 		}
 		
 		if (item != null)
@@ -4067,7 +4067,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		ItemData item = null;
 		if (selectedItemIndex > 0)
 		{
-			item = sess.EnemyRecords[selectedItemIndex];
+			item = sess.Items[selectedItemIndex];
 		}
 		
 		if (item != null)
@@ -4084,7 +4084,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 	
 	bool CanUpgrade ()
 	{
-		return selectedItemIndex > 0 && CanUpgrade(sess.EnemyRecords[selectedItemIndex]);
+		return selectedItemIndex > 0 && CanUpgrade(sess.Items[selectedItemIndex]);
 	}
 	
 	bool CanUpgrade (ItemData item)
@@ -4112,7 +4112,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		{
 			target.enabled = true;
 			
-			ItemData item = sess.EnemyRecords[itemId];
+			ItemData item = sess.Items[itemId];
 			int iconIndex = item.IconIndex;
 			int textureIndex = item.TextureIndex;
 			
@@ -4364,7 +4364,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		
 		Transform weaponMesh = previewCharacter.Find("aligned/actual/weapon1Mesh");
 		int weaponId = character.Equipment[0];
-		ItemData weapon = sess.EnemyRecords[weaponId];
+		ItemData weapon = sess.Items[weaponId];
 		
 		Material mat = weaponMesh.renderer.material;
 		mat.mainTextureOffset = Player.WeaponGrid.GetCoord(weapon.WeaponSkinIndex);
@@ -4638,7 +4638,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 			character.IsTemporary = false;
 		}
 		
-		sess.IsSaving = false;
+		sess.IsTutorial = false;
 		sess.Save();
 		UpdateNewCharacterMarker();
 	}
@@ -4685,7 +4685,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 	void SaveMapState ()
 	{
 		sess.CurrentChapter = mapCurrPageView;
-		sess.IsNightMode = mapSelectedIsArena;
+		sess.MapSelectedIsArena = mapSelectedIsArena;
 		sess.MapSelectedIndex = mapSelectedPinIndex;
 		sess.Save();
 	}

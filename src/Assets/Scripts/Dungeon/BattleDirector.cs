@@ -136,14 +136,14 @@ public sealed partial class BattleDirector {
 			EnemyGroups[group] = new Enemy[Enemies.Length];
 		}
 
-		if (gameData.IsDirty)
+		if (gameData.IsArena)
 		{
-			actionState = gameData.States[gameData.LastLevel];
-			battleSlot = gameData.Slots[actionState.StateIndex];
+			actionState = gameData.ArenaStates[gameData.LastLevel];
+			battleSlot = gameData.Stages[actionState.StateIndex];
 		}
 		else
 		{
-			battleSlot = gameData.Slots[gameData.LastLevel];
+			battleSlot = gameData.Stages[gameData.LastLevel];
 		}
 		stepTarget = 0;
 		while (stepTarget < battleSlot.TargetSlots.Length && battleSlot.TargetSlots[stepTarget] != null)
@@ -174,7 +174,7 @@ public sealed partial class BattleDirector {
 
 		StopMotion = (UnityEngine.Object.Instantiate(Prefabs.stopMotionTrans.gameObject) as GameObject).AddComponent<StopMotionEffect>();
 		characterView = new CharacterView(this);
-		if (gameData.IsSaving)
+		if (gameData.IsTutorial)
 		{
 			introSequence = new IntroSequence(this);
 		}
@@ -431,7 +431,7 @@ public sealed partial class BattleDirector {
 		CharacterPreset preset = gameData.Presets[enemyId];
 		GameObject unit = CreateUnit(preset);
 		Enemy enemy;
-		switch (gameData.SaveKeys[enemyId])
+		switch (gameData.UnitIds[enemyId])
 		{
 		case "LIL":
 			enemy = unit.AddComponent<Lilia>();
@@ -468,7 +468,7 @@ public sealed partial class BattleDirector {
 		{
 			return null;
 		}
-		CharacterConfig config = gameData.HouseSlots[partnerId];
+		CharacterConfig config = gameData.Pets[partnerId];
 		GameObject unit = CreateUnit(config);
 		Pet pet = unit.AddComponent<Pet>();
 		pet.isHero = owner.isHero;
@@ -782,7 +782,7 @@ public sealed partial class BattleDirector {
 		else if (IsEnemyTurn && DialogProgress == 0)
 		{
 			IsEnemyTurn = false;
-			if (gameData.IsDirty)
+			if (gameData.IsArena)
 			{
 				stepCount++;
 				scanSettings = battleSlot.TargetSlots[stepCount % stepTarget];
@@ -802,7 +802,7 @@ public sealed partial class BattleDirector {
 
 	private void HandleInput()
 	{
-		if (Input.GetKeyDown(KeyCode.Escape) && !gameData.IsSaving)
+		if (Input.GetKeyDown(KeyCode.Escape) && !gameData.IsTutorial)
 		{
 			Owner.StartCoroutine(StartFadeRoutine());
 			return;
@@ -968,7 +968,7 @@ public sealed partial class BattleDirector {
 				labelTexts[index].text = Players[index].characterInformation.CharacterName;
 			}
 		}
-		if (gameData.IsDirty)
+		if (gameData.IsArena)
 		{
 			infoTextA.text = "";
 			infoTextB.text = "Kills: " + score;
@@ -1126,7 +1126,7 @@ public sealed partial class BattleDirector {
 
 	private void OnDialogFinished()
 	{
-		if (!gameData.IsSaving)
+		if (!gameData.IsTutorial)
 		{
 			IsTurnActive = false;
 		}

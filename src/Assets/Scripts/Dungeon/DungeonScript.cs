@@ -307,7 +307,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 	
 	public void dialogEnded()
 	{
-		if (!gameData.IsSaving)
+		if (!gameData.IsTutorial)
 		{
 			if (scanSettings == null && DialogProgress == 0) {
 				IsBattleOver = true;
@@ -323,7 +323,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		
 		iTween.Stop(introStroke.gameObject);
 		Owner.StartCoroutine(DialogEndRoutine(0.5f));
-		if (!gameData.IsSaving) GameUtil.AfterDialog();
+		if (!gameData.IsTutorial) GameUtil.AfterDialog();
 	}
 	
 	public void dialogCommand(string[] param)
@@ -356,7 +356,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 			"time", waitSeconds,
 			"easetype", iTween.EaseType.easeInCubic
 			));
-		if (gameData.IsSaving)
+		if (gameData.IsTutorial)
 		{
 			Player unit = Players[0];
 			Vector3 position = new Vector3(-PlayerSpacing, 0f, 0f);
@@ -396,7 +396,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		} while (hasActive && !IsBusy);
 		
 		PlayMusic(0);
-		if (!gameData.IsSaving)
+		if (!gameData.IsTutorial)
 		{
 			BeginNextTurn();
 		}
@@ -507,7 +507,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 			Players[index].StopAction();
 		}
 		GameObject spawned = SpawnNextStage();
-		if (gameData.IsSaving)
+		if (gameData.IsTutorial)
 		{
 			introSequence.OnStageAdvance();
 		}
@@ -649,7 +649,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		
 		IsInputLocked = false;
 		IsCommandPending = false;
-		if (!gameData.IsSaving)
+		if (!gameData.IsTutorial)
 		{
 			BeginNextTurn();
 		}
@@ -841,7 +841,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		yield return Owner.StartCoroutine(WaitForIdleRoutine());
 		yield return new WaitForSeconds(0.3f);
 		
-		gameData.clearedLevels[gameData.LastLevel] = true;
+		gameData.Passed[gameData.LastLevel] = true;
 		float damage = UnityEngine.Random.Range(0.8f, 1.2f) * battleSlot.coinReward;
 		damage *= GameUtil.ScaleFactor(gameData.SaveVersion);
 		int damageInt = (int)damage;
@@ -925,8 +925,8 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		{
 			gameData.KeepProgress();
 		}
-		gameData.IsTutorialDone = true;
-		if (!gameData.IsDirty && battleSlot.SlotIndex == FinalStageId)
+		gameData.BattleWon = true;
+		if (!gameData.IsArena && battleSlot.SlotIndex == FinalStageId)
 		{
 			LoadingScript.pendingLoadLevel = 5;
 		}
@@ -975,7 +975,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		yield return new WaitForSeconds(fadeTime);
 		
 		gameData.Save();
-		gameData.IsTutorialDone = false;
+		gameData.BattleWon = false;
 		LeaveBattle();
 	}
 
@@ -988,9 +988,9 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		IsBusy = true;
 		HideCommandMenu();
 		Owner.StartCoroutine(FadeAudioRoutine(false));
-		if (gameData.IsDirty)
+		if (gameData.IsArena)
 		{
-			gameData.bestScores[gameData.LastLevel] = Math.Max(score, gameData.bestScores[gameData.LastLevel]);
+			gameData.ArenaBestKills[gameData.LastLevel] = Math.Max(score, gameData.ArenaBestKills[gameData.LastLevel]);
 			int damage = score * actionState.StateTarget;
 			gameData.coins += damage;
 			ShowCoinGain(damage, 0.8f, 0.5f);
@@ -1029,7 +1029,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		yield return new WaitForSeconds(fadeTime);
 		
 		gameData.Save();
-		gameData.IsTutorialDone = false;
+		gameData.BattleWon = false;
 		LeaveBattle();
 	}
 
@@ -1037,7 +1037,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 	{
 		yield return new WaitForSeconds(waitSeconds);
 		IsDialogClosing = true;
-		if (gameData.IsSaving)
+		if (gameData.IsTutorial)
 		{
 			introSequence.OnDialogShown();
 		}
@@ -1052,7 +1052,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		introFrame.position = introHiddenPos;
 		GameUtil.SetActive(introFrame, false);
 		OnDialogFinished();
-		if (gameData.IsSaving)
+		if (gameData.IsTutorial)
 		{
 			introSequence.OnDialogHidden();
 		}

@@ -850,7 +850,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
 		LocalizedText		effectMateriaIndiTreat = null;
 		try
 		{
-			effectMateriaIndiTreat = calc.ProfileCache[effectName];
+			effectMateriaIndiTreat = calc.EffectSwaps[effectName];
 		}
 		catch (System.Exception)
 		{

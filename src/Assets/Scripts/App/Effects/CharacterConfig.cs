@@ -193,7 +193,7 @@ namespace App.Effects
 
     public virtual void Prepare()
     {
-      StatBlock[] levels = GameData.GetInstance().ChestRecords;
+      StatBlock[] levels = GameData.GetInstance().EnemyClassStats;
       this.ApplyLevel(levels[Mathf.Clamp(this.Level, 0, levels.Length - 1)]);
     }
 

@@ -17,55 +17,55 @@ namespace App.Effects
     }
 		
     public const int TeamCount = 4;
-    public Dictionary<string, LocalizedText> ProfileCache = new Dictionary<string, LocalizedText>();
+    public Dictionary<string, LocalizedText> EffectSwaps = new Dictionary<string, LocalizedText>();
     private static GameData instance;
-    public ItemData[] EnemyRecords = new ItemData[300];
+    public ItemData[] Items = new ItemData[300];
     public AbilityDef[][] ShopRows = new AbilityDef[6][];
-    public AbilityDef[] ItemStacks = new AbilityDef[30];
+    public AbilityDef[] EnemyAbilities = new AbilityDef[30];
     public Occupation[] Occupations = new Occupation[12];
-    public CharacterAnimConfig[] HouseSlots = new CharacterAnimConfig[4];
-    public StatBlock[] SkillRecords = new StatBlock[31];
-    public StatBlock[] ChestRecords = new StatBlock[51];
-    public int[][] ShopLevels = new int[6][];
+    public CharacterAnimConfig[] Pets = new CharacterAnimConfig[4];
+    public StatBlock[] PlayerClassStats = new StatBlock[31];
+    public StatBlock[] EnemyClassStats = new StatBlock[51];
+    public int[][] AbilityOrder = new int[6][];
     public CharacterPreset[] Presets = new CharacterPreset[40];
-    public BattleSlot[] Slots = new BattleSlot[35];
-    public ActionState[] States = new ActionState[3];
-    public bool[] SlotUnlocked = new bool[35];
-    public int[] StateLevels = new int[3];
-    public int[] ShopItemIds = new int[15];
-    public int[] ShopItemCounts = new int[15];
-    public int[] ShopItemPrices = new int[15];
-    public int[] ShopItemStock = new int[15];
-    public int[] OccupationLevels = new int[12];
+    public BattleSlot[] Stages = new BattleSlot[35];
+    public ActionState[] ArenaStates = new ActionState[3];
+    public bool[] Passed = new bool[35];
+    public int[] ArenaBestKills = new int[3];
+    public int[] BeverageIds = new int[15];
+    public int[] WeaponIds = new int[15];
+    public int[] OutfitIds = new int[15];
+    public int[] AccessoryIds = new int[15];
+    public int[] Recruited = new int[12];
     public bool[] OccupationUnlocked = new bool[12];
-    public int[] HouseLevels = new int[4];
-    public int[][] TeamMembers = new int[][]
+    public int[] Team = new int[4];
+    public int[][] ShopStock = new int[][]
 		{
 			new int[9],
 			new int[9],
 			new int[9],
 			new int[9]
 		};
-    public bool[] HouseUnlocked = new bool[6];
+    public bool[] HouseHintPending = new bool[6];
     public int MaxStamina = 100;
     private bool isReady;
     public bool IsLoaded;
-    public bool IsSaving;
-    public int SelectedIndex = -1;
+    public bool IsTutorial;
+    public int MapSelectedIndex = -1;
     private bool isInitialized;
-    public string[] SaveKeys;
+    public string[] UnitIds;
     public int[] SaveValues;
     private TextAsset dataAsset;
     public int GoldAmount;
     public float PlayTime;
-    public bool IsTutorialDone;
+    public bool BattleWon;
     public int CurrentChapter;
-    public bool IsNightMode;
+    public bool MapSelectedIsArena;
     public bool IsMusicOn;
     public bool IsSoundOn;
     public int LastSlot = 0;
     public int LastLevel;
-    public bool IsDirty;
+    public bool IsArena;
 
     public int SaveVersion;
 

@@ -34,72 +34,6 @@ namespace App.Effects
       get { return this.Occupations; }
     }
 
-    public int[] Team
-    {
-      get { return this.HouseLevels; }
-    }
-
-    public int[] Recruited
-    {
-      get { return this.OccupationLevels; }
-    }
-
-    public BattleSlot[] Stages
-    {
-      get { return this.Slots; }
-    }
-
-    public ActionState[] ArenaStates
-    {
-      get { return this.States; }
-    }
-
-    public bool[] Passed
-    {
-      get { return this.SlotUnlocked; }
-    }
-
-    public bool[] clearedLevels
-    {
-      get { return this.SlotUnlocked; }
-    }
-
-    public int[] ArenaBestKills
-    {
-      get { return this.StateLevels; }
-    }
-
-    public int[] bestScores
-    {
-      get { return this.StateLevels; }
-    }
-
-    public int[][] AbilityOrder
-    {
-      get { return this.ShopLevels; }
-    }
-
-    public int[][] ShopStock
-    {
-      get { return this.TeamMembers; }
-    }
-
-    public bool[] HouseHintPending
-    {
-      get { return this.HouseUnlocked; }
-    }
-
-    public int MapSelectedIndex
-    {
-      get { return this.SelectedIndex; }
-      set { this.SelectedIndex = value; }
-    }
-
-    public string[] unitIds
-    {
-      get { return this.SaveKeys; }
-    }
-
     public static GameData GetInstance()
     {
       if (GameData.instance == null)
@@ -134,8 +68,8 @@ namespace App.Effects
       data.ReadItems(new Table(itemCSV));
       data.ReadAbilities(new Table(playerAbilityCSV), true);
       data.ReadAbilities(new Table(enemyAbilityCSV), false);
-      GameData.ReadLevels(new Table(playerClassBaseStatCSV), data.SkillRecords);
-      GameData.ReadLevels(new Table(enemyClassBaseStatCSV), data.ChestRecords);
+      GameData.ReadLevels(new Table(playerClassBaseStatCSV), data.PlayerClassStats);
+      GameData.ReadLevels(new Table(enemyClassBaseStatCSV), data.EnemyClassStats);
       data.playerTable = new Table(playerCSV);
       data.ReadPlayers();
       data.ReadPets(new Table(petCSV));
@@ -164,7 +98,7 @@ namespace App.Effects
           swap.TextKeys[i] = row[1 + 2 * i];
           swap.TextValues[i] = row[2 + 2 * i];
         }
-        this.ProfileCache[row[0]] = swap;
+        this.EffectSwaps[row[0]] = swap;
       }
     }
 
@@ -193,7 +127,7 @@ namespace App.Effects
         item.UpgradeId = t.Int("Upgrade", 0);
         item.UpgradeCost = t.Int("UpgradeCost", 0);
         item.Description = t.Text("Desc");
-        this.EnemyRecords[item.ItemId] = item;
+        this.Items[item.ItemId] = item;
       }
     }
 
@@ -270,17 +204,17 @@ namespace App.Effects
         }
         else
         {
-          this.ItemStacks[def.AbilityId] = def;
+          this.EnemyAbilities[def.AbilityId] = def;
         }
       }
       if (forPlayers)
       {
-        for (int i = 0; i < this.ShopLevels.Length; i++)
+        for (int i = 0; i < this.AbilityOrder.Length; i++)
         {
-          this.ShopLevels[i] = new int[this.ShopRows[i].Length];
-          for (int j = 0; j < this.ShopLevels[i].Length; j++)
+          this.AbilityOrder[i] = new int[this.ShopRows[i].Length];
+          for (int j = 0; j < this.AbilityOrder[i].Length; j++)
           {
-            this.ShopLevels[i][j] = j;
+            this.AbilityOrder[i][j] = j;
           }
         }
       }
@@ -425,18 +359,18 @@ namespace App.Effects
         CharacterAnimConfig pet = new CharacterAnimConfig();
         pet.CharacterId = t.Int("ID", 0);
         this.ReadCharacter(t, pet);
-        this.HouseSlots[pet.CharacterId] = pet;
+        this.Pets[pet.CharacterId] = pet;
       }
     }
 
     private void ReadUnitIds(TextAsset enemyIDTxt)
     {
       string[][] lines = GameUtil.GetParseCSV(enemyIDTxt.text, 0, true);
-      this.SaveKeys = new string[lines.Length];
+      this.UnitIds = new string[lines.Length];
       this.SaveValues = new int[lines.Length];
       for (int i = 0; i < lines.Length; i++)
       {
-        this.SaveKeys[i] = lines[i][0];
+        this.UnitIds[i] = lines[i][0];
         this.SaveValues[i] = i;
       }
     }
@@ -498,7 +432,7 @@ namespace App.Effects
             stage.TargetSlots[wave].ScanIndices[i] = this.UnitIndex(units[i]);
           }
         }
-        this.Slots[stage.SlotIndex] = stage;
+        this.Stages[stage.SlotIndex] = stage;
       }
     }
 
@@ -515,13 +449,13 @@ namespace App.Effects
         arena.StateTarget = t.Int("Coins", 0);
         arena.StateCount = t.Int("Grade", 0);
         arena.StateValues = t.Ints("Thresholds");
-        this.States[t.Int("ID", 0)] = arena;
+        this.ArenaStates[t.Int("ID", 0)] = arena;
       }
     }
 
     private int UnitIndex(string id)
     {
-      int index = Array.IndexOf<string>(this.SaveKeys, id);
+      int index = Array.IndexOf<string>(this.UnitIds, id);
       Asserter.Assert(index != -1, "Unknown unit id: " + id);
       return index;
     }
@@ -619,25 +553,25 @@ namespace App.Effects
     #region session
     private void ClearSession()
     {
-      GameUtil.Fill<int>(this.HouseLevels, -1);
-      GameUtil.Fill<int>(this.OccupationLevels, -1);
+      GameUtil.Fill<int>(this.Team, -1);
+      GameUtil.Fill<int>(this.Recruited, -1);
       for (int i = 0; i < 4; i++)
       {
         GameUtil.Fill<int>(this.GetInventory(i), -1);
-        GameUtil.Fill<int>(this.TeamMembers[i], -1);
+        GameUtil.Fill<int>(this.ShopStock[i], -1);
       }
-      Array.Clear(this.SlotUnlocked, 0, this.SlotUnlocked.Length);
-      Array.Clear(this.StateLevels, 0, this.StateLevels.Length);
+      Array.Clear(this.Passed, 0, this.Passed.Length);
+      Array.Clear(this.ArenaBestKills, 0, this.ArenaBestKills.Length);
       this.GoldAmount = 0;
       this.RecruitsSeen = 0;
       this.PlayTime = 0f;
       this.LastLevel = 0;
       this.CurrentChapter = 0;
-      this.SelectedIndex = -1;
-      this.IsNightMode = false;
-      this.IsDirty = false;
-      this.IsSaving = false;
-      this.IsTutorialDone = false;
+      this.MapSelectedIndex = -1;
+      this.MapSelectedIsArena = false;
+      this.IsArena = false;
+      this.IsTutorial = false;
+      this.BattleWon = false;
       this.SaveVersion = 0;
       this.playStamp = Time.realtimeSinceStartup;
     }
@@ -646,17 +580,17 @@ namespace App.Effects
     {
       this.ClearSession();
       this.ReadPlayers();
-      this.IsSaving = true;
+      this.IsTutorial = true;
       this.GoldAmount = GameData.StartMoney;
       int count = 0;
       foreach (Occupation o in this.Occupations)
       {
         if (o != null && o.IsUnlocked)
         {
-          this.OccupationLevels[count] = o.CharacterId;
+          this.Recruited[count] = o.CharacterId;
           if (count < GameData.TeamCount)
           {
-            this.HouseLevels[count] = o.CharacterId;
+            this.Team[count] = o.CharacterId;
           }
           count++;
         }
@@ -747,22 +681,22 @@ namespace App.Effects
       this.PlayTime = this.SyncFloat("PlayTime", this.PlayTime);
       this.LastLevel = this.SyncInt("LastLevel", this.LastLevel);
       this.CurrentChapter = this.SyncInt("Chapter", this.CurrentChapter);
-      this.SelectedIndex = this.SyncInt("MapPin", this.SelectedIndex);
+      this.MapSelectedIndex = this.SyncInt("MapPin", this.MapSelectedIndex);
       this.SaveVersion = this.SyncInt("Version", this.SaveVersion);
-      this.IsNightMode = this.SyncInt("MapArena", this.IsNightMode ? 1 : 0) != 0;
-      this.IsDirty = this.SyncInt("Arena", this.IsDirty ? 1 : 0) != 0;
-      this.IsSaving = this.SyncInt("Tutorial", this.IsSaving ? 1 : 0) != 0;
-      this.IsTutorialDone = this.SyncInt("Won", this.IsTutorialDone ? 1 : 0) != 0;
+      this.MapSelectedIsArena = this.SyncInt("MapArena", this.MapSelectedIsArena ? 1 : 0) != 0;
+      this.IsArena = this.SyncInt("Arena", this.IsArena ? 1 : 0) != 0;
+      this.IsTutorial = this.SyncInt("Tutorial", this.IsTutorial ? 1 : 0) != 0;
+      this.BattleWon = this.SyncInt("Won", this.BattleWon ? 1 : 0) != 0;
       this.IsMusicOn = this.SyncInt("Music", this.IsMusicOn ? 1 : 0) != 0;
       this.IsSoundOn = this.SyncInt("Sound", this.IsSoundOn ? 1 : 0) != 0;
-      this.SyncInts("Team", this.HouseLevels);
-      this.SyncInts("Recruited", this.OccupationLevels);
-      this.SyncBools("Passed", this.SlotUnlocked);
-      this.SyncInts("BestKills", this.StateLevels);
+      this.SyncInts("Team", this.Team);
+      this.SyncInts("Recruited", this.Recruited);
+      this.SyncBools("Passed", this.Passed);
+      this.SyncInts("BestKills", this.ArenaBestKills);
       for (int i = 0; i < 4; i++)
       {
         this.SyncInts("Items" + i, this.GetInventory(i));
-        this.SyncInts("Shop" + i, this.TeamMembers[i]);
+        this.SyncInts("Shop" + i, this.ShopStock[i]);
       }
       foreach (Occupation o in this.Occupations)
       {
@@ -853,13 +787,13 @@ namespace App.Effects
       switch (category)
       {
       case 0:
-        return this.ShopItemIds;
+        return this.BeverageIds;
       case 1:
-        return this.ShopItemCounts;
+        return this.WeaponIds;
       case 2:
-        return this.ShopItemPrices;
+        return this.OutfitIds;
       default:
-        return this.ShopItemStock;
+        return this.AccessoryIds;
       }
     }
 
@@ -893,7 +827,7 @@ namespace App.Effects
 
     private bool IsRecruitable(Occupation o)
     {
-      return Array.IndexOf<int>(this.OccupationLevels, o.CharacterId) == -1 && (o.UnlockLevel == -1 || this.SlotUnlocked[o.UnlockLevel]);
+      return Array.IndexOf<int>(this.Recruited, o.CharacterId) == -1 && (o.UnlockLevel == -1 || this.Passed[o.UnlockLevel]);
     }
 
     public void GetRecruitList(int[] list, ref int count, ref bool hasMoreLater)
@@ -902,7 +836,7 @@ namespace App.Effects
       hasMoreLater = false;
       foreach (Occupation o in this.Occupations)
       {
-        if (o == null || Array.IndexOf<int>(this.OccupationLevels, o.CharacterId) != -1)
+        if (o == null || Array.IndexOf<int>(this.Recruited, o.CharacterId) != -1)
         {
           continue;
         }
@@ -935,24 +869,24 @@ namespace App.Effects
       if (!this.isReady)
       {
         this.isReady = true;
-        for (int i = 0; i < this.HouseUnlocked.Length; i++)
+        for (int i = 0; i < this.HouseHintPending.Length; i++)
         {
-          this.HouseUnlocked[i] = true;
+          this.HouseHintPending[i] = true;
         }
       }
     }
 
     public void KeepProgress()
     {
-      for (int category = 0; category < this.TeamMembers.Length; category++)
+      for (int category = 0; category < this.ShopStock.Length; category++)
       {
-        int[] stock = this.TeamMembers[category];
+        int[] stock = this.ShopStock[category];
         GameUtil.Fill<int>(stock, -1);
         int count = 0;
-        for (int id = 1; id < this.EnemyRecords.Length && count < stock.Length; id++)
+        for (int id = 1; id < this.Items.Length && count < stock.Length; id++)
         {
-          ItemData item = this.EnemyRecords[id];
-          if (item != null && item.Source == ItemData.Source0 && GameData.InventoryOf(item) == category && (item.RequiredLevel == -1 || this.SlotUnlocked[item.RequiredLevel]))
+          ItemData item = this.Items[id];
+          if (item != null && item.Source == ItemData.Source0 && GameData.InventoryOf(item) == category && (item.RequiredLevel == -1 || this.Passed[item.RequiredLevel]))
           {
             stock[count++] = id;
           }
@@ -968,7 +902,7 @@ namespace App.Effects
       for (; found == null && grade >= 0; grade--)
       {
         int count = 0;
-        foreach (ItemData item in this.EnemyRecords)
+        foreach (ItemData item in this.Items)
         {
           if (item != null && item.Grade == grade && UnityEngine.Random.Range(0, ++count) == 0)
           {

@@ -141,11 +141,11 @@ namespace App.Effects
     public void Recalculate()
     {
       GameData data = GameData.GetInstance();
-      StatBlock[] levels = data.SkillRecords;
+      StatBlock[] levels = data.PlayerClassStats;
       this.ApplyLevel(levels[UnityEngine.Mathf.Clamp(this.Level, 0, levels.Length - 1)]);
       for (int i = 0; i < this.StatBonuses.Length; i++)
       {
-        ItemData item = this.StatBonuses[i] > 0 ? data.EnemyRecords[this.StatBonuses[i]] : null;
+        ItemData item = this.StatBonuses[i] > 0 ? data.Items[this.StatBonuses[i]] : null;
         if (item == null)
         {
           continue;
