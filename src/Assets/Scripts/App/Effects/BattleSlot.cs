@@ -11,7 +11,7 @@ namespace App.Effects
     public int SlotState;
     public const int MaxSlots = 35;
     public string[] ActionNames = new string[5];
-    public string ActionLabel;
+    public string speaker;
     public EffectTargets[] PrimaryEffects = new EffectTargets[5];
     public EffectTargets[] SecondaryEffects = new EffectTargets[5];
     public const int MaxActions = 5;
@@ -19,28 +19,13 @@ namespace App.Effects
     public int[] TargetCounts;
     public string[] TargetNames;
     public string TargetLabel;
-    public int BonusValue;
-    public int BonusCount;
+    public int coinReward;
+    public int expReward;
     public BattleSlot()
     {
       this.TargetCounts = new int[16];
       this.TargetNames = new string[5];
       GameUtil.Fill<int>(this.ActionOrder, -1);
-    }
-
-    public int coinReward
-    {
-      get { return this.BonusValue; }
-    }
-
-    public int expReward
-    {
-      get { return this.BonusCount; }
-    }
-
-    public string speaker
-    {
-      get { return this.ActionLabel; }
     }
   }
 }

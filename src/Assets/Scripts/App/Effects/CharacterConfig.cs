@@ -42,21 +42,21 @@ namespace App.Effects
     public string DeathEffect;
     public float EffectScale;
     public string SpecialEffect;
-    public int ModelIndex;
+    public int PortraitIndex;
     public float ModelScale;
     public float ShadowSize;
     public int AttackCount;
     public int[] HealthSteps;
     public int[] AttackSteps;
-    public int[] RangeSteps;
+    public int[] skillPower;
     public int[] DefenseSteps;
     public float[] AttackIntervals;
     public float[] SpeedScales;
     public int[] CriticalSteps;
-    public int[] AvoidSteps;
-    public int[] RegenSteps;
-    public int[] GoldSteps;
-    public float[] ExtraScales;
+    public int[] spellPower;
+    public int[] spellDefense;
+    public int[] healBonus;
+    public float[] regenRate;
     public static string[] HitBodyEffects = new string[]
 		{
 			"Effects/BeingHit_Body_PF",
@@ -141,31 +141,6 @@ namespace App.Effects
       get { return this.AttackIntervals; }
     }
 
-    public int[] skillPower
-    {
-      get { return this.RangeSteps; }
-    }
-
-    public int[] spellPower
-    {
-      get { return this.AvoidSteps; }
-    }
-
-    public int[] spellDefense
-    {
-      get { return this.RegenSteps; }
-    }
-
-    public int[] healBonus
-    {
-      get { return this.GoldSteps; }
-    }
-
-    public float[] regenRate
-    {
-      get { return this.ExtraScales; }
-    }
-
     public string atkStartEffect
     {
       get { return this.AttackEffect; }
@@ -203,17 +178,17 @@ namespace App.Effects
       this.AttackSteps[1] = this.AttackSteps[0] * level.StatAttack;
       this.DefenseSteps[1] = this.DefenseSteps[0] * level.StatDefense;
       this.CriticalSteps[1] = this.CriticalSteps[0] + level.StatCritical;
-      this.RangeSteps[1] = this.RangeSteps[0];
-      this.AvoidSteps[1] = this.AvoidSteps[0];
-      this.RegenSteps[1] = this.RegenSteps[0];
-      this.GoldSteps[1] = this.GoldSteps[0];
+      this.skillPower[1] = this.skillPower[0];
+      this.spellPower[1] = this.spellPower[0];
+      this.spellDefense[1] = this.spellDefense[0];
+      this.healBonus[1] = this.healBonus[0];
       this.AttackIntervals[1] = this.AttackIntervals[0];
       this.SpeedScales[1] = this.SpeedScales[0];
-      this.ExtraScales[1] = this.ExtraScales[0];
+      this.regenRate[1] = this.regenRate[0];
     }
     public CharacterConfig()
     {
-      this.ModelIndex = -1;
+      this.PortraitIndex = -1;
       this.ModelScale = 1f;
       this.IsActive = true;
       this.ShadowSize = 0.5f;
@@ -228,7 +203,7 @@ namespace App.Effects
 				1,
 				1
       };
-      this.RangeSteps = new int[]
+      this.skillPower = new int[]
 			{
 				20,
 				20
@@ -245,10 +220,10 @@ namespace App.Effects
 				1f
       };
       this.CriticalSteps = new int[2];
-      this.AvoidSteps = new int[2];
-      this.RegenSteps = new int[2];
-      this.GoldSteps = new int[2];
-      this.ExtraScales = new float[2];
+      this.spellPower = new int[2];
+      this.spellDefense = new int[2];
+      this.healBonus = new int[2];
+      this.regenRate = new float[2];
     }
   }
 }

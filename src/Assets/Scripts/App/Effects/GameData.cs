@@ -283,11 +283,11 @@ namespace App.Effects
       c.CriticalSteps[0] = t.Int("Crit", c.CriticalSteps[0]);
       c.SpeedScales[0] = t.Float("Speed", c.SpeedScales[0]);
       c.AttackIntervals[0] = t.Float("Interval", c.AttackIntervals[0]);
-      c.RangeSteps[0] = t.Int("SkillPower", 0);
-      c.AvoidSteps[0] = t.Int("SpellPower", c.AvoidSteps[0]);
-      c.RegenSteps[0] = t.Int("SpellDefense", c.RegenSteps[0]);
-      c.GoldSteps[0] = t.Int("HealBonus", c.GoldSteps[0]);
-      c.ExtraScales[0] = t.Float("Regen", c.ExtraScales[0]);
+      c.skillPower[0] = t.Int("SkillPower", 0);
+      c.spellPower[0] = t.Int("SpellPower", c.spellPower[0]);
+      c.spellDefense[0] = t.Int("SpellDefense", c.spellDefense[0]);
+      c.healBonus[0] = t.Int("HealBonus", c.healBonus[0]);
+      c.regenRate[0] = t.Float("Regen", c.regenRate[0]);
       c.walkAnimSpeed = t.Float("Walk", c.walkAnimSpeed);
       c.IsRanged = t.Bool("Ranged");
       c.atkRangeType = t.Int("AtkType", CharBase.ATK_RANGE_IMME);
@@ -334,18 +334,18 @@ namespace App.Effects
         o.Cost = t.Int("Fee", 0);
         o.UnlockLevel = t.Int("Unlock", -1);
         o.IsUnlocked = t.Bool("Start");
-        o.ModelIndex = t.Int("Portrait", o.CharacterId);
+        o.PortraitIndex = t.Int("Portrait", o.CharacterId);
         o.Description = t.Text("Bio");
         foreach (int kind in t.Names("Weapons", ItemData.ItemKinds))
         {
-          o.JobFlags[kind] = true;
+          o.CanUseWeapon[kind] = true;
         }
         foreach (int size in t.Names("Armors", ItemData.ItemSizes))
         {
-          o.BonusFlags[size] = true;
+          o.CanUseArmor[size] = true;
         }
         int[] equipment = t.Ints("Equip");
-        Array.Copy(equipment, o.StatBonuses, Math.Min(equipment.Length, o.StatBonuses.Length));
+        Array.Copy(equipment, o.Equipment, Math.Min(equipment.Length, o.Equipment.Length));
         this.Occupations[o.CharacterId] = o;
         o.Recalculate();
       }
@@ -415,9 +415,9 @@ namespace App.Effects
         stage.SlotTag = t.Text("Desc");
         stage.SlotLevel = t.Int("Unlock", -1);
         stage.SlotCount = t.Int("Grade", 0);
-        stage.BonusValue = t.Int("Coins", 0);
-        stage.BonusCount = t.Int("Exp", 0);
-        stage.ActionLabel = t.Text("Speaker");
+        stage.coinReward = t.Int("Coins", 0);
+        stage.expReward = t.Int("Exp", 0);
+        stage.speaker = t.Text("Speaker");
         for (int wave = 0; wave < BattleSlot.MaxActions; wave++)
         {
           string[] units = t.List("Wave" + (wave + 1));
@@ -707,9 +707,9 @@ namespace App.Effects
         string key = "Char" + o.CharacterId + ".";
         o.Level = this.SyncInt(key + "Level", o.Level);
         o.Experience = this.SyncInt(key + "Exp", o.Experience);
-        this.SyncInts(key + "Equip", o.StatBonuses);
-        this.SyncBools(key + "Learned", o.TriggerFlags);
-        this.SyncBools(key + "Equipped", o.ActiveTriggerFlags);
+        this.SyncInts(key + "Equip", o.Equipment);
+        this.SyncBools(key + "Learned", o.Learned);
+        this.SyncBools(key + "Equipped", o.Equipped);
       }
     }
 

@@ -6,12 +6,12 @@ namespace App.Effects
     public const int RankCount = 11;
     private const int FirstRank = 1;
     public const int MaxOccupations = 12;
-    public bool[] JobFlags = new bool[6];
+    public bool[] CanUseWeapon = new bool[6];
     public const int BonusSlots = 4;
-    public bool[] BonusFlags = new bool[3];
-    public int[] StatBonuses = new int[5];
-    public bool[] TriggerFlags = new bool[18];
-    public bool[] ActiveTriggerFlags;
+    public bool[] CanUseArmor = new bool[3];
+    public int[] Equipment = new int[5];
+    public bool[] Learned = new bool[18];
+    public bool[] Equipped;
     public const int EquipSlots = 8;
     public const int JobRancher = 0;
     public const int JobBountyHunter = 1;
@@ -45,9 +45,9 @@ namespace App.Effects
     public int AbilityCount;
     public Occupation()
     {
-      this.ActiveTriggerFlags = new bool[18];
-      this.TriggerFlags[0] = true;
-      this.ActiveTriggerFlags[0] = true;
+      this.Equipped = new bool[18];
+      this.Learned[0] = true;
+      this.Equipped[0] = true;
     }
 
     public bool IsTemporary;
@@ -60,11 +60,6 @@ namespace App.Effects
     public string Biography
     {
       get { return this.Description; }
-    }
-
-    public int PortraitIndex
-    {
-      get { return this.ModelIndex; }
     }
 
     public int[] HpStats
@@ -82,37 +77,12 @@ namespace App.Effects
       get { return this.DefenseSteps; }
     }
 
-    public int[] Equipment
-    {
-      get { return this.StatBonuses; }
-    }
-
-    public bool[] CanUseWeapon
-    {
-      get { return this.JobFlags; }
-    }
-
-    public bool[] CanUseArmor
-    {
-      get { return this.BonusFlags; }
-    }
-
-    public bool[] Learned
-    {
-      get { return this.TriggerFlags; }
-    }
-
-    public bool[] Equipped
-    {
-      get { return this.ActiveTriggerFlags; }
-    }
-
     public int CountEquipped()
     {
       int count = 0;
-      for (int i = 0; i < this.ActiveTriggerFlags.Length; i++)
+      for (int i = 0; i < this.Equipped.Length; i++)
       {
-        if (this.ActiveTriggerFlags[i])
+        if (this.Equipped[i])
         {
           count++;
         }
@@ -123,9 +93,9 @@ namespace App.Effects
     public int GetAbilityPoints()
     {
       int learned = 0;
-      for (int i = 0; i < this.TriggerFlags.Length; i++)
+      for (int i = 0; i < this.Learned.Length; i++)
       {
-        if (this.TriggerFlags[i])
+        if (this.Learned[i])
         {
           learned++;
         }
@@ -143,9 +113,9 @@ namespace App.Effects
       GameData data = GameData.GetInstance();
       StatBlock[] levels = data.PlayerClassStats;
       this.ApplyLevel(levels[UnityEngine.Mathf.Clamp(this.Level, 0, levels.Length - 1)]);
-      for (int i = 0; i < this.StatBonuses.Length; i++)
+      for (int i = 0; i < this.Equipment.Length; i++)
       {
-        ItemData item = this.StatBonuses[i] > 0 ? data.Items[this.StatBonuses[i]] : null;
+        ItemData item = this.Equipment[i] > 0 ? data.Items[this.Equipment[i]] : null;
         if (item == null)
         {
           continue;
@@ -165,10 +135,10 @@ namespace App.Effects
           this.CriticalSteps[1] += (int)item.StatValue;
           break;
         case ItemData.StatHealingRc:
-          this.GoldSteps[1] += (int)item.StatValue;
+          this.healBonus[1] += (int)item.StatValue;
           break;
         case ItemData.StatHPRegen:
-          this.ExtraScales[1] += item.StatValue / ItemData.PercentBase;
+          this.regenRate[1] += item.StatValue / ItemData.PercentBase;
           break;
         }
       }
