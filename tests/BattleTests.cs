@@ -187,7 +187,7 @@ public class BattleTests
 		data.Load();
 		int kills = data.ArenaBestKills[0];
 		Assert.InRange(kills, 10, 12);
-		Assert.Equal(500 + kills * data.ArenaStates[0].StateTarget, data.coins);
+		Assert.Equal(500 + kills * data.ArenaStates[0].CoinsPerKill, data.coins);
 		Assert.Contains(Enumerable.Range(0, 4).SelectMany(data.GetInventory), id => id > 0);
 	}
 

@@ -26,8 +26,8 @@ public class DataTests
 		Assert.Equal("Hawk", data.Pets[1].CharacterName);                                   // pet.csv
 		int chief = Array.IndexOf(data.UnitIds, "ECC");                                          // enemyID.txt
 		Assert.Equal("EvilChief", data.Presets[chief].PresetName);                                // enemy.csv
-		Assert.Equal(chief, data.Stages[34].TargetSlots[1].ScanIndices[0]);                       // stage.csv
-		Assert.Equal(new[] { 10, 20, 30 }, data.ArenaStates[0].StateValues);                      // arena.csv
+		Assert.Equal(chief, data.Stages[34].Waves[1].EnemyIds[0]);                       // stage.csv
+		Assert.Equal(new[] { 10, 20, 30 }, data.ArenaStates[0].KillThresholds);                      // arena.csv
 		UIScript town = StandIn.Find("Town").GetComponent<UIScript>();
 		Assert.EndsWith("and the map to go to battle.", Read<string[][]>(town, "hints")[0][1]);  // hints.csv
 		Assert.Equal("Play time {0}", Read<Dictionary<string, string>>(town, "otherTexts")["PlayTime"]); // otherTexts.csv

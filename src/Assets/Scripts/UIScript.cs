@@ -2932,13 +2932,13 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 	bool IsArenaUnlocked (int index)
 	{
 		ActionState arena = sess.ArenaStates[index];
-		return sess.Passed[arena.StateTimer];
+		return sess.Passed[arena.UnlockStage];
 	}
 	
 	bool IsMapStageUnlocked (int index)
 	{
 		BattleSlot stage = sess.Stages[index];
-		return stage.SlotLevel == -1 || sess.Passed[stage.SlotLevel];
+		return stage.UnlockStage == -1 || sess.Passed[stage.UnlockStage];
 	}
 	
 	void LoadMapLock (bool disableOnly = false)
@@ -3038,16 +3038,16 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 			AttachToRenderer(goldenPins[mapSelectedPinIndex], mapSelectedFrame, -15f);
 			
 			ActionState arena = sess.ArenaStates[mapSelectedPinIndex];
-			mapFrontNameText.text = GameUtil.GetTripleLang(arena.StateLabel);
-			mapFrontDescText.text = GameUtil.FitBox(arena.StateTag + "\nBest kills:  " + sess.ArenaBestKills[mapSelectedPinIndex], 44);
+			mapFrontNameText.text = GameUtil.GetTripleLang(arena.Name);
+			mapFrontDescText.text = GameUtil.FitBox(arena.Description + "\nBest kills:  " + sess.ArenaBestKills[mapSelectedPinIndex], 44);
 		}
 		else
 		{
 			AttachToRenderer(maps[mapSelectedPinIndex], mapSelectedFrame, -15f);
 			
 			BattleSlot stage = sess.Stages[mapSelectedPinIndex];
-			mapFrontNameText.text = GameUtil.GetTripleLang(stage.SlotName);
-			mapFrontDescText.text = GameUtil.FitBox(stage.SlotTag, 44);
+			mapFrontNameText.text = GameUtil.GetTripleLang(stage.Name);
+			mapFrontDescText.text = GameUtil.FitBox(stage.Description, 44);
 		}
 		
 		mapFrontNameText.renderer.enabled = true;

@@ -139,19 +139,19 @@ public sealed partial class BattleDirector {
 		if (gameData.IsArena)
 		{
 			actionState = gameData.ArenaStates[gameData.LastLevel];
-			battleSlot = gameData.Stages[actionState.StateIndex];
+			battleSlot = gameData.Stages[actionState.StageId];
 		}
 		else
 		{
 			battleSlot = gameData.Stages[gameData.LastLevel];
 		}
 		stepTarget = 0;
-		while (stepTarget < battleSlot.TargetSlots.Length && battleSlot.TargetSlots[stepTarget] != null)
+		while (stepTarget < battleSlot.Waves.Length && battleSlot.Waves[stepTarget] != null)
 		{
 			stepTarget++;
 		}
 		stepCount = 0;
-		scanSettings = battleSlot.TargetSlots[0];
+		scanSettings = battleSlot.Waves[0];
 		PrepareStage();
 
 		for (int index = 0; index < GameData.TeamCount; index++)
@@ -785,7 +785,7 @@ public sealed partial class BattleDirector {
 			if (gameData.IsArena)
 			{
 				stepCount++;
-				scanSettings = battleSlot.TargetSlots[stepCount % stepTarget];
+				scanSettings = battleSlot.Waves[stepCount % stepTarget];
 				BeginNextTurn();
 			}
 			else if (stepCount + 1 < stepTarget)
@@ -925,7 +925,7 @@ public sealed partial class BattleDirector {
 	private GameObject SpawnNextStage()
 	{
 		stepCount++;
-		scanSettings = battleSlot.TargetSlots[stepCount];
+		scanSettings = battleSlot.Waves[stepCount];
 		GameObject stage = UnityEngine.Object.Instantiate(stageTemplate) as GameObject;
 		stage.name = CurrentStage.name;
 		stage.SetActive(true);
@@ -934,7 +934,7 @@ public sealed partial class BattleDirector {
 
 	private void BeginNextTurn()
 	{
-		int[] enemyIds = scanSettings.ScanIndices;
+		int[] enemyIds = scanSettings.EnemyIds;
 		for (int index = 0; index < enemyIds.Length; index++)
 		{
 			SpawnEnemy(enemyIds[index], -1, null);
@@ -983,7 +983,7 @@ public sealed partial class BattleDirector {
 	private void ShowBanner(bool shown)
 	{
 		IsResultShown = shown;
-		bannerText.text = battleSlot.SlotName;
+		bannerText.text = battleSlot.Name;
 		bannerTran.renderer.enabled = shown;
 		if (shown)
 		{

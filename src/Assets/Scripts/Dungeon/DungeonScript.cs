@@ -842,15 +842,15 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		yield return new WaitForSeconds(0.3f);
 		
 		gameData.Passed[gameData.LastLevel] = true;
-		float damage = UnityEngine.Random.Range(0.8f, 1.2f) * battleSlot.coinReward;
-		damage *= GameUtil.ScaleFactor(gameData.SaveVersion);
-		int damageInt = (int)damage;
-		gameData.coins += damageInt;
-		ShowCoinGain(damageInt, 0.8f, 0.5f);
+		float reward = UnityEngine.Random.Range(0.8f, 1.2f) * battleSlot.coinReward;
+		reward *= GameUtil.ScaleFactor(gameData.SaveVersion);
+		int coinsWon = (int)reward;
+		gameData.coins += coinsWon;
+		ShowCoinGain(coinsWon, 0.8f, 0.5f);
 		yield return new WaitForSeconds(0.5f);
 		
-		ItemData spawnGroup = gameData.CreateItem(battleSlot.SlotCount);
-		ShowItemGain(spawnGroup, 0.8f, 0.5f);
+		ItemData rewardItem = gameData.CreateItem(battleSlot.RewardGrade);
+		ShowItemGain(rewardItem, 0.8f, 0.5f);
 		yield return new WaitForSeconds(0.5f);
 		
 		for (int index = 0; index < PlayerCount; index++)
@@ -926,7 +926,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 			gameData.KeepProgress();
 		}
 		gameData.BattleWon = true;
-		if (!gameData.IsArena && battleSlot.SlotIndex == FinalStageId)
+		if (!gameData.IsArena && battleSlot.StageId == FinalStageId)
 		{
 			LoadingScript.pendingLoadLevel = 5;
 		}
@@ -991,25 +991,25 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		if (gameData.IsArena)
 		{
 			gameData.ArenaBestKills[gameData.LastLevel] = Math.Max(score, gameData.ArenaBestKills[gameData.LastLevel]);
-			int damage = score * actionState.StateTarget;
-			gameData.coins += damage;
-			ShowCoinGain(damage, 0.8f, 0.5f);
+			int coinsWon = score * actionState.CoinsPerKill;
+			gameData.coins += coinsWon;
+			ShowCoinGain(coinsWon, 0.8f, 0.5f);
 			yield return new WaitForSeconds(0.5f);
 			
-			if (score >= actionState.StateValues[0])
+			if (score >= actionState.KillThresholds[0])
 			{
-				int bonus = actionState.StateCount;
-				int count = actionState.StateValues.Length;
+				int bonus = actionState.RewardGrade;
+				int count = actionState.KillThresholds.Length;
 				for (int index = 1; index < count; index++)
 				{
-					int threshold = actionState.StateValues[index];
+					int threshold = actionState.KillThresholds[index];
 					if (score >= threshold)
 					{
 						bonus++;
 					}
 				}
-				ItemData spawnGroup = gameData.CreateItem(bonus);
-				ShowItemGain(spawnGroup, 0.8f, 0.5f);
+				ItemData rewardItem = gameData.CreateItem(bonus);
+				ShowItemGain(rewardItem, 0.8f, 0.5f);
 				yield return new WaitForSeconds(0.5f);
 			}
 			yield return new WaitForSeconds(2f);

@@ -3,17 +3,17 @@ namespace App.Effects
   public sealed class ActionState : CanObfusFull
   {
     public const int MaxStates = 3;
-    public int StateIndex;
-    public int StateTimer;
+    public int StageId;
+    public int UnlockStage;
     public int StateStep;
     public int StateFlags;
-    public int StateCount;
-    public int[] StateValues;
-    public int StateTarget;
+    public int RewardGrade;
+    public int[] KillThresholds;
+    public int CoinsPerKill;
     public float StateRatio;
     public int StateLevel;
-    public string StateLabel;
-    public string StateTag;
+    public string Name;
+    public string Description;
 
     public ActionState()
     {

@@ -3,11 +3,11 @@ namespace App.Effects
   public sealed class BattleSlot : CanObfusFull
   {
     public int[] ActionOrder = new int[5];
-    public int SlotIndex;
-    public string SlotName;
-    public string SlotTag;
-    public int SlotLevel;
-    public int SlotCount;
+    public int StageId;
+    public string Name;
+    public string Description;
+    public int UnlockStage;
+    public int RewardGrade;
     public int SlotState;
     public const int MaxSlots = 35;
     public string[] ActionNames = new string[5];
@@ -15,7 +15,7 @@ namespace App.Effects
     public EffectTargets[] PrimaryEffects = new EffectTargets[5];
     public EffectTargets[] SecondaryEffects = new EffectTargets[5];
     public const int MaxActions = 5;
-    public ScanSettings[] TargetSlots = new ScanSettings[16];
+    public ScanSettings[] Waves = new ScanSettings[16];
     public int[] TargetCounts;
     public string[] TargetNames;
     public string TargetLabel;

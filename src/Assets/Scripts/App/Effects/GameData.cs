@@ -410,11 +410,11 @@ namespace App.Effects
       {
         t.Row = row;
         BattleSlot stage = new BattleSlot();
-        stage.SlotIndex = t.Int("ID", 0);
-        stage.SlotName = t.Text("Name");
-        stage.SlotTag = t.Text("Desc");
-        stage.SlotLevel = t.Int("Unlock", -1);
-        stage.SlotCount = t.Int("Grade", 0);
+        stage.StageId = t.Int("ID", 0);
+        stage.Name = t.Text("Name");
+        stage.Description = t.Text("Desc");
+        stage.UnlockStage = t.Int("Unlock", -1);
+        stage.RewardGrade = t.Int("Grade", 0);
         stage.coinReward = t.Int("Coins", 0);
         stage.expReward = t.Int("Exp", 0);
         stage.speaker = t.Text("Speaker");
@@ -425,14 +425,14 @@ namespace App.Effects
           {
             break;
           }
-          stage.TargetSlots[wave] = new ScanSettings();
-          stage.TargetSlots[wave].ScanIndices = new int[units.Length];
+          stage.Waves[wave] = new ScanSettings();
+          stage.Waves[wave].EnemyIds = new int[units.Length];
           for (int i = 0; i < units.Length; i++)
           {
-            stage.TargetSlots[wave].ScanIndices[i] = this.UnitIndex(units[i]);
+            stage.Waves[wave].EnemyIds[i] = this.UnitIndex(units[i]);
           }
         }
-        this.Stages[stage.SlotIndex] = stage;
+        this.Stages[stage.StageId] = stage;
       }
     }
 
@@ -442,13 +442,13 @@ namespace App.Effects
       {
         t.Row = row;
         ActionState arena = new ActionState();
-        arena.StateIndex = t.Int("Stage", 0);
-        arena.StateLabel = t.Text("Name");
-        arena.StateTag = t.Text("Desc");
-        arena.StateTimer = t.Int("Unlock", 0);
-        arena.StateTarget = t.Int("Coins", 0);
-        arena.StateCount = t.Int("Grade", 0);
-        arena.StateValues = t.Ints("Thresholds");
+        arena.StageId = t.Int("Stage", 0);
+        arena.Name = t.Text("Name");
+        arena.Description = t.Text("Desc");
+        arena.UnlockStage = t.Int("Unlock", 0);
+        arena.CoinsPerKill = t.Int("Coins", 0);
+        arena.RewardGrade = t.Int("Grade", 0);
+        arena.KillThresholds = t.Ints("Thresholds");
         this.ArenaStates[t.Int("ID", 0)] = arena;
       }
     }

@@ -6,7 +6,7 @@ namespace App.Effects
     public float ScanInterval = 0.2f;
     public const int MaxIndices = 16;
     public int ScanLimit = 3;
-    public int[] ScanIndices;
+    public int[] EnemyIds;
     public bool IsScanning;
   }
 }
