@@ -25,7 +25,7 @@ public class DataTests
 		Assert.Equal(300, data.Players[2].HireFee);                                               // player.csv
 		Assert.Equal("Hawk", data.Pets[1].CharacterName);                                   // pet.csv
 		int chief = Array.IndexOf(data.UnitIds, "ECC");                                          // enemyID.txt
-		Assert.Equal("EvilChief", data.Presets[chief].PresetName);                                // enemy.csv
+		Assert.Equal("EvilChief", data.Presets[chief].BossId);                                // enemy.csv
 		Assert.Equal(chief, data.Stages[34].Waves[1].EnemyIds[0]);                       // stage.csv
 		Assert.Equal(new[] { 10, 20, 30 }, data.ArenaStates[0].KillThresholds);                      // arena.csv
 		UIScript town = StandIn.Find("Town").GetComponent<UIScript>();

@@ -44,9 +44,9 @@ public class Boss : Enemy
 		skipDeathAnim = true;
 		engaged = false;
 		CharacterPreset preset = config as CharacterPreset;
-		if (preset.PresetName != null)
+		if (preset.BossId != null)
 		{
-			BeginEncounter(preset.PresetName, preset.PresetOffset);
+			BeginEncounter(preset.BossId, preset.BossPosition);
 		}
 	}
 

@@ -2619,9 +2619,9 @@ public class CharBase : MonoBehaviour {
     float presetDelay = 0f;
     if (!isHero) {
       CharacterPreset preset = characterInformation as CharacterPreset;
-      if (preset.PresetFlag) {
+      if (preset.VanishOnDeath) {
         flicker = false;
-        presetDelay = preset.PresetScale;
+        presetDelay = preset.VanishDelay;
       }
     }
 

@@ -14,15 +14,15 @@ public class Enemy : CharBaseWithAbility {
   public override void Initialize(CharacterConfig config) {
     base.Initialize(config);
     CharacterPreset preset = config as CharacterPreset;
-    this.EnemyKind = preset.PresetId;
+    this.EnemyKind = preset.SpawnType;
     if (this.randomRetarget) {
       this.ResetRetargetThreshold();
     }
     if (this.EnemyKind == 3) {
       this.LoadTeleportEffect();
     }
-    if (preset.PresetEffectName != null) {
-      this.deathEffect = SimpleEffect.Spawn(preset.PresetEffectName, null, null, null, null, 0, 0, 0);
+    if (preset.DeathEffectName != null) {
+      this.deathEffect = SimpleEffect.Spawn(preset.DeathEffectName, null, null, null, null, 0, 0, 0);
     }
 		all = new Ability[30];
 		abilityDefs = new AbilityDef[30];

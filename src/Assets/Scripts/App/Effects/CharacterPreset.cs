@@ -5,8 +5,8 @@ namespace App.Effects
     public const int LevelCap = 50;
     public const int MaxPresets = 40;
     public const int BatchSize = 10;
-    public bool PresetFlag;
-    public int PresetId;
+    public bool VanishOnDeath;
+    public int SpawnType;
     public bool[] AbilityEnabled;
     public int[] AbilityIds;
     public const int SpawnLeft = 0;
@@ -17,7 +17,7 @@ namespace App.Effects
     public const int SpawnStandAdv = 5;
     public const int SpawnRandom = 6;
     public const int SpawnRandomTeleport = 7;
-    public static string[] PresetLabels = new string[]
+    public static string[] SpawnTypeNames = new string[]
 		{
 			"Left",
 			"Right",
@@ -26,10 +26,10 @@ namespace App.Effects
 			"Drop",
 			"StandAdv"
 		};
-    public float PresetScale;
-    public string PresetEffectName;
-    public string PresetName;
-    public UnityEngine.Vector3 PresetOffset;
+    public float VanishDelay;
+    public string DeathEffectName;
+    public string BossId;
+    public UnityEngine.Vector3 BossPosition;
     public CharacterPreset()
     {
       this.AbilityEnabled = new bool[30];

@@ -383,7 +383,7 @@ namespace App.Effects
         CharacterPreset preset = new CharacterPreset();
         preset.CharacterId = this.UnitIndex(t.Text("ID"));
         this.ReadCharacter(t, preset);
-        preset.PresetId = t.Name("Spawn", CharacterPreset.PresetLabels, CharacterPreset.SpawnLeft);
+        preset.SpawnType = t.Name("Spawn", CharacterPreset.SpawnTypeNames, CharacterPreset.SpawnLeft);
         for (int i = 0; i < preset.AbilityIds.Length; i++)
         {
           preset.AbilityIds[i] = -1;
@@ -394,12 +394,12 @@ namespace App.Effects
           preset.AbilityIds[i] = abilities[i];
           preset.AbilityEnabled[abilities[i]] = true;
         }
-        preset.PresetEffectName = t.Text("Effect");
-        preset.PresetName = t.Text("Boss");
-        preset.IsBoss = preset.PresetName != null;
-        preset.PresetOffset = new Vector3(t.Float("BossX", 0f), 0f, t.Float("BossZ", 0f));
-        preset.PresetFlag = t.Bool("Vanish");
-        preset.PresetScale = t.Float("VanishTime", 0f);
+        preset.DeathEffectName = t.Text("Effect");
+        preset.BossId = t.Text("Boss");
+        preset.IsBoss = preset.BossId != null;
+        preset.BossPosition = new Vector3(t.Float("BossX", 0f), 0f, t.Float("BossZ", 0f));
+        preset.VanishOnDeath = t.Bool("Vanish");
+        preset.VanishDelay = t.Float("VanishTime", 0f);
         this.Presets[preset.CharacterId] = preset;
       }
     }
