@@ -16,7 +16,7 @@ public class BattleTests
 		data.NewGame();
 		data.IsTutorial = false;
 		data.LastLevel = stage;
-		data.IsArena = arena;
+		data.IsDirty = arena;
 		if (jakeAlone)
 		{
 			data.Team[1] = -1;

@@ -143,7 +143,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		this.targetsEnemies = this.IsEnemyTargetType(this.data.TargetType);
 		if (this.despawnsSelf) 
 		{
-			character.PrepareDespawn();
+			character.LoadTeleportEffect();
 		}
 
 		UnityEngine.Resources.Load(this.data.HitEffect);
@@ -236,7 +236,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		if (this.owner.isAttacking) {
 			this.owner.CancelAttack(true);
 		}
-		this.owner.ResetPose();
+		this.owner.PlayIdle();
 		if (!this.isCancelled) {
 			if (this.targetsAllies || this.targetsEnemies) {
 				this.AcquireTarget(this.targetsAllies, this.targetsEnemies);
@@ -254,7 +254,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		if (this.owner.isPlayer) {
 			AnimationState animState = null;
 			if (this.data.PrepareAnimation != null) {
-				this.owner.PlayAnimation(this.data.PrepareAnimation, PlayMode.StopAll);
+				this.owner.PlayAnim(this.data.PrepareAnimation, PlayMode.StopAll);
 				animState = this.owner.anim[this.data.PrepareAnimation];
 			}
 			this.director.BeginFocus();
@@ -286,7 +286,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			if (this.data.PrepareAnimation != null) 
 			{
 				this.owner.StopAnim(this.data.PrepareAnimation);
-				this.owner.CrossFade(this.data.PrepareAnimation);
+				this.owner.CrossFadeAnim(this.data.PrepareAnimation);
 				waitTime = this.owner.anim[this.data.PrepareAnimation].length;
 				yield return new WaitForSeconds(waitTime);
 			}
@@ -309,7 +309,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		{
 			if (this.data.ChargeLoopAnimation != null) {
 				this.owner.anim[this.data.ChargeLoopAnimation].wrapMode = WrapMode.Loop;
-				this.owner.PlayAnimation(this.data.ChargeLoopAnimation, PlayMode.StopSameLayer);
+				this.owner.PlayAnim(this.data.ChargeLoopAnimation, PlayMode.StopSameLayer);
 				waitTime = this.castTime;
 				if (waitTime > 0f) {
 					yield return new WaitForSeconds(waitTime);
@@ -327,7 +327,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 							if (idleTime > 3f && !Ability.targetingLocked) {
 								this.target = this.owner.FindTarget(this.abilityKind, this.targetsEnemies, this.range, this.data.AbilityOwner);
 								if (this.target != null) {
-									this.owner.LockTarget(this.target);
+									this.owner.FaceCharacter(this.target);
 									break;
 								}
 							}
@@ -356,9 +356,9 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		if (!this.isCancelled && this.attackAnim != null) {
 			this.owner.StopAnim(this.attackAnim);
 			if (this.data.PrepareAnimation != null) {
-				this.owner.PlayAnimation(this.attackAnim, PlayMode.StopSameLayer);
+				this.owner.PlayAnim(this.attackAnim, PlayMode.StopSameLayer);
 			} else {
-				this.owner.CrossFade(this.attackAnim);
+				this.owner.CrossFadeAnim(this.attackAnim);
 			}
 			if (this.data.ActionTime < 0f) {
 				//Find Animation Length
@@ -376,9 +376,9 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			switch (this.data.MoveType) {
 				case 2: {
 					//Move to Target (Run)
-					this.owner.RemoveStatus(33);
+					this.owner.EndBuff(AbilityDef.EffectSpeedRed);
 					this.owner.moveTarget = this.target;
-					Vector3 attackPoint = this.target.GetApproachPoint(this.owner);
+					Vector3 attackPoint = this.target.GetApproachPosition(this.owner);
 					if (this.director.IsAtEdge(attackPoint, 0f)) {
 						this.owner.canTurn = false;
 					}
@@ -579,7 +579,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 					}
 				}
 				if (this.owner != null && this.owner.isAlive) {
-					this.owner.EndChannel();
+					this.owner.EndCharge();
 				}
 				this.waitsForChannel = false;
 			}
@@ -590,7 +590,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 					this.director.RemoveCharacter(this.owner);
 					if (this.owner.isBoss) {
 						this.owner.Unregister();
-						this.owner.DetachAura();
+						this.owner.ClearBuffs();
 					}
 					if (this.owner.hitCollider != null) {
 						this.owner.hitCollider.enabled = false;
@@ -696,7 +696,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			}
 
 			if (this.target != null) {
-				this.owner.LockTarget(this.target);
+				this.owner.FaceCharacter(this.target);
 			}
 		}
 	}
@@ -755,7 +755,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		}
 		if (this.owner.IsPosing())
 		{
-			this.owner.ResetPose();
+			this.owner.PlayIdle();
 		}
 		if (!this.isCancelled)
 		{
@@ -771,7 +771,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		this.owner.currentAbility = null;
 		if (this.owner.isVanished) {
 			this.owner.isVanished = false;
-			this.owner.Reappear();
+			this.owner.ResetScale();
 		}
 		if (this.targetsEnemies && this.target != null && this.target.isAlive) {
 			if (this.owner.enemyTarget == null && !this.director.IsDialogActive) {
@@ -938,7 +938,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 
 	private void AddInRange(CharBase center)
 	{
-		CharBase.CollectInRange(center, this.targets, ref this.targetCount, this.areaCenter, this.range);
+		CharBase.CollectInRadius(center, this.targets, ref this.targetCount, this.areaCenter, this.range);
 		if (this.data.OnScreenOnly)
 		{
 			this.RemoveOffscreenTargets();
@@ -947,7 +947,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 
 	private void AddInLine(CharBase center)
 	{
-		CharBase.CollectInLine(center, this.targets, ref this.targetCount, this.owner);
+		CharBase.CollectInFront(center, this.targets, ref this.targetCount, this.owner);
 		if (this.data.OnScreenOnly)
 		{
 			this.RemoveOffscreenTargets();
@@ -988,7 +988,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 				SimpleEffect simpleEffect = this.PrepareEffect(effectName, node, this.targets[i], ref slot, this.hitEffects, ref this.hitEffectCount, 0f, false);
 				if (simpleEffect)
 				{
-					CharBase.AimEffect(simpleEffect, this.owner, this.targets[i]);
+					CharBase.SetEffectFacing(simpleEffect, this.owner, this.targets[i]);
 					simpleEffect.Launch();
 					played = true;
 				}
@@ -1103,38 +1103,38 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			int code = this.effectCodes[i];
 			switch (code)
 			{
-			case 7:
+			case AbilityDef.EffectCoolDownReset:
 				this.isInvincible = true;
 				break;
-			case 36:
+			case AbilityDef.EffectStun:
 				this.capturesTarget = true;
 				break;
-			case 37:
+			case AbilityDef.EffectFreeze:
 				this.sealsTarget = true;
 				break;
-			case 40:
+			case AbilityDef.EffectFear:
 				this.bindsTarget = true;
 				break;
-			case 44:
+			case AbilityDef.EffectAttractCertain:
 				this.aggroIds = Ability.ParseIds(this.effectArgs[i]);
 				break;
-			case 56:
+			case AbilityDef.EffectAnimation:
 				this.channelArg = this.effectArgs[i];
 				break;
-			case 57:
+			case AbilityDef.EffectSpawnEnemy:
 				this.ParseSpawnGroups(this.effectArgs[i]);
 				break;
-			case 58:
+			case AbilityDef.EffectSpawnAtkTar:
 				this.spawnsTargetEnemy = true;
 				break;
-			case 60:
+			case AbilityDef.EffectTeleport:
 				this.despawnsSelf = true;
 				break;
-			case 61:
+			case AbilityDef.EffectTeleOutOnly:
 				this.despawnsTarget = true;
 				break;
 			}
-			if (code == 24 || code == 46 || code == 48)
+			if (code == AbilityDef.EffectHPRed || code == AbilityDef.EffectDamage || code == AbilityDef.EffectSuckHP)
 			{
 				this.suppressAffectEffect = true;
 			}
@@ -1149,10 +1149,10 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			float value = this.effectValues[i];
 			switch (code)
 			{
-			case 55:
+			case AbilityDef.EffectTempValue0:
 				this.repeatInterval = value;
 				break;
-			case 45:
+			case AbilityDef.EffectNormalAtk:
 				this.repeatCount = (int)value;
 				break;
 			}
@@ -1198,35 +1198,35 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			bool addStyle = false;
 			switch (code)
 			{
-			case 16:
-			case 17:
-			case 21:
-			case 23:
+			case AbilityDef.EffectOwDamSpreadRange:
+			case AbilityDef.EffectOwDamSpreadDam:
+			case AbilityDef.EffectOwDefRed:
+			case AbilityDef.EffectOwnerHPRed:
 				addStyle = true;
 				break;
-			case 59:
+			case AbilityDef.EffectRunAndHit:
 				if (this.owner.isPlayer)
 				{
-					this.owner.BeginChannel(this, this.director.Enemies, this.director.DialogProgress, value, this.channelArg);
+					this.owner.StartCharge(this, this.director.Enemies, this.director.DialogProgress, value, this.channelArg);
 				}
 				else
 				{
-					this.owner.BeginChannel(this, this.director.Players, this.director.PlayerCount, value, this.channelArg);
+					this.owner.StartCharge(this, this.director.Players, this.director.PlayerCount, value, this.channelArg);
 				}
 				this.waitsForChannel = true;
 				this.targetsCollected = true;
 				break;
-			case 62:
+			case AbilityDef.EffectOwnerChangeTar:
 				this.owner.retargetRequested = true;
 				break;
-			case 53:
+			case AbilityDef.EffectSetPetID:
 				summonId = (int)value;
 				break;
-			case 54:
-				this.owner.ReleasePartner();
+			case AbilityDef.EffectSummon:
+				this.owner.ReleasePet();
 				this.owner.partner = this.director.SummonPartner(this.owner, summonId, this.flyEffect.myTransform.position, value);
 				break;
-			case 8:
+			case AbilityDef.EffectCDResetByName:
 				this.owner.CoolDownAbility(this.effectArgs[i]);
 				break;
 			}
@@ -1279,66 +1279,66 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 					bool addStyle = false;
 					switch (code)
 					{
-					case 7:
-					case 9:
-					case 11:
-					case 12:
-					case 13:
-					case 14:
-					case 18:
-					case 20:
-					case 24:
-					case 27:
-					case 29:
-					case 32:
-					case 33:
-					case 37:
-					case 39:
-					case 40:
-					case 41:
-					case 47:
-					case 50:
-					case 51:
+					case AbilityDef.EffectCoolDownReset:
+					case AbilityDef.EffectAtkAdd:
+					case AbilityDef.EffectAtkRed:
+					case AbilityDef.EffectAtkerAtkAdd:
+					case AbilityDef.EffectAtkSpdAdd:
+					case AbilityDef.EffectAtkSpdRed:
+					case AbilityDef.EffectDefAdd:
+					case AbilityDef.EffectDefRed:
+					case AbilityDef.EffectHPRed:
+					case AbilityDef.EffectAtkDefHPAdd:
+					case AbilityDef.EffectCritAdd:
+					case AbilityDef.EffectSpeedAdd:
+					case AbilityDef.EffectSpeedRed:
+					case AbilityDef.EffectFreeze:
+					case AbilityDef.EffectInvul:
+					case AbilityDef.EffectFear:
+					case AbilityDef.EffectCannotBeSeen:
+					case AbilityDef.EffectDamReflect:
+					case AbilityDef.EffectCannotHeal:
+					case AbilityDef.EffectHealPowerAdd:
 						addStyle = true;
 						break;
-					case 25:
+					case AbilityDef.EffectHPRedNotBoss:
 						if (!charBase.isBoss)
 						{
 							addStyle = true;
 						}
 						break;
-					case 26:
+					case AbilityDef.EffectHPRedBoss:
 						if (charBase.isBoss)
 						{
 							addStyle = true;
 						}
 						break;
-					case 15:
+					case AbilityDef.EffectCancelCurrAtk:
 						charBase.CancelAttack(false);
 						break;
-					case 34:
-						charBase.RemoveStatus(33);
-						charBase.RemoveStatus(37);
+					case AbilityDef.EffectRemoveAllMvEff:
+						charBase.EndBuff(AbilityDef.EffectSpeedRed);
+						charBase.EndBuff(AbilityDef.EffectFreeze);
 						break;
-					case 36:
+					case AbilityDef.EffectStun:
 						this.TryCapture(i, charBase, this.power, value);
 						break;
-					case 38:
-						charBase.Knockback(this.owner, value);
+					case AbilityDef.EffectPush:
+						charBase.KnockBack(this.owner, value);
 						break;
-					case 42:
+					case AbilityDef.EffectAllAtkMe:
 						this.DrawAllEnemies();
 						break;
-					case 43:
+					case AbilityDef.EffectAttRangeIS:
 						if (charBase.isLinked)
 						{
 							this.DrawGroup(charBase);
 						}
 						break;
-					case 44:
+					case AbilityDef.EffectAttractCertain:
 						this.DrawByIds(charBase);
 						break;
-					case 63:
+					case AbilityDef.EffectSwitchSecondBody:
 						charBase.StartCoroutine(charBase.SwapBodyMesh(this.effectArgs[j], this.data.Power));
 						break;
 					}
@@ -1393,13 +1393,13 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			{
 				switch (this.effectCodes[j])
 				{
-				case 46:
+				case AbilityDef.EffectDamage:
 					this.Strike(charBase, this.effectValues[j]);
 					break;
-				case 48:
+				case AbilityDef.EffectSuckHP:
 					this.DrainStrike(charBase, this.effectValues[j]);
 					break;
-				case 49:
+				case AbilityDef.EffectHeal:
 					this.HealByPercent(charBase, this.effectValues[j]);
 					break;
 				}

@@ -109,19 +109,19 @@ public class Boss : Enemy
 				if (!introNoCam)
 				{
 					introNoCam = true;
-					FastBossMove(ref spawnPoint, true);
+					MoveToPosition(ref spawnPoint, true);
 				}
 				else if (!introCam)
 				{
 					if (stunState == 0)
 					{
 						introCam = true;
-						CrossFadeAnimation("walk");
-						PlayAnimation(deathAnimation);
+						CrossFadeAnim("walk");
+						PlayAnim(deathAnimation);
 						introT = animations[deathAnimation].length;
 						if (hasRoutine)
 						{
-							StartCoroutine(IntroCo());
+							StartCoroutine(PlayDeathEffects());
 						}
 					}
 				}
@@ -139,14 +139,14 @@ public class Boss : Enemy
 			if (isActivated && !introStart)
 			{
 				introStart = true;
-				StartIntroAnimation();
+				RunAway();
 			}
 			return;
 		}
-		UpdateMovement();
+		UpdatePush();
 		if (host.IsActivePlayerNearby(cachedTransform.position, distanceToWall * 1.5f))
 		{
-			ReachTarget();
+			Remove();
 		}
 	}
 
@@ -221,7 +221,6 @@ public class Boss : Enemy
 	protected BattleDirector host { get { return director; } }
 	protected GameData catalog { get { return gameData; } }
 	protected float health { get { return hp; } }
-	protected void SetHealth(float value) { SetHp(value); }
 	protected Animation animations { get { return ANIMATION; } }
 	protected string idleAnimation { get { return IDLE_ANIM; } }
 	protected float distanceToWall { get { return factorRadius; } }
@@ -230,13 +229,6 @@ public class Boss : Enemy
 	protected bool holdPosition { get { return holding; } set { holding = value; } }
 	protected float actionTimer { get { return attackDelay; } set { attackDelay = value; } }
 	protected int stunState { get { return state; } set { state = value; } }
-	protected void FastBossMove(ref Vector3 destination, bool special) { MoveToPosition(ref destination, special); }
-	protected void CrossFadeAnimation(string animName) { CrossFadeAnim(animName); }
-	protected IEnumerator IntroCo() { return PlayDeathEffects(); }
-	protected void StartIntroAnimation() { RunAway(); }
-	protected void UpdateMovement() { UpdatePush(); }
-	protected void ReachTarget() { Remove(); }
-	protected void EndCutscene() { FinishDeath(); }
 
 	// true while the boss still walks to the spot it was sent to (MoveToPosition: 1, or 4 when forced)
 	protected bool IsForcedInWalkingState(bool animate)

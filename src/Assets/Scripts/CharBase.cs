@@ -653,16 +653,16 @@ public class CharBase : MonoBehaviour {
       for (j = 0; j < def.EffectCount; j++) {
         effectKey = def.EffectKeys[j];
         value = def.EffectValues[j];
-        if (effectKey == 0 || effectKey == 1) {
-          if (effectKey == 0 && !def.IsGlobalTrigger) {
+        if (effectKey == AbilityDef.EffectRef || effectKey == AbilityDef.EffectTagRef) {
+          if (effectKey == AbilityDef.EffectRef && !def.IsGlobalTrigger) {
             def.IsGlobalTrigger = true;
             def.TriggerKey = def.EffectNames[j];
           }
-          if (effectKey == 1 && !def.IsConditional) {
+          if (effectKey == AbilityDef.EffectTagRef && !def.IsConditional) {
             def.IsConditional = true;
             def.ConditionKey = def.EffectNames[j];
           }
-          if (abilities != null && effectKey == 0) {
+          if (abilities != null && effectKey == AbilityDef.EffectRef) {
             if (def.TriggerKey != "_ALL") {
               bool found = false;
               for (int k = 0; k < 18; k++) {
@@ -678,22 +678,22 @@ public class CharBase : MonoBehaviour {
         }
 
         switch (effectKey) {
-        case 10:
+        case AbilityDef.EffectAtkAddMax:
           attackBonus = Mathf.Max(attackBonus, value);
           break;
-        case 19:
+        case AbilityDef.EffectDefAddMax:
           defenseBonus = Mathf.Max(defenseBonus, value);
           break;
-        case 22:
+        case AbilityDef.EffectMaxHealthAdd:
           hpBonus = Mathf.Max(hpBonus, value);
           break;
-        case 30:
+        case AbilityDef.EffectCritAddMax:
           critBonus = Mathf.Max(critBonus, value);
           break;
-        case 52:
+        case AbilityDef.EffectHealPowerAddMax:
           healPowerBonus = Mathf.Max(healPowerBonus, value);
           break;
-        case 6:
+        case AbilityDef.EffectCoolDownRedMax:
           extraPowerBonus = Mathf.Max(extraPowerBonus, value);
           break;
         default:
@@ -738,84 +738,84 @@ public class CharBase : MonoBehaviour {
 
   private void ApplyEffect(int effectKey, float value) {
     switch (effectKey) {
-    case 7:
+    case AbilityDef.EffectCoolDownReset:
       CoolDownAbilities(false);
       break;
-    case 9:
+    case AbilityDef.EffectAtkAdd:
       attack += attack * GameUtil.Percent(value);
       break;
-    case 11:
+    case AbilityDef.EffectAtkRed:
       attack -= attack * GameUtil.Percent(value);
       break;
-    case 12:
+    case AbilityDef.EffectAtkerAtkAdd:
       damageReduction += (int)value;
       break;
-    case 13:
+    case AbilityDef.EffectAtkSpdAdd:
       attackInterval -= attackInterval * GameUtil.Percent(value);
       break;
-    case 14:
+    case AbilityDef.EffectAtkSpdRed:
       attackInterval += attackInterval * GameUtil.Percent(value);
       break;
-    case 16:
+    case AbilityDef.EffectOwDamSpreadRange:
       splashRadius = value;
       break;
-    case 17:
+    case AbilityDef.EffectOwDamSpreadDam:
       splashRatio = value;
       break;
-    case 18:
+    case AbilityDef.EffectDefAdd:
       defense += defense * GameUtil.Percent(value);
       break;
-    case 20:
-    case 21:
+    case AbilityDef.EffectDefRed:
+    case AbilityDef.EffectOwDefRed:
       defense -= defense * GameUtil.Percent(value);
       break;
-    case 23:
-    case 24:
-    case 25:
-    case 26:
+    case AbilityDef.EffectOwnerHPRed:
+    case AbilityDef.EffectHPRed:
+    case AbilityDef.EffectHPRedNotBoss:
+    case AbilityDef.EffectHPRedBoss:
       ChangeHp(-hp * GameUtil.Percent(value), true, true);
       break;
-    case 27:
+    case AbilityDef.EffectAtkDefHPAdd:
       attack += attack * GameUtil.Percent(value);
       defense += defense * GameUtil.Percent(value);
       ChangeHp(hp * GameUtil.Percent(value), false, true);
       break;
-    case 29:
+    case AbilityDef.EffectCritAdd:
       critChance += (int)value;
       break;
-    case 31:
+    case AbilityDef.EffectAvoidCritical:
       critResistance += (int)value;
       break;
-    case 32:
+    case AbilityDef.EffectSpeedAdd:
       moveSpeed += moveSpeed * GameUtil.Percent(value);
       break;
-    case 33:
+    case AbilityDef.EffectSpeedRed:
       moveSpeed -= moveSpeed * GameUtil.Percent(value);
       break;
-    case 35:
+    case AbilityDef.EffectStunImmu:
       isMarked = true;
       break;
-    case 37:
+    case AbilityDef.EffectFreeze:
       CancelAttack(false);
       isStunned = true;
       break;
-    case 39:
+    case AbilityDef.EffectInvul:
       isInvincible = true;
       break;
-    case 40:
+    case AbilityDef.EffectFear:
       CancelAttack(false);
       isConfused = true;
       break;
-    case 41:
+    case AbilityDef.EffectCannotBeSeen:
       isUntargetable = true;
       break;
-    case 47:
+    case AbilityDef.EffectDamReflect:
       reflectPercent += (int)value;
       break;
-    case 50:
+    case AbilityDef.EffectCannotHeal:
       healBlocked = true;
       break;
-    case 51:
+    case AbilityDef.EffectHealPowerAdd:
       healPower += (int)value;
       break;
     default:
@@ -2975,29 +2975,8 @@ public class CharBase : MonoBehaviour {
   public StyleSettings[] styleSlots { get { return buffs; } }
   public int styleSlotCount { get { return buffCount; } set { buffCount = value; } }
 
-  public static void AimEffect(SimpleEffect effect, CharBase attacker, CharBase victim) { SetEffectFacing(effect, attacker, victim); }
-  public static void CollectInRange(CharBase other, CharBase[] found, ref int count, Vector3 center, float radius) { CollectInRadius(other, found, ref count, center, radius); }
-  public static void CollectInLine(CharBase other, CharBase[] found, ref int count, CharBase viewer) { CollectInFront(other, found, ref count, viewer); }
-  public bool containHitCube(Vector3 point, bool flat) { return Contains(point, flat); }
-  public bool isFacingLeft() { return IsFacingLeft(); }
-  public void PlayAnimation(string animName, PlayMode playMode = PlayMode.StopSameLayer) { PlayAnim(animName, playMode); }
-  public void CrossFade(string animName) { CrossFadeAnim(animName); }
-  public void RemoveStatus(int layer) { EndBuff(layer); }
-  public void ResetPose() { PlayIdle(); }
   public bool IsPosing() { return animSetting != Settings.Idle; }
-  public void LockTarget(CharBase other) { FaceCharacter(other); }
   public void SetNavMode(int mode) { noAutoTarget = mode != 0; }
-  public Vector3 GetApproachPoint(CharBase other) { return GetApproachPosition(other); }
-  public void Knockback(CharBase attacker, float force) { KnockBack(attacker, force); }
-  public void BeginChannel(CharBaseGotHitNotifier notifier, CharBase[] targets, int count, float speed, string animName) { StartCharge(notifier, targets, count, speed, animName); }
-  public void EndChannel() { EndCharge(); }
-  public void PrepareDespawn() { LoadTeleportEffect(); }
-  public void Reappear() { ResetScale(); }
-  public void ReleasePartner() { ReleasePet(); }
-  public void DetachAura() { ClearBuffs(); }
-  public void PlayVictory() { Select(); }
-  public void PlayRetreat() { Retreat(); }
-  public void StopAction() { CancelAttack(true); }
   public bool IsIdle() { return state == 0; }
   public bool IsActing() { return isCasting || isAttacking; }
 

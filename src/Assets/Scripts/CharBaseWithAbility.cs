@@ -60,7 +60,7 @@ public class CharBaseWithAbility : CharBase {
             int effectKey = passive.EffectKeys[e];
             string effectName = passive.EffectNames[e];
             float effectValue = passive.EffectValues[e];
-            if (effectKey == 0) {
+            if (effectKey == AbilityDef.EffectRef) {
               continue;
             }
             if (this.ReadMode(ref mode, effectKey, effectName)) {
@@ -76,7 +76,7 @@ public class CharBaseWithAbility : CharBase {
             int effectKey = passive.EffectKeys[e];
             string effectName = passive.EffectNames[e];
             float effectValue = passive.EffectValues[e];
-            if (effectKey == 1) {
+            if (effectKey == AbilityDef.EffectTagRef) {
               continue;
             }
             if (this.ReadMode(ref mode, effectKey, effectName)) {
@@ -91,7 +91,7 @@ public class CharBaseWithAbility : CharBase {
   }
 
   private bool ReadMode(ref int mode, int effectKey, string effectName) {
-    if (effectKey == 2) {
+    if (effectKey == AbilityDef.EffectMode) {
       if (effectName == "Add") {
         mode = 1;
       }
@@ -124,20 +124,20 @@ public class CharBaseWithAbility : CharBase {
             }
             break;
           case 1:
-            if (effectKey == 3) {
+            if (effectKey == AbilityDef.EffectRange) {
               Asserter.Assert(ability.range > 0f, null);
               ability.range += value;
               applied = true;
             }
-            else if (effectKey == 5) {
+            else if (effectKey == AbilityDef.EffectCoolDown) {
               ability.coolDownBase += value;
               applied = true;
             }
-            else if (effectKey == 4) {
+            else if (effectKey == AbilityDef.EffectLasingDur) {
               ability.power += value;
               applied = true;
             }
-            else if (effectKey == 28) {
+            else if (effectKey == AbilityDef.EffectAllAttribute) {
               ability.effectValues[i] += value;
             }
             else if (ability.effectCodes[i] == effectKey) {
@@ -146,20 +146,20 @@ public class CharBaseWithAbility : CharBase {
             }
             break;
           case 2:
-            if (effectKey == 3) {
+            if (effectKey == AbilityDef.EffectRange) {
               Asserter.Assert(ability.range > 0f, null);
               ability.range += ability.range * GameUtil.Percent(value);
               applied = true;
             }
-            else if (effectKey == 5) {
+            else if (effectKey == AbilityDef.EffectCoolDown) {
               ability.coolDownBase += ability.coolDownBase * GameUtil.Percent(value);
               applied = true;
             }
-            else if (effectKey == 4) {
+            else if (effectKey == AbilityDef.EffectLasingDur) {
               ability.power += ability.power * GameUtil.Percent(value);
               applied = true;
             }
-            else if (effectKey == 28) {
+            else if (effectKey == AbilityDef.EffectAllAttribute) {
               ability.effectValues[i] += ability.effectValues[i] * GameUtil.Percent(value);
             }
             else if (ability.effectCodes[i] == effectKey) {

@@ -70,6 +70,6 @@ public class DrKnox : Boss
 			z = host.arenaNearZ - distanceToWall;
 		}
 		Vector3 position = new Vector3(x, 0f, z);
-		FastBossMove(ref position, false);
+		MoveToPosition(ref position, false);
 	}
 }

@@ -89,7 +89,7 @@ public class EvilChief : Boss
 				}
 				evilChief.heroChief = true;
 				evilChief.SetAbilityCD();
-				evilChief.SetHealth(evilChief.maxHealth * diff);
+				evilChief.SetHp(evilChief.maxHealth * diff);
 				backups[i] = evilChief;
 			}
 		}
@@ -150,7 +150,7 @@ public class EvilChief : Boss
 	{
 		if (heroChief)
 		{
-			EndCutscene();
+			FinishDeath();
 		}
 		else
 		{

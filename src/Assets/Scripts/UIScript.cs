@@ -1880,7 +1880,7 @@ public partial class UIScript : MonoBehaviour, CanObfusMethod
 		{
 			if (visitedMapGoRenderer.enabled)
 			{
-				sess.IsArena = mapSelectedIsArena;
+				sess.IsDirty = mapSelectedIsArena;
 				sess.LastLevel = mapSelectedPinIndex;
 				PlaySound(3);
 				StartCoroutine(PunchThenCallback(visitedMapGoRenderer, new Callback(GoToBattle), null, false));

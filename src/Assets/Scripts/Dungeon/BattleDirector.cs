@@ -136,7 +136,7 @@ public sealed partial class BattleDirector {
 			EnemyGroups[group] = new Enemy[Enemies.Length];
 		}
 
-		if (gameData.IsArena)
+		if (gameData.IsDirty)
 		{
 			actionState = gameData.ArenaStates[gameData.LastLevel];
 			battleSlot = gameData.Stages[actionState.StageId];
@@ -782,7 +782,7 @@ public sealed partial class BattleDirector {
 		else if (IsEnemyTurn && DialogProgress == 0)
 		{
 			IsEnemyTurn = false;
-			if (gameData.IsArena)
+			if (gameData.IsDirty)
 			{
 				stepCount++;
 				scanSettings = battleSlot.Waves[stepCount % stepTarget];
@@ -968,7 +968,7 @@ public sealed partial class BattleDirector {
 				labelTexts[index].text = Players[index].characterInformation.CharacterName;
 			}
 		}
-		if (gameData.IsArena)
+		if (gameData.IsDirty)
 		{
 			infoTextA.text = "";
 			infoTextB.text = "Kills: " + score;

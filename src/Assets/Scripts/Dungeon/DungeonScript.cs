@@ -500,11 +500,11 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		
 		for (int index = 0; index < PetCount; index++)
 		{
-			Pets[index].StopAction();
+			Pets[index].CancelAttack(true);
 		}
 		for (int index = 0; index < PlayerCount; index++)
 		{
-			Players[index].StopAction();
+			Players[index].CancelAttack(true);
 		}
 		GameObject spawned = SpawnNextStage();
 		if (gameData.IsTutorial)
@@ -811,7 +811,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 					}
 					else
 					{
-						player.StopAction();
+						player.CancelAttack(true);
 					}
 				}
 			}
@@ -902,13 +902,13 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 			Player player = Players[index];
 			if (player.isAlive)
 			{
-				player.PlayVictory();
+				player.Select();
 			}
 		}
 		for (int index = 0; index < CharBaseCount; index++)
 		{
 			CharBase character = CharBases[index];
-			character.PlayVictory();
+			character.Select();
 		}
 		yield return new WaitForSeconds(1.5f);
 		
@@ -926,7 +926,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 			gameData.KeepProgress();
 		}
 		gameData.BattleWon = true;
-		if (!gameData.IsArena && battleSlot.StageId == FinalStageId)
+		if (!gameData.IsDirty && battleSlot.StageId == FinalStageId)
 		{
 			LoadingScript.pendingLoadLevel = 5;
 		}
@@ -956,10 +956,10 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 			if (player.isAlive)
 			{
 				player.SetTarget(null);
-				player.PlayRetreat();
+				player.Retreat();
 				if (player.pet != null && player.pet.isAlive)
 				{
-					player.pet.PlayRetreat();
+					player.pet.Retreat();
 				}
 			}
 		}
@@ -988,7 +988,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		IsBusy = true;
 		HideCommandMenu();
 		Owner.StartCoroutine(FadeAudioRoutine(false));
-		if (gameData.IsArena)
+		if (gameData.IsDirty)
 		{
 			gameData.ArenaBestKills[gameData.LastLevel] = Math.Max(score, gameData.ArenaBestKills[gameData.LastLevel]);
 			int coinsWon = score * actionState.CoinsPerKill;

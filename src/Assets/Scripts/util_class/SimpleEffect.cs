@@ -444,7 +444,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
         case Face_SameAsOwner:
             if (owner && owner.meAlive)
             {
-                if (owner.isFacingLeft())
+                if (owner.IsFacingLeft())
                 {
                     faceLeft = true;
                 }
@@ -457,7 +457,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
         case Face_SameAsTarget:
             if (target && target.meAlive)
             {
-                if (target.isFacingLeft())
+                if (target.IsFacingLeft())
                 {
                     faceLeft = true;
                 }
@@ -585,7 +585,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
             if ((moveStyle == Move_MoveToTargetPos) && target &&
             		(!targetReached))
             {
-				targetReached = target.containHitCube(myTransform.position, true);
+				targetReached = target.Contains(myTransform.position, true);
             }
             break;
         case Move_MoveToTargetPosThru:
@@ -602,7 +602,7 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
 					checkedChar = charBaseDontHitList[x];
 					if ( checkedChar && checkedChar.meAlive && !checkedChar.meInvincible )
 					{
-						if ( checkedChar.containHitCube(monsterChecker, true) )
+						if ( checkedChar.Contains(monsterChecker, true) )
 						{
 							charBaseDontHitList[x] = null;
 							charBaseGotHitResponder.charBaseGotHit(checkedChar);

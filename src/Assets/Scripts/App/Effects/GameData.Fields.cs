@@ -65,7 +65,7 @@ namespace App.Effects
     public bool IsSoundOn;
     public int LastSlot = 0;
     public int LastLevel;
-    public bool IsArena;
+    public bool IsDirty;
 
     public int SaveVersion;
 

@@ -569,7 +569,7 @@ namespace App.Effects
       this.CurrentChapter = 0;
       this.MapSelectedIndex = -1;
       this.MapSelectedIsArena = false;
-      this.IsArena = false;
+      this.IsDirty = false;
       this.IsTutorial = false;
       this.BattleWon = false;
       this.SaveVersion = 0;
@@ -684,7 +684,7 @@ namespace App.Effects
       this.MapSelectedIndex = this.SyncInt("MapPin", this.MapSelectedIndex);
       this.SaveVersion = this.SyncInt("Version", this.SaveVersion);
       this.MapSelectedIsArena = this.SyncInt("MapArena", this.MapSelectedIsArena ? 1 : 0) != 0;
-      this.IsArena = this.SyncInt("Arena", this.IsArena ? 1 : 0) != 0;
+      this.IsDirty = this.SyncInt("Arena", this.IsDirty ? 1 : 0) != 0;
       this.IsTutorial = this.SyncInt("Tutorial", this.IsTutorial ? 1 : 0) != 0;
       this.BattleWon = this.SyncInt("Won", this.BattleWon ? 1 : 0) != 0;
       this.IsMusicOn = this.SyncInt("Music", this.IsMusicOn ? 1 : 0) != 0;
