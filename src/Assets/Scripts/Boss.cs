@@ -90,13 +90,13 @@ public class Boss : Enemy
 		{
 			return;
 		}
-		if (stunState == 4)
+		if (state == 4)
 		{
 			if (IsForcedInWalkingState(true))
 			{
 				return;
 			}
-			stunState = 0;
+			state = 0;
 		}
 		if (!introStart)
 		{
@@ -113,7 +113,7 @@ public class Boss : Enemy
 				}
 				else if (!introCam)
 				{
-					if (stunState == 0)
+					if (state == 0)
 					{
 						introCam = true;
 						CrossFadeAnim("walk");
@@ -152,7 +152,7 @@ public class Boss : Enemy
 
 	protected bool TryStartAbility(Ability ability)
 	{
-		if (!attackMode && ability.isInstantCast && host.CanAct(this))
+		if (!isCasting && ability.isInstantCast && host.CanAct(this))
 		{
 			host.runner.StartCoroutine(host.IdolEventSequence(ability.stepCount, this));
 			return true;
@@ -217,7 +217,7 @@ public class Boss : Enemy
 
 	// The names the bosses use for members of CharBase. Once its health is spent (UpdateCooldown) a boss plays its last
 	// scene: Die stops after OnDeath (skipDeathAnim), it walks to its spot, plays its death, and when the scene is over it
-	// runs off (StartIntroAnimation, UpdateMovement) and leaves the battle once out of the field (ReachTarget).
+	// runs off (RunAway, UpdatePush) and leaves the battle once out of the field (Remove).
 	protected BattleDirector host { get { return director; } }
 	protected GameData catalog { get { return gameData; } }
 	protected float health { get { return hp; } }
@@ -225,10 +225,8 @@ public class Boss : Enemy
 	protected string idleAnimation { get { return IDLE_ANIM; } }
 	protected float distanceToWall { get { return factorRadius; } }
 	protected bool hasAuthority { get { return GameUtil.IsServer(); } }
-	protected bool attackMode { get { return isCasting; } }
 	protected bool holdPosition { get { return holding; } set { holding = value; } }
 	protected float actionTimer { get { return attackDelay; } set { attackDelay = value; } }
-	protected int stunState { get { return state; } set { state = value; } }
 
 	// true while the boss still walks to the spot it was sent to (MoveToPosition: 1, or 4 when forced)
 	protected bool IsForcedInWalkingState(bool animate)

@@ -43,7 +43,7 @@ public class DrKnox : Boss
 			templatesRunning = true;
 			TemplatesSummon();
 		}
-		if (templatesRunning && host.playerCount > 1 && (!attackMode || currentAbility == all[templatesBeam]) && !IsForcedInWalkingState(true))
+		if (templatesRunning && host.playerCount > 1 && (!isCasting || currentAbility == all[templatesBeam]) && !IsForcedInWalkingState(true))
 		{
 			TemplatesSummon();
 		}
