@@ -171,8 +171,8 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 				this.coolDown = 1f;
 			}
 		}
-		if (this.owner.hasteBonus > 0f) {
-			this.coolDown -= this.coolDown * GameUtil.Percent(this.owner.hasteBonus);
+		if (this.owner.skillPower > 0f) {
+			this.coolDown -= this.coolDown * GameUtil.Percent(this.owner.skillPower);
 			if (this.coolDown < 1f) {
 				this.coolDown = 1f;
 			}
@@ -628,8 +628,8 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		if (wasInterrupted) 
 		{
 			this.StartCoolDown(true);
-		} else if (this.owner.repeatChance > 0) {
-			if (GameUtil.Roll(this.owner.repeatChance)) {
+		} else if (this.owner.spellPower > 0) {
+			if (GameUtil.Roll(this.owner.spellPower)) {
 				this.StartCoolDown(true);
 			}
 		}

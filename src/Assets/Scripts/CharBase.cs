@@ -252,7 +252,7 @@ public class CharBase : MonoBehaviour {
   public float walkAnimSpeed = 0.6f;
   public float attackInterval;
   public int skillPower;
-  public int extraPower;
+  public int coolDownBonus;
   public int spellPower;
   public int spellDefense;
   public int healBonus;
@@ -614,7 +614,7 @@ public class CharBase : MonoBehaviour {
     walkAnimSpeed = characterInformation.walkAnimSpeed;
     attackInterval = characterInformation.attackInterval[1];
     skillPower = characterInformation.skillPower[1];
-    extraPower = 0;
+    coolDownBonus = 0;
     spellPower = characterInformation.spellPower[1];
     spellDefense = characterInformation.spellDefense[1];
     healBonus = characterInformation.healBonus[1];
@@ -646,7 +646,7 @@ public class CharBase : MonoBehaviour {
     float hpBonus = 0f;
     float critBonus = 0f;
     float healPowerBonus = 0f;
-    float extraPowerBonus = 0f;
+    float coolDownRedBonus = 0f;
 
     for (i = 0; i < abilityDefCount; i++) {
       def = abilityDefs[i];
@@ -694,7 +694,7 @@ public class CharBase : MonoBehaviour {
           healPowerBonus = Mathf.Max(healPowerBonus, value);
           break;
         case AbilityDef.EffectCoolDownRedMax:
-          extraPowerBonus = Mathf.Max(extraPowerBonus, value);
+          coolDownRedBonus = Mathf.Max(coolDownRedBonus, value);
           break;
         default:
           ApplyEffect(effectKey, value);
@@ -711,7 +711,7 @@ public class CharBase : MonoBehaviour {
     }
     critChance += (int)critBonus;
     healPower += (int)healPowerBonus;
-    extraPower += (int)extraPowerBonus;
+    coolDownBonus += (int)coolDownRedBonus;
   }
 
   private void ApplyBuffs() {
@@ -2964,9 +2964,6 @@ public class CharBase : MonoBehaviour {
   public float maxHealth { get { return maxHp; } }
   public float hitInterval { get { return attackInterval; } set { attackInterval = value; } }
   public float recoverTime { get { return attackDelay; } set { attackDelay = value; } }
-  public float coolDownBonus { get { return extraPower; } }
-  public float hasteBonus { get { return skillPower; } }
-  public int repeatChance { get { return spellPower; } }
   public CharBase enemyTarget { get { return target; } }
   public CharBase allyTarget { get { return pendingTarget; } set { pendingTarget = value; } }
   public CharBase moveTarget { get { return faceTarget; } set { faceTarget = value; } }
