@@ -241,7 +241,7 @@ public class BattleTests
 		jake.FaceRight();
 		Assert.False(jake.IsFacingLeft());
 
-		StyleSettings mirror = jake.styleSlots[jake.styleSlotCount++];
+		StyleSettings mirror = jake.buffs[jake.buffCount++];
 		mirror.Layer = AbilityDef.EffectDamReflect;
 		mirror.Opacity = 30f;
 		mirror.Scale = 10f;

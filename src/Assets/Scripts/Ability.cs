@@ -214,7 +214,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 		this.isActing = true;
 		this.secondEffectPlaying = false;
 		this.isRunning = true;
-		this.owner.isActing = true;
+		this.owner.isCasting = true;
 		this.owner.currentAbility = this;
 		this.cooldownActive = false;
 		this.isCancelled = false;
@@ -767,7 +767,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 	private void EndAction()
 	{
 		this.tickCount++;
-		this.owner.isActing = false;
+		this.owner.isCasting = false;
 		this.owner.currentAbility = null;
 		if (this.owner.isVanished) {
 			this.owner.isVanished = false;
@@ -1372,9 +1372,9 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 
 	private StyleSettings NextStyleSlot(CharBase unit)
 	{
-		if (unit.styleSlotCount < 19)
+		if (unit.buffCount < 19)
 		{
-			return unit.styleSlots[unit.styleSlotCount++];
+			return unit.buffs[unit.buffCount++];
 		}
 		Asserter.Assert(false, "Adjust larger AE_Length");
 		return null;

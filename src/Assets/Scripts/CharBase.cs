@@ -2940,7 +2940,6 @@ public class CharBase : MonoBehaviour {
   public bool meAlive { get { return ACTIVE; } }
   public bool meInvincible { get { return isInvincible; } }
   public bool isGuarding { get { return isInvincible; } }
-  public bool isActing { get { return isCasting; } set { isCasting = value; } }
   public bool isPlayer { get { return isHero; } }
   public bool isLeader { get { return characterInformation.IsBoss; } }
   public bool isBoss { get { return characterInformation.IsBoss; } }
@@ -2969,8 +2968,6 @@ public class CharBase : MonoBehaviour {
   public CharBase moveTarget { get { return faceTarget; } set { faceTarget = value; } }
   public CharBase partner { get { return pet; } set { pet = value as Pet; } }
   public Ability[] all { get { return iAbs; } set { iAbs = value; } }
-  public StyleSettings[] styleSlots { get { return buffs; } }
-  public int styleSlotCount { get { return buffCount; } set { buffCount = value; } }
 
   public bool IsPosing() { return animSetting != Settings.Idle; }
   public void SetNavMode(int mode) { noAutoTarget = mode != 0; }
