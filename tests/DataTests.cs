@@ -15,19 +15,19 @@ public class DataTests
 		World.Start(4);
 		Assert.Empty(World.Errors());
 		GameData data = GameData.GetInstance();
-		Assert.Equal("glowMaterial", data.EffectSwaps["Effects/Healing_PF"].TextValues[0]);      // simpleEffect.csv
-		Assert.Equal(150, data.Items[1].UpgradeCost);                                      // item.csv
+		Assert.Equal("glowMaterial", data.EffectSwaps["Effects/Healing_PF"].TextValues[0]);       // simpleEffect.csv
+		Assert.Equal(150, data.Items[1].UpgradeCost);                                             // item.csv
 		AbilityDef taunt = data.ShopRows[Occupation.JobRancher][11];                              // playerAbility.csv
 		Assert.Equal(AbilityDef.EffectTypeNames[taunt.EffectKeys[1]] + "=" + taunt.EffectValues[1], "DefAdd=20");
-		Assert.Equal(AbilityDef.TargetAFriend, data.EnemyAbilities[1].TargetType);                    // enemyAbility.csv
-		Assert.Equal(6, data.PlayerClassStats[30].StatCritical);                                      // playerClassBaseStat.csv
-		Assert.Equal(600, data.EnemyClassStats[50].StatHealth);                                      // enemyClassBaseStat.csv
+		Assert.Equal(AbilityDef.TargetAFriend, data.EnemyAbilities[1].TargetType);                // enemyAbility.csv
+		Assert.Equal(6, data.PlayerClassStats[30].StatCritical);                                  // playerClassBaseStat.csv
+		Assert.Equal(600, data.EnemyClassStats[50].StatHealth);                                   // enemyClassBaseStat.csv
 		Assert.Equal(300, data.Players[2].HireFee);                                               // player.csv
-		Assert.Equal("Hawk", data.Pets[1].CharacterName);                                   // pet.csv
-		int chief = Array.IndexOf(data.UnitIds, "ECC");                                          // enemyID.txt
-		Assert.Equal("EvilChief", data.Presets[chief].BossId);                                // enemy.csv
-		Assert.Equal(chief, data.Stages[34].Waves[1].EnemyIds[0]);                       // stage.csv
-		Assert.Equal(new[] { 10, 20, 30 }, data.ArenaStates[0].KillThresholds);                      // arena.csv
+		Assert.Equal("Hawk", data.Pets[1].CharacterName);                                         // pet.csv
+		int chief = Array.IndexOf(data.UnitIds, "ECC");                                           // enemyID.txt
+		Assert.Equal("EvilChief", data.Presets[chief].BossId);                                    // enemy.csv
+		Assert.Equal(chief, data.Stages[34].Waves[1].EnemyIds[0]);                                // stage.csv
+		Assert.Equal(new[] { 10, 20, 30 }, data.ArenaStates[0].KillThresholds);                   // arena.csv
 		UIScript town = StandIn.Find("Town").GetComponent<UIScript>();
 		Assert.EndsWith("and the map to go to battle.", Read<string[][]>(town, "hints")[0][1]);  // hints.csv
 		Assert.Equal("Play time {0}", Read<Dictionary<string, string>>(town, "otherTexts")["PlayTime"]); // otherTexts.csv
