@@ -242,9 +242,9 @@ public class BattleTests
 		Assert.False(jake.IsFacingLeft());
 
 		StyleSettings mirror = jake.buffs[jake.buffCount++];
-		mirror.Layer = AbilityDef.EffectDamReflect;
-		mirror.Opacity = 30f;
-		mirror.Scale = 10f;
+		mirror.EffectKey = AbilityDef.EffectDamReflect;
+		mirror.Value = 30f;
+		mirror.TimeLeft = 10f;
 		jake.RefreshStats();
 		jake.RefreshStats();
 		Assert.Equal(30, jake.reflectPercent);

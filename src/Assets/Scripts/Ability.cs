@@ -35,7 +35,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 	private bool capturesTarget;
 	private bool despawnsSelf;
 	public bool despawnsTarget;
-	public bool isInvincible;
+	public bool resetsCoolDowns;
 	public int abilityKind;
 	public float range;
 	public float castTime;
@@ -1104,7 +1104,7 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 			switch (code)
 			{
 			case AbilityDef.EffectCoolDownReset:
-				this.isInvincible = true;
+				this.resetsCoolDowns = true;
 				break;
 			case AbilityDef.EffectStun:
 				this.capturesTarget = true;
@@ -1235,10 +1235,10 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 				StyleSettings style = this.NextStyleSlot(this.owner);
 				if (style != null)
 				{
-					style.Layer = code;
-					style.IsVisible = false;
-					style.Opacity = value;
-					style.Scale = this.power;
+					style.EffectKey = code;
+					style.IsHarmful = false;
+					style.Value = value;
+					style.TimeLeft = this.power;
 				}
 			}
 		}
@@ -1347,10 +1347,10 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 						style = this.NextStyleSlot(charBase);
 						if (style != null)
 						{
-							style.Layer = code;
-							style.IsVisible = this.targetsEnemies;
-							style.Opacity = value;
-							style.Scale = this.power;
+							style.EffectKey = code;
+							style.IsHarmful = this.targetsEnemies;
+							style.Value = value;
+							style.TimeLeft = this.power;
 						}
 					}
 				}
@@ -1359,10 +1359,10 @@ public class Ability : CanObfusContent, CharBaseGotHitNotifier {
 					style = this.NextStyleSlot(charBase);
 					if (style != null)
 					{
-						style.Layer = 999;
-						style.IsVisible = this.targetsEnemies;
+						style.EffectKey = 999;
+						style.IsHarmful = this.targetsEnemies;
 						style.Tint = this.data.OverlayTint;
-						style.Scale = this.power;
+						style.TimeLeft = this.power;
 					}
 				}
 				charBase.RefreshStats();

@@ -718,8 +718,8 @@ public class CharBase : MonoBehaviour {
     StyleSettings tint = null;
     for (int i = 0; i < buffCount; i++) {
       StyleSettings buff = buffs[i];
-      ApplyEffect(buff.Layer, buff.Opacity);
-      if (buff.Layer == 999) {
+      ApplyEffect(buff.EffectKey, buff.Value);
+      if (buff.EffectKey == 999) {
         tint = buff;
       }
     }
@@ -727,11 +727,11 @@ public class CharBase : MonoBehaviour {
     ANIMATION.enabled = !isStunned;
   }
 
-  public void EndBuff(int layer) {
+  public void EndBuff(int effectKey) {
     for (int i = 0; i < buffCount; i++) {
       StyleSettings buff = buffs[i];
-      if (buff.Layer == layer) {
-        buff.Scale = 0f;
+      if (buff.EffectKey == effectKey) {
+        buff.TimeLeft = 0f;
       }
     }
   }
@@ -841,12 +841,12 @@ public class CharBase : MonoBehaviour {
     StyleSettings buff;
     for (i = 0; i < buffCount; i++) {
       buff = buffs[i];
-      buff.Scale -= Time.deltaTime;
+      buff.TimeLeft -= Time.deltaTime;
     }
     bool changed = false;
     for (i = 0; i < buffCount; i++) {
       buff = buffs[i];
-      if (buff.Scale <= 0f) {
+      if (buff.TimeLeft <= 0f) {
         changed = true;
         for (int k = i + 1; k < buffCount; k++) {
           buffs[k - 1] = buffs[k];
@@ -1742,7 +1742,7 @@ public class CharBase : MonoBehaviour {
       color.b = Mathf.Lerp(0.25f, flashColor.b, t);
       color.a = Mathf.Lerp(1f, flashColor.a, t);
       SetColor(ref color);
-    } else if (activeTint != null && activeTint.Scale > 0f) {
+    } else if (activeTint != null && activeTint.TimeLeft > 0f) {
       ApplyTint();
     }
   }
@@ -1771,7 +1771,7 @@ public class CharBase : MonoBehaviour {
   private void SetTint(StyleSettings tint) {
     activeTint = tint;
     if (activeTint != null) {
-      if (activeTint.Scale > 0f) {
+      if (activeTint.TimeLeft > 0f) {
         ApplyTint();
       }
     }
@@ -1779,8 +1779,8 @@ public class CharBase : MonoBehaviour {
 
   private void ApplyTint() {
     Flash(activeTint.Tint.r, activeTint.Tint.g, activeTint.Tint.b, activeTint.Tint.a);
-    if (activeTint.Scale < SHOW_DURATION) {
-      float duration = activeTint.Scale * LERPING_DURATION;
+    if (activeTint.TimeLeft < SHOW_DURATION) {
+      float duration = activeTint.TimeLeft * LERPING_DURATION;
       SetFlashDuration(duration);
     } else {
       SetFlashDuration(SHOWN_DURATION);
@@ -2792,8 +2792,8 @@ public class CharBase : MonoBehaviour {
   public void DispelBuffs() {
     for (int i = 0; i < buffCount; i++) {
       StyleSettings buff = buffs[i];
-      if (buff.IsVisible) {
-        buff.Scale = 0f;
+      if (buff.IsHarmful) {
+        buff.TimeLeft = 0f;
       }
     }
   }
@@ -2813,7 +2813,7 @@ public class CharBase : MonoBehaviour {
       Ability ability = iAbs[i];
       if (all) {
         ability.StartCoolDown(true);
-      } else if (!ability.isInvincible) {
+      } else if (!ability.resetsCoolDowns) {
         ability.StartCoolDown(true);
       }
     }

@@ -3,11 +3,11 @@ namespace App.Effects
 {
     public sealed class StyleSettings : CanObfusFull
     {
-        public int Layer;
-        public bool IsVisible;
-        public float Opacity;
+        public int EffectKey;
+        public bool IsHarmful;
+        public float Value;
         public Color Tint;
-        public float Scale;
+        public float TimeLeft;
         public StyleSettings()
         {
         }
