@@ -15,7 +15,7 @@ public class DataTests
 		World.Start(4);
 		Assert.Empty(World.Errors());
 		GameData data = GameData.GetInstance();
-		Assert.Equal("glowMaterial", data.EffectSwaps["Effects/Healing_PF"].TextValues[0]);       // simpleEffect.csv
+		Assert.Equal("glowMaterial", data.EffectSwaps["Effects/Healing_PF"].MaterialNodeNames[0]);  // simpleEffect.csv
 		Assert.Equal(150, data.Items[1].UpgradeCost);                                             // item.csv
 		AbilityDef taunt = data.ShopRows[Occupation.JobRancher][11];                              // playerAbility.csv
 		Assert.Equal(AbilityDef.EffectTypeNames[taunt.EffectKeys[1]] + "=" + taunt.EffectValues[1], "DefAdd=20");

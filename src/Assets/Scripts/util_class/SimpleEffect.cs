@@ -195,15 +195,15 @@ public class SimpleEffect : MonoBehaviour, CanObfusMethod
     //
     public void ApplyMaterialSwap( LocalizedText treatDef )
     {
-		indiTransparencyCount = treatDef.TextKeys.Length;
+		indiTransparencyCount = treatDef.NodeNames.Length;
 		indiTransparencyTransform = new Transform[indiTransparencyCount];
 		indiTransparencyMaterial = new Material[indiTransparencyCount];
 		//
 		for (int ic = 0; ic < indiTransparencyCount; ++ic)
 		{
-			indiTransparencyTransform[ic] = myGeometery.FindChild( treatDef.TextKeys[ic] );
+			indiTransparencyTransform[ic] = myGeometery.FindChild( treatDef.NodeNames[ic] );
 			//
-			Transform	materiaed = myGeometery.FindChild( treatDef.TextValues[ic] ); 
+			Transform	materiaed = myGeometery.FindChild( treatDef.MaterialNodeNames[ic] ); 
 			Renderer	itrd = materiaed.renderer;
 			indiTransparencyMaterial[ic] = itrd.material;
 		}

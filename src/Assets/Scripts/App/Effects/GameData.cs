@@ -91,12 +91,12 @@ namespace App.Effects
       {
         int count = (row.Length - 1) / 2;
         LocalizedText swap = new LocalizedText();
-        swap.TextKeys = new string[count];
-        swap.TextValues = new string[count];
+        swap.NodeNames = new string[count];
+        swap.MaterialNodeNames = new string[count];
         for (int i = 0; i < count; i++)
         {
-          swap.TextKeys[i] = row[1 + 2 * i];
-          swap.TextValues[i] = row[2 + 2 * i];
+          swap.NodeNames[i] = row[1 + 2 * i];
+          swap.MaterialNodeNames[i] = row[2 + 2 * i];
         }
         this.EffectSwaps[row[0]] = swap;
       }

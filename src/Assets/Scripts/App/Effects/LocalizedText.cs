@@ -2,7 +2,7 @@ namespace App.Effects
 {
   public sealed class LocalizedText : CanObfusFull
   {
-    public string[] TextKeys = new string[15];
-    public string[] TextValues = new string[15];
+    public string[] NodeNames = new string[15];
+    public string[] MaterialNodeNames = new string[15];
   }
 }
