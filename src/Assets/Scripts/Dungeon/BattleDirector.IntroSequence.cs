@@ -51,7 +51,7 @@ public sealed partial class BattleDirector {
 			}
 			else if (director.DialogProgress > 0)
 			{
-				if (director.stepCount == 0)
+				if (director.waveIndex == 0)
 				{
 					director.Owner.StartCoroutine(PoseSetupRoutine(false, firstPlayer.cachedTransform.position + liftOffset, director.Enemies[0].aligned.position));
 				}

@@ -138,20 +138,20 @@ public sealed partial class BattleDirector {
 
 		if (gameData.IsDirty)
 		{
-			actionState = gameData.ArenaStates[gameData.LastLevel];
-			battleSlot = gameData.Stages[actionState.StageId];
+			arena = gameData.ArenaStates[gameData.LastLevel];
+			stage = gameData.Stages[arena.StageId];
 		}
 		else
 		{
-			battleSlot = gameData.Stages[gameData.LastLevel];
+			stage = gameData.Stages[gameData.LastLevel];
 		}
-		stepTarget = 0;
-		while (stepTarget < battleSlot.Waves.Length && battleSlot.Waves[stepTarget] != null)
+		waveCount = 0;
+		while (waveCount < stage.Waves.Length && stage.Waves[waveCount] != null)
 		{
-			stepTarget++;
+			waveCount++;
 		}
-		stepCount = 0;
-		scanSettings = battleSlot.Waves[0];
+		waveIndex = 0;
+		wave = stage.Waves[0];
 		PrepareStage();
 
 		for (int index = 0; index < GameData.TeamCount; index++)
@@ -784,17 +784,17 @@ public sealed partial class BattleDirector {
 			IsEnemyTurn = false;
 			if (gameData.IsDirty)
 			{
-				stepCount++;
-				scanSettings = battleSlot.Waves[stepCount % stepTarget];
+				waveIndex++;
+				wave = stage.Waves[waveIndex % waveCount];
 				BeginNextTurn();
 			}
-			else if (stepCount + 1 < stepTarget)
+			else if (waveIndex + 1 < waveCount)
 			{
 				Owner.StartCoroutine(TurnRoutine());
 			}
 			else
 			{
-				scanSettings = null;
+				wave = null;
 				IsBattleOver = true;
 			}
 		}
@@ -924,17 +924,17 @@ public sealed partial class BattleDirector {
 
 	private GameObject SpawnNextStage()
 	{
-		stepCount++;
-		scanSettings = battleSlot.Waves[stepCount];
-		GameObject stage = UnityEngine.Object.Instantiate(stageTemplate) as GameObject;
-		stage.name = CurrentStage.name;
-		stage.SetActive(true);
-		return stage;
+		waveIndex++;
+		wave = stage.Waves[waveIndex];
+		GameObject next = UnityEngine.Object.Instantiate(stageTemplate) as GameObject;
+		next.name = CurrentStage.name;
+		next.SetActive(true);
+		return next;
 	}
 
 	private void BeginNextTurn()
 	{
-		int[] enemyIds = scanSettings.EnemyIds;
+		int[] enemyIds = wave.EnemyIds;
 		for (int index = 0; index < enemyIds.Length; index++)
 		{
 			SpawnEnemy(enemyIds[index], -1, null);
@@ -975,7 +975,7 @@ public sealed partial class BattleDirector {
 		}
 		else
 		{
-			infoTextA.text = "Wave " + (stepCount + 1) + "/" + stepTarget;
+			infoTextA.text = "Wave " + (waveIndex + 1) + "/" + waveCount;
 			infoTextB.text = "";
 		}
 	}
@@ -983,7 +983,7 @@ public sealed partial class BattleDirector {
 	private void ShowBanner(bool shown)
 	{
 		IsResultShown = shown;
-		bannerText.text = battleSlot.Name;
+		bannerText.text = stage.Name;
 		bannerTran.renderer.enabled = shown;
 		if (shown)
 		{

@@ -143,11 +143,11 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 	private Transform previousStage;
 	public Transform CurrentStage;
 	private float stageScale;
-	private ActionState actionState;
-	private BattleSlot battleSlot;
-	private ScanSettings scanSettings;
-	private int stepCount;
-	private int stepTarget;
+	private ActionState arena;
+	private BattleSlot stage;
+	private ScanSettings wave;
+	private int waveIndex;
+	private int waveCount;
 	private bool isScrolling;
 	private bool hasOverlay;
 	private float moveTimer;
@@ -309,7 +309,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 	{
 		if (!gameData.IsTutorial)
 		{
-			if (scanSettings == null && DialogProgress == 0) {
+			if (wave == null && DialogProgress == 0) {
 				IsBattleOver = true;
 			}
 		}
@@ -345,9 +345,9 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		IsTurnActive = true;
 		yield return new WaitForSeconds(0.3f);
 		UpdateCameraBounds();
-		if (battleSlot.speaker != null)
+		if (stage.speaker != null)
 		{
-			characterView.SetSpeaker(battleSlot.speaker);
+			characterView.SetSpeaker(stage.speaker);
 		}
 		float waitSeconds = 1.5f;
 		fadeCover.renderer.enabled = true;
@@ -842,14 +842,14 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		yield return new WaitForSeconds(0.3f);
 		
 		gameData.Passed[gameData.LastLevel] = true;
-		float reward = UnityEngine.Random.Range(0.8f, 1.2f) * battleSlot.coinReward;
+		float reward = UnityEngine.Random.Range(0.8f, 1.2f) * stage.coinReward;
 		reward *= GameUtil.ScaleFactor(gameData.SaveVersion);
 		int coinsWon = (int)reward;
 		gameData.coins += coinsWon;
 		ShowCoinGain(coinsWon, 0.8f, 0.5f);
 		yield return new WaitForSeconds(0.5f);
 		
-		ItemData rewardItem = gameData.CreateItem(battleSlot.RewardGrade);
+		ItemData rewardItem = gameData.CreateItem(stage.RewardGrade);
 		ShowItemGain(rewardItem, 0.8f, 0.5f);
 		yield return new WaitForSeconds(0.5f);
 		
@@ -858,8 +858,8 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 			Player player = Players[index];
 			if (player.isAlive)
 			{
-				int hitCount = (int)(battleSlot.expReward * GameUtil.ScaleFactor(player.level));
-				player.StartCoroutine(player.FillBarRoutine(hitCount, 3f,
+				int expGained = (int)(stage.expReward * GameUtil.ScaleFactor(player.level));
+				player.StartCoroutine(player.FillBarRoutine(expGained, 3f,
 					new Renderer[] { levelBars[player.slotIndex].renderer, levelBarBacks[player.slotIndex].renderer },
 					levelBars[player.slotIndex]));
 			}
@@ -926,7 +926,7 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 			gameData.KeepProgress();
 		}
 		gameData.BattleWon = true;
-		if (!gameData.IsDirty && battleSlot.StageId == FinalStageId)
+		if (!gameData.IsDirty && stage.StageId == FinalStageId)
 		{
 			LoadingScript.pendingLoadLevel = 5;
 		}
@@ -991,18 +991,18 @@ public sealed partial class BattleDirector : CanObfusFull , DialogHandlerCaller 
 		if (gameData.IsDirty)
 		{
 			gameData.ArenaBestKills[gameData.LastLevel] = Math.Max(score, gameData.ArenaBestKills[gameData.LastLevel]);
-			int coinsWon = score * actionState.CoinsPerKill;
+			int coinsWon = score * arena.CoinsPerKill;
 			gameData.coins += coinsWon;
 			ShowCoinGain(coinsWon, 0.8f, 0.5f);
 			yield return new WaitForSeconds(0.5f);
 			
-			if (score >= actionState.KillThresholds[0])
+			if (score >= arena.KillThresholds[0])
 			{
-				int bonus = actionState.RewardGrade;
-				int count = actionState.KillThresholds.Length;
+				int bonus = arena.RewardGrade;
+				int count = arena.KillThresholds.Length;
 				for (int index = 1; index < count; index++)
 				{
-					int threshold = actionState.KillThresholds[index];
+					int threshold = arena.KillThresholds[index];
 					if (score >= threshold)
 					{
 						bonus++;
